@@ -68,7 +68,7 @@ public class APS400BindingService
 		}
 		catch(Exception e)
 		{
-		_logFile.Add(new APS400LogItem( EventLevel.ERROR,this,
+		_logFile.Add(new APS400LogItem( EventLevel.Error,this,
 			String.Format( "Invalid configuration \"{0}\"" , e.Message ) ));
 		}
 
@@ -86,13 +86,13 @@ public class APS400BindingService
 				}
 				catch(Exception e)
 				{
-					_logFile.Add(new APS400LogItem( EventLevel.ERROR,this,
+					_logFile.Add(new APS400LogItem( EventLevel.Error,this,
 						String.Format( "Invalid binding rule configuration \"{0}\"" , e.Message ) ));
 				}
 			}
 
 		// The count includes rules loaded by earlier calls, since the list is never cleared.
-		_logFile.Add(new APS400LogItem( EventLevel.INFO, this,String.Format( "Binding services - enabled, " +
+		_logFile.Add(new APS400LogItem( EventLevel.Information, this,String.Format( "Binding services - enabled, " +
 			"{0} rule(s) loaded.",_bindingRules.Count)));
 		}
 	}

@@ -275,7 +275,7 @@ namespace APS400.DatabaseInterface
 									if (obj is IEventServices.IEventServices)
 									{
 										_eventServices.Add((IEventServices.IEventServices)obj);
-										_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("PlugIn \"{0}\", Class \"{1}\" successfully loaded", path, className)));
+										_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("PlugIn \"{0}\", Class \"{1}\" successfully loaded", path, className)));
 
 										break;
 									}
@@ -366,11 +366,11 @@ namespace APS400.DatabaseInterface
 				SqlConnectionStringBuilder safeConnectionString = new SqlConnectionStringBuilder(_connectionString);
 				safeConnectionString.Remove("Password");
 
-				_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("System database - opened ({0}), database version: {1}", safeConnectionString.ConnectionString, version)));
+				_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("System database - opened ({0}), database version: {1}", safeConnectionString.ConnectionString, version)));
 
 				if (sqlVersion != string.Empty)
 				{
-					_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("SQL Server  - {0}", sqlVersion)));
+					_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("SQL Server  - {0}", sqlVersion)));
 				}
 
 				if (version != _supportedDatabaseVersion)
@@ -381,7 +381,7 @@ namespace APS400.DatabaseInterface
 				foreach (IEventServices.IEventServices es in _eventServices)
 				{
 					es.Open();
-					_logFile.Add(new APS400LogItem(EventLevel.Info, es, string.Format("Service {0} opened.", es.GetType().Name)));
+					_logFile.Add(new APS400LogItem(EventLevel.Information, es, string.Format("Service {0} opened.", es.GetType().Name)));
 				}
 
 				_cameraServer = new CameraServer.CameraServer(_connectionString, _logFile);
@@ -389,7 +389,7 @@ namespace APS400.DatabaseInterface
 			}
 			catch (Exception e)
 			{
-				_logFile.Add(new APS400LogItem(EventLevel.Critical, this, string.Format("System Database - exception while opening connection: {0}", e.Message)));
+				_logFile.Add(new APS400LogItem(EventLevel.FatalError, this, string.Format("System Database - exception while opening connection: {0}", e.Message)));
 				SqlConnection.ClearAllPools();				
 			}
 
@@ -432,7 +432,7 @@ namespace APS400.DatabaseInterface
 				// Throws if Open never created a connection; the exception is logged and the rest
 				// of Close still runs.
 				_connection.Close();
-				_logFile.Add(new APS400LogItem(EventLevel.Info, this, "System database - closed"));
+				_logFile.Add(new APS400LogItem(EventLevel.Information, this, "System database - closed"));
 			}
 			catch (Exception e)
 			{
@@ -444,7 +444,7 @@ namespace APS400.DatabaseInterface
 				foreach (IEventServices.IEventServices es in _eventServices)
 				{
 					es.Close();
-					_logFile.Add(new APS400LogItem(EventLevel.Info, es, string.Format("Service {0} closed.", es.GetType().Name)));
+					_logFile.Add(new APS400LogItem(EventLevel.Information, es, string.Format("Service {0} closed.", es.GetType().Name)));
 				}
 			}
 			catch (Exception e)
@@ -479,7 +479,7 @@ namespace APS400.DatabaseInterface
 						}
 						else
 						{
-							_logFile.Add(new APS400LogItem(EventLevel.Info, this, "NULL"));
+							_logFile.Add(new APS400LogItem(EventLevel.Information, this, "NULL"));
 						}
 
 						_events.RemoveAt(0);
@@ -2161,7 +2161,7 @@ namespace APS400.DatabaseInterface
 						{
 							if (bookingUpload == false)
 							{
-								_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("User data upload requested: APS 400 Controller (HW Address {0} - \"{1}\", ID's count: {2}, Groups count: {3}, Holidays count: {4}, SchedulesCount {5}, Method: Smart)", c.SystemID.ToString(), c.Name, c.CardsCount, c.GroupsCount, holidayCounter, schedulesCount)));
+								_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("User data upload requested: APS 400 Controller (HW Address {0} - \"{1}\", ID's count: {2}, Groups count: {3}, Holidays count: {4}, SchedulesCount {5}, Method: Smart)", c.SystemID.ToString(), c.Name, c.CardsCount, c.GroupsCount, holidayCounter, schedulesCount)));
 							}
 						}
 						else
@@ -2182,7 +2182,7 @@ namespace APS400.DatabaseInterface
 									OnCommand(this, cmdSetIds);
 								}
 
-								_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("User data upload requested: APS 400 Controller (HW Address {0} - \"{1}\", ID's count: {2}, Groups count: {3}, Holidays count: {4}, Schedules count: {5}, Method: Standard)", c.SystemID.ToString(), c.Name, c.CardsCount, c.GroupsCount, holidayCounter, schedulesCount)));
+								_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("User data upload requested: APS 400 Controller (HW Address {0} - \"{1}\", ID's count: {2}, Groups count: {3}, Holidays count: {4}, Schedules count: {5}, Method: Standard)", c.SystemID.ToString(), c.Name, c.CardsCount, c.GroupsCount, holidayCounter, schedulesCount)));
 							}
 						}
 					}
@@ -2214,7 +2214,7 @@ namespace APS400.DatabaseInterface
 										OnCommand(this, cmdDone);
 									}
 
-									_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("User data upload requested: APS mini Reader (System ID {0} - \"{1}\", Reader address {2}, ID's count: {3}, Holidays count: {4}, Schedules count: {5})", c.SystemID.ToString(), c.Name, hwAddress, readerCounter - 2, holidayCounter, schedulesCount)));
+									_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("User data upload requested: APS mini Reader (System ID {0} - \"{1}\", Reader address {2}, ID's count: {3}, Holidays count: {4}, Schedules count: {5})", c.SystemID.ToString(), c.Name, hwAddress, readerCounter - 2, holidayCounter, schedulesCount)));
 
 									cmdDone = new byte[8];
 									cmdDone[0] = 0;
@@ -2651,7 +2651,7 @@ namespace APS400.DatabaseInterface
 							{
 								_cmdSPAccessExpired.Parameters["@IDKarta"].Value = idCard;
 								_cmdSPAccessExpired.ExecuteNonQuery();
-								_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("System Database - card expired ({0})", card)));
+								_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("System Database - card expired ({0})", card)));
 
 								// Releasing the card opens its own connection and sends remove
 								// commands to every controller and reader.
@@ -2744,10 +2744,10 @@ namespace APS400.DatabaseInterface
 
 									while (r.Read())
 									{
-										LicenceRequestEventArgs args = new LicenceRequestEventArgs(r.GetInt32(0), 0, LicenceRequestType.Atm);
+										LicenceRequestEventArgs args = new LicenceRequestEventArgs(r.GetInt32(0), 0, LicenceRequestType.TA);
 										OnLicenceRequest(this, args);
 
-										if (args.RequestResult == LicenceRequestResult.Denied)
+										if (args.RequestResult == LicenceRequestResult.Deny)
 										{
 											allowModule = false;
 											_logFile.Add(new APS400LogItem(EventLevel.Error, this, string.Format("System database - licence violation: Use of the Time & Attendance module is not allowed on the device with ID = {0}.", args.SystemID)));
@@ -2770,10 +2770,10 @@ namespace APS400.DatabaseInterface
 
 									while (r.Read())
 									{
-										LicenceRequestEventArgs args = new LicenceRequestEventArgs(r.GetInt32(0), r.GetInt32(1), LicenceRequestType.Atm);
+										LicenceRequestEventArgs args = new LicenceRequestEventArgs(r.GetInt32(0), r.GetInt32(1), LicenceRequestType.TA);
 										OnLicenceRequest(this, args);
 
-										if (args.RequestResult == LicenceRequestResult.Denied)
+										if (args.RequestResult == LicenceRequestResult.Deny)
 										{
 											allowModule = false;
 											_logFile.Add(new APS400LogItem(EventLevel.Error, this, string.Format("System database - licence violation: Use of the Time & Attendance module is not allowed on the device with System ID = {0} and Device ID = {1}.", args.SystemID, args.DeviceID)));
@@ -2803,12 +2803,12 @@ namespace APS400.DatabaseInterface
 
 								while (r.Read())
 								{
-									LicenceRequestEventArgs args = new LicenceRequestEventArgs(r.GetInt32(0), 0, LicenceRequestType.Gprc);
+									LicenceRequestEventArgs args = new LicenceRequestEventArgs(r.GetInt32(0), 0, LicenceRequestType.VIS);
 									OnLicenceRequest(this, args);
 
 									// One allowed controller is enough; the loop stops at the
 									// first one.
-									if (args.RequestResult == LicenceRequestResult.Allowed)
+									if (args.RequestResult == LicenceRequestResult.Allow)
 									{
 										deviceFound = true;
 										break;
@@ -2911,7 +2911,7 @@ namespace APS400.DatabaseInterface
 								command.Parameters["@IdObchuzka"].Value = kvp.Key;
 								command.ExecuteNonQuery();
 
-								_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("Tour (Id = {0}) status changed to \"Start alert\".", kvp.Key)));
+								_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}) status changed to \"Start alert\".", kvp.Key)));
 							}
 
 							command.Parameters.Clear();
@@ -2975,7 +2975,7 @@ namespace APS400.DatabaseInterface
 								command.Parameters["@IdObchuzka"].Value = value;
 								command.ExecuteNonQuery();
 
-								_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("Tour (Id = {0}) status changed to \"Not started in time\".", value)));
+								_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}) status changed to \"Not started in time\".", value)));
 							}
 
 							command.Parameters.Clear();							
@@ -3123,7 +3123,7 @@ namespace APS400.DatabaseInterface
 									command.Parameters.AddWithValue("@Poradi", DBNull.Value);
 									command.Parameters.AddWithValue("@CasPotvrzeni", DBNull.Value);	
 
-									_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("Tour (Id = {0}) status changed to \"Finished\" (no checkpoints assigned).", (int)tour[0])));
+									_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}) status changed to \"Finished\" (no checkpoints assigned).", (int)tour[0])));
 								}
 								else
 								{
@@ -3193,7 +3193,7 @@ namespace APS400.DatabaseInterface
 										command.Parameters.AddWithValue("@Poradi", DBNull.Value);
 										command.Parameters.AddWithValue("@CasPotvrzeni", DBNull.Value);	
 
-										_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("Tour (Id = {0}) status changed to \"Finished\" (no guards assigned).", (int)tour[0])));
+										_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}) status changed to \"Finished\" (no guards assigned).", (int)tour[0])));
 									}
 									else
 									{
@@ -3252,7 +3252,7 @@ namespace APS400.DatabaseInterface
 												}
 											}
 
-											_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("Tour (Id = {0}, Type = Random), checkpoints added.", (int)tour[0])));
+											_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}, Type = Random), checkpoints added.", (int)tour[0])));
 										}
 										else if ((int)tour[1] == 1)
 										{
@@ -3294,7 +3294,7 @@ namespace APS400.DatabaseInterface
 												}
 											}
 
-											_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("Tour (Id = {0}, Type = Reverse), checkpoints added.", (int)tour[0])));
+											_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}, Type = Reverse), checkpoints added.", (int)tour[0])));
 										}
 										else
 										{
@@ -3330,7 +3330,7 @@ namespace APS400.DatabaseInterface
 												}
 											}
 
-											_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("Tour (Id = {0}, Type = Direct), checkpoints added.", (int)tour[0])));
+											_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}, Type = Direct), checkpoints added.", (int)tour[0])));
 										}
 									}
 								}
@@ -3386,18 +3386,18 @@ namespace APS400.DatabaseInterface
 										if ((int)akce[4] == 0)
 										{
 											command.Parameters["@Id_Osoba"].Value = DBNull.Value;
-											_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("Tour (Id = {0}), checkpoint missing (CheckpointId = {1}).", (int)tour[0], (int)akce[1])));
+											_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}), checkpoint missing (CheckpointId = {1}).", (int)tour[0], (int)akce[1])));
 										}
 										else
 										{
 											command.Parameters["@Id_Osoba"].Value = (int)akce[4];
-											_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("Tour (Id = {0}), checkpoint missing (CheckpointId = {1}, UserId = {2}).", (int)tour[0], (int)akce[1], (int)akce[4])));
+											_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}), checkpoint missing (CheckpointId = {1}, UserId = {2}).", (int)tour[0], (int)akce[1], (int)akce[4])));
 										}
 
 										command.ExecuteNonQuery();
 									}
 
-									_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("Tour (Id = {0}) \"Alarm\" (checkpoint missing).", (int)tour[0])));
+									_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}) \"Alarm\" (checkpoint missing).", (int)tour[0])));
 								}
 
 								
@@ -3440,7 +3440,7 @@ namespace APS400.DatabaseInterface
 									command.Parameters.AddWithValue("@Poradi", DBNull.Value);
 									command.Parameters.AddWithValue("@CasPotvrzeni", DBNull.Value);									
 
-									_logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("Tour (Id = {0}) status changed to \"Finished\".", (int)tour[0])));
+									_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}) status changed to \"Finished\".", (int)tour[0])));
 								}
 
 								//UPDATE ALARM STATE OF TOUR (IF IT IS NOT ENDED AND ALL CHEKPOINTS ARE NOT "ALARM" ALREADY)

@@ -83,7 +83,7 @@ namespace APS400.DeviceInterface
 
         private int _commLostCounter;
 
-        private BaseTypes.AuthorizationType _authType = BaseTypes.AuthorizationType.AuthorizationType_AutoGrant;
+        private BaseTypes.AuthorizationType _authType = BaseTypes.AuthorizationType.Standalone;
 
         private bool _connected;
 
@@ -288,11 +288,11 @@ namespace APS400.DeviceInterface
                     // current setting.
                     if (string.Compare(cfg.Attributes["AuthType"].Value, "Online", true) == 0)
                     {
-                        this._authType = BaseTypes.AuthorizationType.AuthorizationType_OnlineBroken;
+                        this._authType = BaseTypes.AuthorizationType.Online;
                     }
                     else
                     {
-                        this._authType = BaseTypes.AuthorizationType.AuthorizationType_AutoGrant;
+                        this._authType = BaseTypes.AuthorizationType.Standalone;
                     }
                 }
 
@@ -374,7 +374,7 @@ namespace APS400.DeviceInterface
                 // authorization requests, so the two options are never combined.
                 if (_enableAutoDelayChange)
                 {
-                    if (this._authType == BaseTypes.AuthorizationType.AuthorizationType_OnlineBroken)
+                    if (this._authType == BaseTypes.AuthorizationType.Online)
                     {
                         _enableAutoDelayChange = false;
 
@@ -573,12 +573,12 @@ namespace APS400.DeviceInterface
                         // method.
                         switch (packetType)
                         {
-                            case BaseTypes.PacketType.PacketTypeANET:
-                            case BaseTypes.PacketType.PacketTypeUDP:
+                            case BaseTypes.PacketType.Standard9Bits:
+                            case BaseTypes.PacketType.Standard8Bits:
                                 {
                                     result = new PacketAnet(this, this._hwAddress, tmpPacket.TxType, tmpPacket.TxData);
                                 } break;
-                            case BaseTypes.PacketType.PacketTypeASIMP:
+                            case BaseTypes.PacketType.Advanced8Bits:
                                 {
                                     result = new PacketAsimp(this, this._hwAddress, tmpPacket.TxType, tmpPacket.TxData);
                                 } break;
@@ -661,7 +661,7 @@ namespace APS400.DeviceInterface
                         {
                             txData += packet.TxData[i].ToString("X2");
                         }
-                        _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Supress1, this, "TTX (" + packet.Attempt.ToString() + "):" + packet.RxType.ToString("X2") + " [" + txData + "]"));
+                        _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Debug, this, "TTX (" + packet.Attempt.ToString() + "):" + packet.RxType.ToString("X2") + " [" + txData + "]"));
                     }
                 }
             }
@@ -742,7 +742,7 @@ namespace APS400.DeviceInterface
                                     {
                                         txData += packet.TxData[i].ToString("X2");
                                     }
-                                    _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Supress2, this, string.Format("{0}: {1}", packet.TxType.ToString("X2"), txData)));
+                                    _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Debug, this, string.Format("{0}: {1}", packet.TxType.ToString("X2"), txData)));
                                 }
                                 _interlacedCommands.RemoveAt(0);
                             }
@@ -813,7 +813,7 @@ namespace APS400.DeviceInterface
             {
                 if (this._traceCommDelayChanges)
                 {
-                    _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Supress2, this, string.Format("GetPacket(): CommDelay changed to {0}ms", this._commDelay.ToString())));
+                    _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Debug, this, string.Format("GetPacket(): CommDelay changed to {0}ms", this._commDelay.ToString())));
                 }
             }
 
@@ -821,12 +821,12 @@ namespace APS400.DeviceInterface
             {
                 switch (packetType)
                 {
-                    case BaseTypes.PacketType.PacketTypeANET:
-                    case BaseTypes.PacketType.PacketTypeUDP:
+                    case BaseTypes.PacketType.Standard9Bits:
+                    case BaseTypes.PacketType.Standard8Bits:
                         {
                             result = new PacketAnet(this, this._hwAddress, packet.TxType, packet.TxData);
                         } break;
-                    case BaseTypes.PacketType.PacketTypeASIMP:
+                    case BaseTypes.PacketType.Advanced8Bits:
                     {
                         result = new PacketAsimp(this, this._hwAddress, packet.TxType, packet.TxData);
                     } break;
@@ -1346,7 +1346,7 @@ namespace APS400.DeviceInterface
                                     licenceChanged = true;
 
                                 }
-                                this._logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Supress2, this, string.Format("License byte 19 = {0}", this._licenceByte19.ToString("X2"))));
+                                this._logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Debug, this, string.Format("License byte 19 = {0}", this._licenceByte19.ToString("X2"))));
                             }
                             if (i == 19 - packet.RxData[0])
                             {
@@ -1356,7 +1356,7 @@ namespace APS400.DeviceInterface
                                     _licenceByte18 = by;
                                     licenceChanged = true;
                                 }
-                                this._logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Supress2, this, string.Format("License byte 18 = {0}", this._licenceByte18.ToString("X2"))));
+                                this._logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Debug, this, string.Format("License byte 18 = {0}", this._licenceByte18.ToString("X2"))));
                             }
                             if (i == 2 - packet.RxData[0])
                             {
@@ -1502,7 +1502,7 @@ namespace APS400.DeviceInterface
                             result[i + 2] = packet.RxData[i];
                             dataStr += packet.RxData[i].ToString("X2");
                         }
-                        _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Supress2, this, "TRX: [" + dataStr + "]"));
+                        _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Debug, this, "TRX: [" + dataStr + "]"));
                         StatusData(result);
                     } break;
                 
@@ -1516,7 +1516,7 @@ namespace APS400.DeviceInterface
             {
                 if (this._traceCommDelayChanges)
                 {
-                    _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Supress2, this, string.Format("SetPacket(): CommDelay changed to {0}ms", this._commDelay.ToString())));
+                    _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Debug, this, string.Format("SetPacket(): CommDelay changed to {0}ms", this._commDelay.ToString())));
                 }
             }
         }

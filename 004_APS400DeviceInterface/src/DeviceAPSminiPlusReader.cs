@@ -8,7 +8,7 @@ namespace APS400.DeviceInterface
     using BaseTypes;
     using LogFile;
     using System.Xml;
-    using APS400.IPrintServices;
+    using IPrintServices;
 
     #endregion
 
@@ -1045,7 +1045,7 @@ namespace APS400.DeviceInterface
                 if(_enableAutoDelayChange && _onlineAuthorization)
                 {
                     _enableAutoDelayChange = false;
-                    _logFile.Add(new APS400LogItem(EventLevel.Notice, this,
+                    _logFile.Add(new APS400LogItem(EventLevel.Information, this,
                         String.Format("{0} - online authorization mode and ballanced communication load is not meaningfull (BallanceCommLoad was set to false)",
                          ToString())));
                 }
@@ -1058,7 +1058,7 @@ namespace APS400.DeviceInterface
 
                 if(_bypass)
                 {
-                    _logFile.Add(new APS400LogItem(EventLevel.Notice, this,
+                    _logFile.Add(new APS400LogItem(EventLevel.Information, this,
                         String.Format("{0} - communication bypassed", ToString())));
                 }
 
@@ -1189,7 +1189,7 @@ namespace APS400.DeviceInterface
 
                         if (syncHour)
                         {
-                            _logFile.Add(new APS400LogItem(EventLevel.Info, this,
+                            _logFile.Add(new APS400LogItem(EventLevel.Information, this,
                                 string.Format("{0} - time synchronized", ToString())));
                         }
                     }
@@ -1317,12 +1317,12 @@ namespace APS400.DeviceInterface
 
                 switch (packetType)
                 {
-                    case PacketType.Anet:
-                    case PacketType.AnetCompOnly:
+                    case PacketType.Standard9Bits:
+                    case PacketType.Standard8Bits:
                         resultPacket = new PacketAnet(
                             this, p.Address, p.TxType, p.TxData);
                         break;
-                    case PacketType.Asimp:
+                    case PacketType.Advanced8Bits:
                         resultPacket = new PacketAsimp(
                             this, p.Address, p.TxType, p.TxData);
                         break;
@@ -1503,7 +1503,7 @@ namespace APS400.DeviceInterface
                             if (e.EventID == 0xF1)
                             {
                                 _logFile.Add(new APS400LogItem(
-                                    EventLevel.Info,
+                                    EventLevel.Information,
                                     this,
                                     string.Format("User data upload finished: APS mini reader (SystemID {0}, Reader address {1})",
                                     SystemID.ToString(), HWAddress.ToString())));
@@ -1518,7 +1518,7 @@ namespace APS400.DeviceInterface
                             }
 
                             _logFile.Add(new APS400LogItem(
-                                EventLevel.Notice,
+                                EventLevel.Information,
                                 this,
                                 string.Format("{0} - invalid response data length (type = 0x{1}, data = \"{2}\")",
                                     ToString(), packet.RxType.ToString("X2"), rxHex)));
@@ -1721,7 +1721,7 @@ namespace APS400.DeviceInterface
                         {
                             s += packet.TxData[i].ToString("X2");
                         }
-                        _logFile.Add(new APS400LogItem(EventLevel.Notice, this,
+                        _logFile.Add(new APS400LogItem(EventLevel.Information, this,
                             string.Format("{0} - NAK received (request = {1}, data = {2})",
                             ToString(), ((RequestTypes)packet.TxType).ToString(), s)));
                         break;
@@ -1894,7 +1894,7 @@ namespace APS400.DeviceInterface
                         ConfigurationRead(uploadLicenceInformation);
 
                         _logFile.Add(new APS400LogItem(
-                            EventLevel.Info,
+                            EventLevel.Information,
                             this,
                             String.Format(
                             "{0} - device information (Hardware = {5}, Firmware Version = {2}.{3}, Serial Number = {1}, {4})",
@@ -1921,7 +1921,7 @@ namespace APS400.DeviceInterface
                 packet.TxType != (byte)RequestTypes.GetEvent &&
                 packet.TxType != (byte)RequestTypes.GetStatus)
             {
-                _logFile.Add(new APS400LogItem(EventLevel.Notice, this,
+                _logFile.Add(new APS400LogItem(EventLevel.Information, this,
                     string.Format(
                     "{0} - response timed out, packet 0x{1}, attempt: {2}",
                     ToString(),
@@ -2125,7 +2125,7 @@ namespace APS400.DeviceInterface
                     }
                     else
                     {
-                        _logFile.Add(new APS400LogItem(EventLevel.Notice, this,
+                        _logFile.Add(new APS400LogItem(EventLevel.Information, this,
                             string.Format("{0} - invalid command (type = 0x{1})",
                             ToString(), p.TxType.ToString("X2"))));
                     }
@@ -2160,7 +2160,7 @@ namespace APS400.DeviceInterface
                     }
                     else
                     {
-                        _logFile.Add(new APS400LogItem(EventLevel.Notice, this,
+                        _logFile.Add(new APS400LogItem(EventLevel.Information, this,
                             string.Format("{0} - invalid broadcast (type = 0x{1})",
                             ToString(), p.TxType.ToString("X2"))));
                     }

@@ -271,14 +271,14 @@ namespace APS400.DeviceInterface
 
                 switch (packetType)
                 {
-                    case PacketType.Anet1: 
-                    case PacketType.Anet2:
+                    case PacketType.Standard9Bits: 
+                    case PacketType.Standard8Bits:
                         // The command is re-wrapped in the protocol-specific packet type. Only its
                         // type and data are carried over, so any Attempt set on the queued packet
                         // is not copied.
                         ret = new PacketAnet(this, _hwAddress, cmd.TxType, cmd.TxData);
                         break;
-                    case PacketType.Asimp:
+                    case PacketType.Advanced8Bits:
                         ret = new PacketAsimp(this, _hwAddress, cmd.TxType, cmd.TxData);
                         break;
                 }

@@ -37,13 +37,13 @@ namespace APS400.DeviceInterface
             string ret = "unknown";
             switch (type)
             {
-                case PacketType.Anet2:
+                case PacketType.Standard8Bits:
                     ret = "8 data bits";
                     break;
-                case PacketType.Anet1:
+                case PacketType.Standard9Bits:
                     ret = "9 data bits";
                     break;
-                case PacketType.Asimp:
+                case PacketType.Advanced8Bits:
                     ret = "8 data bits - advanced";
                     break;
             }

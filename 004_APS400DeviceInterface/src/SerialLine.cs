@@ -77,13 +77,13 @@ namespace APS400.DeviceInterface
 
         switch (_packetType)
         {
-          case PacketType.PureLine:
+          case PacketType.Advanced8Bits:
             _port.Parity = Parity.None;
             break;
-          case PacketType.BufferLine:
+          case PacketType.Standard8Bits:
             _port.Parity = Parity.Even;
             break;
-          case PacketType.MarkParity:
+          case PacketType.Standard9Bits:
             break;
         }
 
@@ -250,16 +250,16 @@ namespace APS400.DeviceInterface
 
               switch (_packetType)
               {
-                case PacketType.BufferLine:
+                case PacketType.Standard8Bits:
                   _port.Write(txBytes, 0, txBytes.Length);
                   break;
-                case PacketType.PureLine:
+                case PacketType.Advanced8Bits:
                   if (txBytes == null)
                   { _logFile.Add(new APS400LogItem(EventLevel.Error, this, "NULL")); }
 
                   _port.Write(txBytes, 0, txBytes.Length);
                   break;
-                case PacketType.MarkParity:
+                case PacketType.Standard9Bits:
                   {
                     // The first byte goes out with mark parity and the rest with space parity; the
                     // 2 ms sleep lets the first byte leave before the parity changes.

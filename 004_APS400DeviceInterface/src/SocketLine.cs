@@ -319,14 +319,14 @@ namespace APS400.DeviceInterface
 
               switch (_packetType)
               {
-                case PacketType.BufferLine:
+                case PacketType.Standard8Bits:
                   // Every packet type is sent as its raw bytes; parity is not applicable over TCP.
                   _socket.Send(_packet.GetTxBytes());
                   break;
-                case PacketType.PureLine:
+                case PacketType.Advanced8Bits:
                   _socket.Send(_packet.GetTxBytes());
                   break;
-                case PacketType.MarkParity:
+                case PacketType.Standard9Bits:
                   _socket.Send(_packet.GetTxBytes());
                   break;
               }
@@ -390,12 +390,12 @@ namespace APS400.DeviceInterface
 
       if (_reconnectCounter > 5)
       {
-        _logFile.Add(new APS400LogItem(EventLevel.Notice, this, string.Format("Line (ID = {0}) - restart", LineID.ToString())));
+        _logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Line (ID = {0}) - restart", LineID.ToString())));
         _OnRestart();
       }
       else
       {
-        _logFile.Add(new APS400LogItem(EventLevel.Notice, this, string.Format("Line (ID = {0}) - reconnect", LineID.ToString())));
+        _logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Line (ID = {0}) - reconnect", LineID.ToString())));
         Thread t = new Thread(RestartThrLoop);
         t.Name = "APS 400 Communication Line Reconnect Thread";
         t.Start();
@@ -478,7 +478,7 @@ namespace APS400.DeviceInterface
       }
       catch (Exception e)
       {
-        _logFile.Add(new APS400LogItem(EventLevel.Notice, this, string.Format("Line (ID = {0}) - cannot reconnect (1), restart ", LineID.ToString(), e.Message)));
+        _logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Line (ID = {0}) - cannot reconnect (1), restart ", LineID.ToString(), e.Message)));
         _OnRestart(); // problém? restart linky
       }
     }

@@ -128,11 +128,11 @@ namespace APS400.SBIInterface
                 // start.
                 _lastRequest = DateTime.Now;
 
-                _logFile.Add(new APS400LogItem(EventLevel.Message, this, "SBI Interface - starting"));
+                _logFile.Add(new APS400LogItem(EventLevel.Information, this, "SBI Interface - starting"));
                 _thread = new Thread(new ThreadStart(Loop));
                 _thread.Name = "APS 400 Server - SBI Interface service thread";
                 _thread.Start();
-                _logFile.Add(new APS400LogItem(EventLevel.Message, this, "SBI Interface - started"));
+                _logFile.Add(new APS400LogItem(EventLevel.Information, this, "SBI Interface - started"));
             }
         }
         
@@ -141,7 +141,7 @@ namespace APS400.SBIInterface
             if (_enabled)
             {
 
-                _logFile.Add(new APS400LogItem(EventLevel.Message, this, "SBI Interface - closing"));
+                _logFile.Add(new APS400LogItem(EventLevel.Information, this, "SBI Interface - closing"));
                 _stop = true;
                 // The loop sees the stop flag only after its 100 ms sleep, so this waits up to 200
                 // ms for it to finish by itself before aborting the thread.
@@ -170,7 +170,7 @@ namespace APS400.SBIInterface
                 // that stops at once.
                 _stop = false;
                 _stopped = false;
-                _logFile.Add(new APS400LogItem(EventLevel.Message, this, "SBI Interface - closed"));
+                _logFile.Add(new APS400LogItem(EventLevel.Information, this, "SBI Interface - closed"));
             }
         }
 
@@ -312,7 +312,7 @@ namespace APS400.SBIInterface
                             checkCommand.Parameters.AddWithValue("@IDPozadavek", requestId);
                             checkCommand.ExecuteNonQuery();
 
-                            _logFile.Add(new APS400LogItem(EventLevel.Message, this, string.Format("Data upload started, RequestId = {0} ", requestId)));
+                            _logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Data upload started, RequestId = {0} ", requestId)));
                             if (OnUploadRequest != null)
                             {
                                 // Handlers run synchronously on the service thread, so a slow

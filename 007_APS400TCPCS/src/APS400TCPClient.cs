@@ -60,7 +60,7 @@ namespace APS400.TCPCS
 
                 _logClientCommunication = access.Log;
                 _logFECommands = access.LogFECommands;
-                _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Info, this, string.Format("Client {0} - connected to {1}, Log={2}, SecurityCommands = {3}", _socketDescription, _socket.LocalEndPoint.ToString(), _logClientCommunication.ToString(), _logFECommands.ToString())));
+                _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, string.Format("Client {0} - connected to {1}, Log={2}, SecurityCommands = {3}", _socketDescription, _socket.LocalEndPoint.ToString(), _logClientCommunication.ToString(), _logFECommands.ToString())));
             }
             catch
             {
@@ -108,7 +108,7 @@ namespace APS400.TCPCS
         /// </summary>
         private void AddRegistration(APS400ClientInfoRegistration r)
         {
-            _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Info, this, string.Format("Client {0} - registration request \"{1}\"", _socketDescription, r.ToString())));
+            _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, string.Format("Client {0} - registration request \"{1}\"", _socketDescription, r.ToString())));
 
             bool exists = false;
             lock (_registrations)
@@ -124,9 +124,9 @@ namespace APS400.TCPCS
                 if(!exists)
                 {
                     _registrations.Add(r);
-                    _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Info, this, string.Format("Client {0} - registration added \"{1}\"", _socketDescription, r.ToString())));
+                    _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, string.Format("Client {0} - registration added \"{1}\"", _socketDescription, r.ToString())));
                 }
-                else _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Info, this, string.Format("Client {0} - registration exists \"{1}\"", _socketDescription, r.ToString())));
+                else _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, string.Format("Client {0} - registration exists \"{1}\"", _socketDescription, r.ToString())));
             }
             _server.TCPClientDataRequest(this, r);
         }
@@ -203,9 +203,9 @@ namespace APS400.TCPCS
                             if (toHandle[1] == 0x12 && toHandle[2] == 0x05 && toHandle[3] == 0x00) // user event request
                             {
                                 if (toHandle[4] > 59 && toHandle[4] < 68)
-                                    _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Info, this, string.Format("Client {2}: Execute user event {0} on controller with hw address {1} requested.", toHandle[4] - 59, toHandle[0], _socketDescription)));
+                                    _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, string.Format("Client {2}: Execute user event {0} on controller with hw address {1} requested.", toHandle[4] - 59, toHandle[0], _socketDescription)));
                                 else if (toHandle[4] > 160 && toHandle[4] < 217)
-                                    _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Info, this, string.Format("Client {2}: Execute user event {0} on controller with hw address {1} requested.", toHandle[4] - 152, toHandle[0], _socketDescription)));
+                                    _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, string.Format("Client {2}: Execute user event {0} on controller with hw address {1} requested.", toHandle[4] - 152, toHandle[0], _socketDescription)));
                             }
                         }
                     }
@@ -230,7 +230,7 @@ namespace APS400.TCPCS
                                 for (int i = 0; i < toHandle.Length; i++)
                                     c += toHandle[i].ToString("X2");
                                 string s = string.Format("Client {0} - data received: {1}", _socket.RemoteEndPoint.ToString(), c);
-                                _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Info, this, s));
+                                _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, s));
                             }
                         }
                     }
@@ -282,7 +282,7 @@ namespace APS400.TCPCS
                                         for (int i = 0; i < toHandle.Length; i++)
                                             c += toHandle[i].ToString("X2");
                                         string ss = string.Format("Client {0} - data sent: {1}", _socket.RemoteEndPoint.ToString(), c);
-                                        _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Info, this, ss));
+                                        _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, ss));
                                     }
                                 }
                             }
@@ -331,7 +331,7 @@ namespace APS400.TCPCS
             }
             if (_commandsToDevices.Count > 0)
                 _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Warning, this, string.Format("Client {0} - closed, commands received = {2}, remaining commands = {1}", _socketDescription, _commandsToDevices.Count.ToString(), counter.ToString())));
-            else _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Info, this, string.Format("Client {0} - closed, commands received = {1}", _socketDescription, counter.ToString())));
+            else _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, string.Format("Client {0} - closed, commands received = {1}", _socketDescription, counter.ToString())));
         }
         /// <summary>
         /// Appends received bytes to _rxBytes and extracts every complete CR LF line. A line is hex
@@ -458,7 +458,7 @@ namespace APS400.TCPCS
                             // Zero bytes read means the peer closed the connection.
                             _socket.Shutdown(SocketShutdown.Both);
                             registerReceiveNext = false;
-                            _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Info, this, string.Format("Client {0} - disconnected", _socketDescription)));
+                            _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, string.Format("Client {0} - disconnected", _socketDescription)));
                             _server.CloseTCPClient(this);
                         }
                     }

@@ -71,7 +71,7 @@ namespace APS400.TCPCS
                         // Each Access node is added in document order and logged as it is read.
                         Access a = new Access(n);
                         _accessTable.Add(a);
-                        _logFile.Add(new APS400LogItem(EventLevel.Info, this, a.ToString()));
+                        _logFile.Add(new APS400LogItem(EventLevel.Information, this, a.ToString()));
                     }
                 }
                 catch
@@ -84,7 +84,7 @@ namespace APS400.TCPCS
             {
                 //Else create default Access
                 Access a = new Access();
-                _logFile.Add(new APS400LogItem(EventLevel.Info, this, a.ToString()));
+                _logFile.Add(new APS400LogItem(EventLevel.Information, this, a.ToString()));
             }
         }
         //Variables
@@ -171,7 +171,7 @@ namespace APS400.TCPCS
                         if (_listeners[i] != null)
                         {
                             _listeners[i].Listen(2048);
-                            _logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("TCPServer - Listen on {0}", _listeners[i].LocalEndPoint)));
+                            _logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("TCPServer - Listen on {0}", _listeners[i].LocalEndPoint)));
                             // Each listener passes itself as the async state so OnConnectRequest
                             // knows which socket to end and re-arm.
                             _listeners[i].BeginAccept(OnConnectRequest, _listeners[i]);
@@ -180,7 +180,7 @@ namespace APS400.TCPCS
                 }
                 catch (Exception exc) 
                 { 
-                    _logFile.Add(new APS400LogItem(EventLevel.Critical, this, string.Format("TCPServer - Open exception: {0}", exc.Message))); 
+                    _logFile.Add(new APS400LogItem(EventLevel.FatalError, this, string.Format("TCPServer - Open exception: {0}", exc.Message))); 
                 }
             }
             _thread = new Thread(Loop);
@@ -319,7 +319,7 @@ namespace APS400.TCPCS
                 }
             }
             _listeners = null;
-            _logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("TCPServer - Closed, total client connections = {0}", _totalConnections.ToString())));
+            _logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("TCPServer - Closed, total client connections = {0}", _totalConnections.ToString())));
             GC.Collect();
             GC.WaitForPendingFinalizers();
         }

@@ -70,7 +70,7 @@ namespace APS400.Server
             {
                 _logFile = new APS400LogFile(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\TECHFASS\APS400nServer.Net\Log Files");
                 _logFile.OnLogItem += new LogItemDelegate(_logFile_OnLogItem);
-                _logFile.Add(new APS400LogItem(EventLevel.Info, this, "Version = " + APS400Server.Version.ToString() + " - starting"));
+                _logFile.Add(new APS400LogItem(EventLevel.Information, this, "Version = " + APS400Server.Version.ToString() + " - starting"));
 
                 _tcpServer = new APS400TCPServer(_logFile);
                 _tcpServer.OnTCPClientCommand += new ClientCommandEvent(_tcpServer_OnTCPClientCommand);
@@ -127,7 +127,7 @@ namespace APS400.Server
         /// </summary>
         private DeviceStatus _statusThread_DeviceStatusRequest(object sender, int systemId)
         {
-            DeviceStatus result = DeviceStatus.Online;
+            DeviceStatus result = DeviceStatus.Connected;
             bool deviceFound = false;
             DeviceStatus devStatus;
 
@@ -147,19 +147,19 @@ namespace APS400.Server
                     continue;
                 }
                 devStatus = d.GetDeviceStatus();
-                if (devStatus == DeviceStatus.Offline)
+                if (devStatus == DeviceStatus.Disconnected)
                 {
-                    result = DeviceStatus.Offline;
+                    result = DeviceStatus.Disconnected;
                 }
-                else if (devStatus == DeviceStatus.Error && result == DeviceStatus.Online)
+                else if (devStatus == DeviceStatus.Problems && result == DeviceStatus.Connected)
                 {
-                    result = DeviceStatus.Error;
+                    result = DeviceStatus.Problems;
                 }
                 deviceFound = true;
             }
             if (deviceFound == false)
             {
-                return DeviceStatus.Offline;
+                return DeviceStatus.Disconnected;
             }
             return result;
         }
@@ -253,96 +253,96 @@ namespace APS400.Server
                             case LicenceRequestType.TA:
                                 if ((d as DeviceAPS400Controller).LicenceTA == 1)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Granted;
+                                    request.RequestResult = LicenceRequestResult.Allow;
                                     break;
                                 }
                                 else if ((d as DeviceAPS400Controller).LicenceTA == 0)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Refused;
+                                    request.RequestResult = LicenceRequestResult.Deny;
                                     break;
                                 }
                                 break;
                             case LicenceRequestType.VIS:
                                 if ((d as DeviceAPS400Controller).LicenceVIS == 1)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Granted;
+                                    request.RequestResult = LicenceRequestResult.Allow;
                                     break;
                                 }
                                 else if ((d as DeviceAPS400Controller).LicenceVIS == 0)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Refused;
+                                    request.RequestResult = LicenceRequestResult.Deny;
                                     break;
                                 }
                                 break;
                             case LicenceRequestType.ST:
                                 if ((d as DeviceAPS400Controller).LicenceST == 1)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Granted;
+                                    request.RequestResult = LicenceRequestResult.Allow;
                                     break;
                                 }
                                 else if ((d as DeviceAPS400Controller).LicenceST == 0)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Refused;
+                                    request.RequestResult = LicenceRequestResult.Deny;
                                     break;
                                 }
                                 break;
                             case LicenceRequestType.OPN:
                                 if ((d as DeviceAPS400Controller).LicenceOPN == 1)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Granted;
+                                    request.RequestResult = LicenceRequestResult.Allow;
                                     break;
                                 }
                                 else if ((d as DeviceAPS400Controller).LicenceOPN == 0)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Refused;
+                                    request.RequestResult = LicenceRequestResult.Deny;
                                     break;
                                 }
                                 break;
                             case LicenceRequestType.REC:
                                 if ((d as DeviceAPS400Controller).LicenceREC == 1)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Granted;
+                                    request.RequestResult = LicenceRequestResult.Allow;
                                     break;
                                 }
                                 else if ((d as DeviceAPS400Controller).LicenceREC == 0)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Refused;
+                                    request.RequestResult = LicenceRequestResult.Deny;
                                     break;
                                 }
                                 break;
                             case LicenceRequestType.NDW:
                                 if ((d as DeviceAPS400Controller).LicenceNDW == 1)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Granted;
+                                    request.RequestResult = LicenceRequestResult.Allow;
                                     break;
                                 }
                                 else if ((d as DeviceAPS400Controller).LicenceNDW == 0)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Refused;
+                                    request.RequestResult = LicenceRequestResult.Deny;
                                     break;
                                 }
                                 break;
                             case LicenceRequestType.GS:
                                 if ((d as DeviceAPS400Controller).LicenceGS == 1)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Granted;
+                                    request.RequestResult = LicenceRequestResult.Allow;
                                     break;
                                 }
                                 else if ((d as DeviceAPS400Controller).LicenceGS == 0)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Refused;
+                                    request.RequestResult = LicenceRequestResult.Deny;
                                     break;
                                 }
                                 break;
                             case LicenceRequestType.ONLINE:
                                 if ((d as DeviceAPS400Controller).LicenceONLINE == 1)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Granted;
+                                    request.RequestResult = LicenceRequestResult.Allow;
                                     break;
                                 }
                                 else if ((d as DeviceAPS400Controller).LicenceONLINE == 0)
                                 {
-                                    request.RequestResult = LicenceRequestResult.Refused;
+                                    request.RequestResult = LicenceRequestResult.Deny;
                                     break;
                                 }
                                 break;
@@ -361,7 +361,7 @@ namespace APS400.Server
                             // as it was, and the search moves on.
                             if ((d as DeviceAPSminiPlusReader).LicenceInfoComplete && (d as DeviceAPSminiPlusReader).VIS)
                             {
-                                request.RequestResult = LicenceRequestResult.Granted;
+                                request.RequestResult = LicenceRequestResult.Allow;
                                 break;
                             }
                         }
@@ -377,11 +377,11 @@ namespace APS400.Server
                                     {
                                         if ((d as DeviceAPSminiPlusReader).MLA == true)
                                         {
-                                            request.RequestResult = LicenceRequestResult.Granted;
+                                            request.RequestResult = LicenceRequestResult.Allow;
                                         }
                                         else
                                         {
-                                            request.RequestResult = LicenceRequestResult.Refused;
+                                            request.RequestResult = LicenceRequestResult.Deny;
                                         }
                                     }
                                     break;
@@ -409,13 +409,13 @@ namespace APS400.Server
                     }
                     switch(request.Registration)
                     {
-                        case APS400ClientInfoRegistration.RegistrationType.Status:
+                        case APS400ClientInfoRegistration.RegistrationType.HardwareStatus:
                             sender.AddCommandToClient(d.GetACSStatus());
                             break;
-                        case APS400ClientInfoRegistration.RegistrationType.Registers:
+                        case APS400ClientInfoRegistration.RegistrationType.RegisterStatus:
                             sender.AddCommandToClient(d.GetRegisters());
                             break;
-                        case APS400ClientInfoRegistration.RegistrationType.Timers:
+                        case APS400ClientInfoRegistration.RegistrationType.TimerStatus:
                             sender.AddCommandToClient(d.GetTimers());
                             break;
                         case APS400ClientInfoRegistration.RegistrationType.GroupCountersLo:
@@ -435,7 +435,7 @@ namespace APS400.Server
                 }
                 else if (d is DeviceAPSminiPlusReader && (d as DeviceAPSminiPlusReader).SystemID == request.SystemID)
                 {
-                    if (request.Registration == APS400ClientInfoRegistration.RegistrationType.Status)
+                    if (request.Registration == APS400ClientInfoRegistration.RegistrationType.HardwareStatus)
                     {
                         sender.AddCommandToClient(d.GetACSStatus());
                     }
@@ -489,7 +489,7 @@ namespace APS400.Server
                                     bool onlineAll = true;
                                     foreach (Device d in _devices)
                                     {
-                                        if (d.GetDeviceStatus() != DeviceStatus.Online)
+                                        if (d.GetDeviceStatus() != DeviceStatus.Connected)
                                         {
                                             onlineAll = false;
                                         }
@@ -537,12 +537,12 @@ namespace APS400.Server
                                     {
                                         systemStatus = new List<object>();
                                         systemStatus.Add(systemID);
-                                        systemStatus.Add(device.GetDeviceStatus() == DeviceStatus.Online);
+                                        systemStatus.Add(device.GetDeviceStatus() == DeviceStatus.Connected);
                                         systemsStatus.Add(systemStatus);
                                     }
                                     else
                                     {
-                                        if (device.GetDeviceStatus() != DeviceStatus.Online)
+                                        if (device.GetDeviceStatus() != DeviceStatus.Connected)
                                         {
                                             systemStatus[1] = false;
                                         }
@@ -630,7 +630,7 @@ namespace APS400.Server
             }
             catch (Exception exc)
             {
-                _logFile.Add(new APS400LogItem(EventLevel.Critical, this, string.Format("Loading configuration failed (\"{0}\").", exc.Message)));
+                _logFile.Add(new APS400LogItem(EventLevel.FatalError, this, string.Format("Loading configuration failed (\"{0}\").", exc.Message)));
             }
             // If loading threw, doc is still empty, so no configuration node is found and the
             // method returns with nothing configured.
@@ -646,7 +646,7 @@ namespace APS400.Server
 
             if (docNode == null)
             {
-                _logFile.Add(new APS400LogItem(EventLevel.Critical, this, "Configuration node not found."));
+                _logFile.Add(new APS400LogItem(EventLevel.FatalError, this, "Configuration node not found."));
                 return;
             }
 
@@ -673,7 +673,7 @@ namespace APS400.Server
                                     }
                                 }
                                 _lines.Add(serialLine);
-                                _logFile.Add(new APS400LogItem(EventLevel.Info, this, serialLine.GetDescription() + " - added"));
+                                _logFile.Add(new APS400LogItem(EventLevel.Information, this, serialLine.GetDescription() + " - added"));
                             }
                             else if (cfgNode.Name.ToUpper() == "LAN")
                             {
@@ -681,7 +681,7 @@ namespace APS400.Server
                                 socketLine.LogFile = _logFile;
                                 socketLine.LoadConfigurationNode(cfgNode);
                                 _lines.Add(socketLine);
-                                _logFile.Add(new APS400LogItem(EventLevel.Info, this, socketLine.GetDescription() + " - added"));
+                                _logFile.Add(new APS400LogItem(EventLevel.Information, this, socketLine.GetDescription() + " - added"));
                             }
                         }
                         catch (Exception exc)
@@ -732,7 +732,7 @@ namespace APS400.Server
                                     {
                                         throw new Exception(string.Format("Communication line with ID = {0} was not found", lineID.ToString()));
                                     }
-                                    _logFile.Add(new APS400LogItem(EventLevel.Info, this, device.GetDescription() + " - added"));
+                                    _logFile.Add(new APS400LogItem(EventLevel.Information, this, device.GetDescription() + " - added"));
                                 }
                             }
                         }
@@ -761,7 +761,7 @@ namespace APS400.Server
                                 {
                                     throw new Exception(string.Format("Communication line with ID = {0} was not found", lineID.ToString()));
                                 }
-                                _logFile.Add(new APS400LogItem(EventLevel.Info, this, device.GetDescription() + " - added"));
+                                _logFile.Add(new APS400LogItem(EventLevel.Information, this, device.GetDescription() + " - added"));
                             }
                         }
                         catch (Exception exc)
@@ -791,7 +791,7 @@ namespace APS400.Server
                                     {
                                         throw new Exception(string.Format("Communication line with ID = {0} was not found", lineID.ToString()));
                                     }
-                                    _logFile.Add(new APS400LogItem(EventLevel.Info, this, device.GetDescription() + " - added"));
+                                    _logFile.Add(new APS400LogItem(EventLevel.Information, this, device.GetDescription() + " - added"));
                                 }
                             }
                         }
@@ -807,7 +807,7 @@ namespace APS400.Server
                     if (deviceNode.Name.ToUpper() == ("Database").ToUpper())
                     {
                         _database.LoadConfiguration(deviceNode);                    
-                        _logFile.Add(new APS400LogItem(EventLevel.Info, this, _database.GetDescription() + " - added"));
+                        _logFile.Add(new APS400LogItem(EventLevel.Information, this, _database.GetDescription() + " - added"));
                         _databaseControlService.LoadConfigurationNode(deviceNode);
                     }
                     if (deviceNode.Name.ToUpper() == ("SBIInterface").ToUpper())
@@ -849,7 +849,7 @@ namespace APS400.Server
                     if (deviceNode.Name.ToUpper() == ("TCPServer").ToUpper())
                     {
                         _tcpServer.LoadConfiguration(deviceNode);
-                        _logFile.Add(new APS400LogItem(EventLevel.Info, this, _tcpServer.GetDescription() + " - added"));
+                        _logFile.Add(new APS400LogItem(EventLevel.Information, this, _tcpServer.GetDescription() + " - added"));
                         foreach (XmlNode ipPortNode in deviceNode.ChildNodes)
                         {
                             if (string.Compare(ipPortNode.Name, "IPPort", true) == 0)
@@ -864,11 +864,11 @@ namespace APS400.Server
                                 }
                                 if (_logFile.DeleteFiles == 0)
                                 {
-                                    _logFile.Add(new APS400LogItem(EventLevel.Info, this, "Auto delete log files OFF"));
+                                    _logFile.Add(new APS400LogItem(EventLevel.Information, this, "Auto delete log files OFF"));
                                 }
                                 else
                                 {
-                                    _logFile.Add(new APS400LogItem(EventLevel.Info, this, string.Format("Auto delete log files after {0} days", _logFile.DeleteFiles)));
+                                    _logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Auto delete log files after {0} days", _logFile.DeleteFiles)));
                                 }
                             }
                         }
@@ -1144,7 +1144,7 @@ namespace APS400.Server
         /// </summary>
         public void Close()
         {
-            _logFile.Add(new APS400LogItem(EventLevel.Info, this, "Version = " + APS400Server.Version.ToString() + " - closing"));
+            _logFile.Add(new APS400LogItem(EventLevel.Information, this, "Version = " + APS400Server.Version.ToString() + " - closing"));
 
             _stop = true;
             DateTime exitTime = DateTime.Now.AddMilliseconds(200);

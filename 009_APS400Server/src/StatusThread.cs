@@ -120,8 +120,8 @@ namespace APS400.Server
                     // nodes after it are still read.
                     this._enabled = false;
 
-                    this._logFile.Add(new APS400LogItem(EventLevel.ERROR, this, exc.Message));
-                    this._logFile.Add(new APS400LogItem(EventLevel.WARNING, this, "Module disabled (invalid configuration)"));
+                    this._logFile.Add(new APS400LogItem(EventLevel.Error, this, exc.Message));
+                    this._logFile.Add(new APS400LogItem(EventLevel.Warning, this, "Module disabled (invalid configuration)"));
                 }
             }
         }
@@ -147,11 +147,11 @@ namespace APS400.Server
 
                     this._workingThread.Start();
 
-                    this._logFile.Add(new APS400LogItem(EventLevel.INFO, this, string.Format("Configuration: Period = {0}, FieldSeparator=\"{1}\", PresenceStatusFileName=\"{2}\", SystemStatusFileName=\"{3}\", EvaluateIllegalAccess={4}, IllegalAccessAttemptDuration={5}, IllegalAccessAttempts={6}, IllegalAccessInvalidCard={7}, IllegalAccessUnknownCard={8}", new string[] { StatusThread._writeInterval.ToString(), _fieldSeparator, this._presenceStatusExportFileName, this._systemStatusExportFileName, this._evaluateIllegalAccess.ToString(), this._illegalAccessAttemptDuration.ToString(), this._illegalAccessAttempts.ToString(), this._illegalAccessInvalidCard.ToString(), this._illegalAccessUnknownCard.ToString() })));
+                    this._logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Configuration: Period = {0}, FieldSeparator=\"{1}\", PresenceStatusFileName=\"{2}\", SystemStatusFileName=\"{3}\", EvaluateIllegalAccess={4}, IllegalAccessAttemptDuration={5}, IllegalAccessAttempts={6}, IllegalAccessInvalidCard={7}, IllegalAccessUnknownCard={8}", new string[] { StatusThread._writeInterval.ToString(), _fieldSeparator, this._presenceStatusExportFileName, this._systemStatusExportFileName, this._evaluateIllegalAccess.ToString(), this._illegalAccessAttemptDuration.ToString(), this._illegalAccessAttempts.ToString(), this._illegalAccessInvalidCard.ToString(), this._illegalAccessUnknownCard.ToString() })));
                 }
                 catch (Exception ex)
                 {
-                    this._logFile.Add(new APS400LogItem(EventLevel.ERROR, this, ex.Message));
+                    this._logFile.Add(new APS400LogItem(EventLevel.Error, this, ex.Message));
                 }
             }
         }
@@ -293,7 +293,7 @@ namespace APS400.Server
                                 // code (two digits). A system ID above 99 gives a three-digit
                                 // prefix and shifts the key layout. Codes 0000 and 0001 are
                                 // system-wide lines.
-                                sb.AppendLine(string.Format("{0}0000{1}{2}", systemID.ToString("00"), this._fieldSeparator, (status == DeviceStatus.CONNECTED ? "0" : "1")));   //Conexiune PWK
+                                sb.AppendLine(string.Format("{0}0000{1}{2}", systemID.ToString("00"), this._fieldSeparator, (status == DeviceStatus.Connected ? "0" : "1")));   //Conexiune PWK
                                 sb.AppendLine(string.Format("{0}0001{1}{2}", systemID.ToString("00"), this._fieldSeparator, ((b[3] & 0x01) == 0x01 ? "1" : "0")));  //Alimentare
 
                                 // Modules 1 to 64 are read from bytes 9 + i (10 to 73) and 73 + i
@@ -357,7 +357,7 @@ namespace APS400.Server
                                 }
                             }
 
-                            this._logFile.Add(new APS400LogItem(EventLevel.DEBUG, this, "Status create time = " + (DateTime.Now - writeBeginDateTime).TotalMilliseconds + "ms"));
+                            this._logFile.Add(new APS400LogItem(EventLevel.Debug, this, "Status create time = " + (DateTime.Now - writeBeginDateTime).TotalMilliseconds + "ms"));
                             writeBeginDateTime = DateTime.Now;
 
                             // The file is overwritten in full each cycle. ASCII encoding turns
@@ -367,7 +367,7 @@ namespace APS400.Server
                             trackFile.Write(sb);
                             trackFile.Close();
 
-                            this._logFile.Add(new APS400LogItem(EventLevel.DEBUG, this, "Status write time = " + (DateTime.Now - writeBeginDateTime).TotalMilliseconds + "ms"));
+                            this._logFile.Add(new APS400LogItem(EventLevel.Debug, this, "Status write time = " + (DateTime.Now - writeBeginDateTime).TotalMilliseconds + "ms"));
                         }
 
                         // Presence is written even when the system file was skipped, but it reuses
@@ -441,7 +441,7 @@ namespace APS400.Server
                                 sb.AppendLine(string.Format("{0}{1}{2}", kvp.Value.Designation, this._fieldSeparator, kvp.Value.PresenceCounter.ToString()));
                             }
 
-                            this._logFile.Add(new APS400LogItem(EventLevel.DEBUG, this, "Presence create time = " + (DateTime.Now - writeBeginDateTime).TotalMilliseconds + "ms"));
+                            this._logFile.Add(new APS400LogItem(EventLevel.Debug, this, "Presence create time = " + (DateTime.Now - writeBeginDateTime).TotalMilliseconds + "ms"));
                             writeBeginDateTime = DateTime.Now;
 
                             StreamWriter trackFile = new StreamWriter(this._presenceStatusExportFileName, false, System.Text.Encoding.ASCII, 1024);
@@ -449,7 +449,7 @@ namespace APS400.Server
                             trackFile.Write(sb);
                             trackFile.Close();
 
-                            this._logFile.Add(new APS400LogItem(EventLevel.DEBUG, this, "Presence write time = " + (DateTime.Now - writeBeginDateTime).TotalMilliseconds + "ms"));
+                            this._logFile.Add(new APS400LogItem(EventLevel.Debug, this, "Presence write time = " + (DateTime.Now - writeBeginDateTime).TotalMilliseconds + "ms"));
 
                             cn.Close();
                         }
@@ -458,7 +458,7 @@ namespace APS400.Server
                     }
                     catch (Exception ex)
                     {
-                        this._logFile.Add(new APS400LogItem(EventLevel.ERROR, this, ex.Message));
+                        this._logFile.Add(new APS400LogItem(EventLevel.Error, this, ex.Message));
                         // Any failure in a cycle, database or file, retries one second later
                         // instead of waiting for the next slot.
                         this._nextWriteDateTime = DateTime.Now.AddSeconds(1);
@@ -520,7 +520,7 @@ namespace APS400.Server
                 if (this._threadStatus != value)
                 {
                     this._threadStatus = value;
-                    this._logFile.Add(new APS400LogItem(EventLevel.INFO, this, this._threadStatus.ToString()));
+                    this._logFile.Add(new APS400LogItem(EventLevel.Information, this, this._threadStatus.ToString()));
                 }
             }
         }

@@ -116,13 +116,13 @@ namespace CameraServer
                             foreach (CameraRule rule in ruleList)
                             {
                                 _rules.Add(rule);
-                                _logFile.Add(new APS400LogItem(EventLevel.Msg, this, "Rule added - " + rule.ToString()));
+                                _logFile.Add(new APS400LogItem(EventLevel.Information, this, "Rule added - " + rule.ToString()));
                             }
                             _cameras.Add(ct);
                         }
                         else
                         {
-                            _logFile.Add(new APS400LogItem(EventLevel.Msg, this, camera.ToString() + " - no rules found."));
+                            _logFile.Add(new APS400LogItem(EventLevel.Information, this, camera.ToString() + " - no rules found."));
                         }
                     }
                 }
@@ -143,7 +143,7 @@ namespace CameraServer
             }
             catch (Exception ex)
             {
-                _logFile.Add(new APS400LogItem(EventLevel.Exception, this, ex.Message));
+                _logFile.Add(new APS400LogItem(EventLevel.Error, this, ex.Message));
             }
         }
         /// <summary>
@@ -173,7 +173,7 @@ namespace CameraServer
             }
             catch (Exception ex)
             {
-                _logFile.Add(new APS400LogItem(EventLevel.Exception, this, ex.Message));
+                _logFile.Add(new APS400LogItem(EventLevel.Error, this, ex.Message));
             }
         }
         /// <summary>

@@ -112,18 +112,18 @@ namespace CameraServer
         {
             _close = false;
             _closed = false;
-            _logFile.Add(new APS400LogItem(EventLevel.Msg, this, "Opening - " + _camera.ToString() + ", shooting method: " + (_cached ? "continuous" : "on request")));
+            _logFile.Add(new APS400LogItem(EventLevel.Information, this, "Opening - " + _camera.ToString() + ", shooting method: " + (_cached ? "continuous" : "on request")));
             _workingThread = new Thread(new ThreadStart(Loop));
             _workingThread.Name = @"CameraWorkingThread";
             _workingThread.Start();
-            _logFile.Add(new APS400LogItem(EventLevel.Msg, this, "Opened - " + _camera.ToString()));
+            _logFile.Add(new APS400LogItem(EventLevel.Information, this, "Opened - " + _camera.ToString()));
         }
         /// <summary>
         /// Properly close the thread and all resources
         /// </summary>
         public void Close()
         {
-            _logFile.Add(new APS400LogItem(EventLevel.Msg, this, "Closing - " + _camera.ToString()));
+            _logFile.Add(new APS400LogItem(EventLevel.Information, this, "Closing - " + _camera.ToString()));
             _close = true;
             _close = true;
             int maxWaitTime = _workingThreadCloseMaxWaitTime;
@@ -151,7 +151,7 @@ namespace CameraServer
                 }
                 catch (Exception) { }
             }
-            _logFile.Add(new APS400LogItem(EventLevel.Msg, this, "Closed - " + _camera.ToString()));
+            _logFile.Add(new APS400LogItem(EventLevel.Information, this, "Closed - " + _camera.ToString()));
         }
         public void Loop()
         {
@@ -196,7 +196,7 @@ namespace CameraServer
                     catch (Exception ex)
                     {
                         _cacheLostImages++;
-                        _logFile.Add(new APS400LogItem(EventLevel.Exception, this, "Exception  - " + _camera.ToString() + ": " + ex.GetType().ToString() + "\r\n* message:\r\n" + ex.Message + "\r\n* stack trace:\r\n" + ex.StackTrace));
+                        _logFile.Add(new APS400LogItem(EventLevel.Error, this, "Exception  - " + _camera.ToString() + ": " + ex.GetType().ToString() + "\r\n* message:\r\n" + ex.Message + "\r\n* stack trace:\r\n" + ex.StackTrace));
                     }
                 }
                 #endregion
@@ -263,11 +263,11 @@ namespace CameraServer
                                                 CameraEvent(this, cea);
                                                 // dt is positive when the frame was taken after the
                                                 // due time.
-                                                _logFile.Add(new APS400LogItem(EventLevel.Msg, this, "Cached image - " + _camera.ToString() + ", dt = " + (-deltasMiliSeconds[minFoundDeltaIndex]).ToString("F0") + "ms, response statistics = (avg: " + _avg.ToString("F0") + "ms, min: " + _minCacheResponse.ToString("F0") + "ms, max: " + _maxCacheResponse.ToString("F0") + "ms)"));
+                                                _logFile.Add(new APS400LogItem(EventLevel.Information, this, "Cached image - " + _camera.ToString() + ", dt = " + (-deltasMiliSeconds[minFoundDeltaIndex]).ToString("F0") + "ms, response statistics = (avg: " + _avg.ToString("F0") + "ms, min: " + _minCacheResponse.ToString("F0") + "ms, max: " + _maxCacheResponse.ToString("F0") + "ms)"));
                                             }
                                             else
                                             {
-                                                _logFile.Add(new APS400LogItem(EventLevel.Exception, this, "Request timed out - " + _camera.ToString() + ": " + ir.ToString()));
+                                                _logFile.Add(new APS400LogItem(EventLevel.Error, this, "Request timed out - " + _camera.ToString() + ": " + ir.ToString()));
                                             }
                                         }
                                     }
@@ -277,7 +277,7 @@ namespace CameraServer
                                         // 15 s overdue.
                                         if (ir.GetDateTime.AddSeconds(_offlineRequestTimeout) < now)
                                         {
-                                            _logFile.Add(new APS400LogItem(EventLevel.Exception, this, "Request timed out - " + _camera.ToString() + ": " + ir.ToString()));
+                                            _logFile.Add(new APS400LogItem(EventLevel.Error, this, "Request timed out - " + _camera.ToString() + ": " + ir.ToString()));
                                             _requests.Remove(ir);
                                             i--;
                                         }
@@ -293,7 +293,7 @@ namespace CameraServer
                                                 cea.Bitmap = bitmap;
                                                 cea.CameraName = _camera.Name;
                                                 CameraEvent(this, cea);
-                                                _logFile.Add(new APS400LogItem(EventLevel.Msg, this, "Requested image - " + _camera.ToString() + ", dt = " + (cea.DateTime - ir.GetDateTime).TotalMilliseconds.ToString() + " ms"));
+                                                _logFile.Add(new APS400LogItem(EventLevel.Information, this, "Requested image - " + _camera.ToString() + ", dt = " + (cea.DateTime - ir.GetDateTime).TotalMilliseconds.ToString() + " ms"));
                                             }
                                             bitmap = null;
                                         }
@@ -305,7 +305,7 @@ namespace CameraServer
                                 }
                                 catch (Exception ex)
                                 {
-                                    _logFile.Add(new APS400LogItem(EventLevel.Exception, this, "Exception  - " + _camera.ToString() + ": " + ex.GetType().ToString() + "\r\n* message:\r\n" + ex.Message + "\r\n* stack trace:\r\n" + ex.StackTrace));
+                                    _logFile.Add(new APS400LogItem(EventLevel.Error, this, "Exception  - " + _camera.ToString() + ": " + ex.GetType().ToString() + "\r\n* message:\r\n" + ex.Message + "\r\n* stack trace:\r\n" + ex.StackTrace));
                                 }
                             }
                         }
