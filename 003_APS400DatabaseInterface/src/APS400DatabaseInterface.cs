@@ -463,7 +463,7 @@ namespace APS400.DatabaseInterface
 				{
 					DateTime now = DateTime.Now;
 
-					string fileName = string.Format("{0}\\BRASADEX\\APS400nServer.Net\\Log Files\\lost.events.{1}{2}{3}.csv", 
+					string fileName = string.Format("{0}\\TECHFASS\\APS400nServer.Net\\Log Files\\lost.events.{1}{2}{3}.csv", 
 						Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),  
 						now.Year.ToString("0000"),
 						now.Month.ToString("00"),

@@ -14,4 +14,13 @@ namespace APS400.DeviceInterface
     Problems
   }
 
+  public enum CommunicationLineStatus
+  {
+    Closed,
+    Opening,
+    Opened,
+    Closing,
+    WaitingForRestart
+  }
+
 }

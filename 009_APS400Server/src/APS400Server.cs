@@ -133,8 +133,7 @@ namespace APS400.Server
 
             foreach (Device d in _devices)
             {
-                // Readers are matched by SystemID and controllers by HWAddress. Any other device
-                // type gives null from the as-cast and would throw here.
+                // APSmini Plus readers are matched by SystemID and other devices by HWAddress.
                 if (d is DeviceAPSminiPlusReader)
                 {
                     if ((d as DeviceAPSminiPlusReader).SystemID != systemId)
@@ -142,7 +141,7 @@ namespace APS400.Server
                         continue;
                     }
                 }
-                else if ((d as DeviceAPS400Controller).HWAddress != systemId)
+                else if (d.HWAddress != systemId)
                 {
                     continue;
                 }
@@ -520,7 +519,7 @@ namespace APS400.Server
                                     }
                                     else
                                     {
-                                        systemID = (device as DeviceAPS400Controller).HWAddress;
+                                        systemID = device.HWAddress;
                                     }
                                     List<object> systemStatus = null;
                                     bool systemInSatusList = false;
@@ -836,7 +835,7 @@ namespace APS400.Server
                         _database.IllegalAccessAttemptDuration = _statusThread.IllegalAccessAttemptDuration;
                         _database.IllegalAccessAttempts = _statusThread.IllegalAccessAttempts;
                         _database.IllegalAccessInvalidCard = _statusThread.IllegalAccessInvalidCard;
-                        _database.IllegalAccessInvalidCard = _statusThread.IllegalAccessUnknownCard;
+                        _database.IllegalAccessUnknownCard = _statusThread.IllegalAccessUnknownCard;
                     }
                 }
                 catch (Exception exc)
