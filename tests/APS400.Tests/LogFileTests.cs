@@ -1,27 +1,38 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using APS400.LogFile;
 using Xunit;
 
 namespace APS400.Tests
 {
+    /// <summary>
+    /// Job 28: the daily log file, its automatic deletion and the OnLogItem feed.
+    /// </summary>
     public class LogFileTests
     {
         [Fact]
-        public void ItemsGoToTheDailyFileAndTheFeed()
+        public void ItemsGoToTheDailyFileAndTheFeedAndOldFilesAreDeleted()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "aps400log" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            string folder = Harness.NewTempFolder();
+            string old = Path.Combine(folder, "20000101.log");
+            File.WriteAllText(old, "old");
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-9));
+            List<string> fed = new List<string>();
             APS400LogFile log = new APS400LogFile(folder);
-            string fed = null;
-            log.OnLogItem += (s, e) => fed = e.LogItem.Text;
+            log.OnLogItem += (s, e) => { lock (fed) { fed.Add(e.LogItem.Text); } };
+            log.DeleteFiles = 7;
             log.Add(new APS400LogItem(EventLevel.Warning, this, "line one"));
+            log.Add(new APS400LogItem(EventLevel.Debug, this, "not written"));
             log.Close();
-            Assert.Equal("line one", fed);
-            string[] files = Directory.GetFiles(folder);
-            Assert.Single(files);
-            Assert.Contains("line one", File.ReadAllText(files[0]));
+
+            Assert.True(Harness.Wait(() => { lock (fed) { return fed.Contains("Stopped"); } }));
+            string today = Path.Combine(folder, DateTime.Now.ToString("yyyyMMdd") + ".log");
+            string text = File.ReadAllText(today);
+            Assert.Contains(";Warning;LogFileTests;line one", text);
+            Assert.DoesNotContain("not written", text);
+            Assert.False(File.Exists(old));
+            Assert.Contains(fed, t => t.EndsWith("20000101.log - Deleted"));
         }
     }
 }
