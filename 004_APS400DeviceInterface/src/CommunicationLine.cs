@@ -230,13 +230,20 @@ namespace APS400.DeviceInterface
             }
         }
 
+        /// <summary>
+        /// An error while the line is being closed (the socket torn down under a pending receive)
+        /// restarts nothing.
+        /// </summary>
         protected void _OnError(object sender, Packet packet)
         {
             if (packet != null)
             {
                 packet.Sender.Error(packet);
             }
-            Restart();
+            if (Status != CommunicationLineStatus.Closing && Status != CommunicationLineStatus.Closed)
+            {
+                Restart();
+            }
         }
 
         protected void _OnFault(object sender, Packet packet)

@@ -131,6 +131,7 @@ namespace APS400.Tests
             }
             Devices.Stop();
             Sql.Stop();
+            File.Delete(Path.Combine(DataFolder, "APS400Server.config"));
             lock (Log)
             {
                 File.WriteAllLines(Path.Combine(Path.GetTempPath(), "aps400-last-test.log"), Log.ToArray());
