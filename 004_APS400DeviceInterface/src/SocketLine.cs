@@ -471,10 +471,11 @@ namespace APS400.DeviceInterface
         _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         _socket.Blocking = false;
 
-        _socket.BeginConnect(_endPoint, new AsyncCallback(ConnectCallBack), _socket);
-
-        // Cleared once the connect is started; its outcome arrives later in ConnectCallBack.
+        // Cleared before the connect starts: a failed connect asks for the next reconnect from
+        // ConnectCallBack, which may run before BeginConnect returns.
         _reconnect = false;
+
+        _socket.BeginConnect(_endPoint, new AsyncCallback(ConnectCallBack), _socket);
       }
       catch (Exception e)
       {

@@ -1232,6 +1232,7 @@ namespace APS400.Server
                             newLine.LogFile = _logFile;
                             newLine.LoadConfigurationNode(cl.CfgNode);
                             newLine.OnRestart += new EventHandler(l_OnRestart);
+                            newLine.GetLinesRequest += l_GetLinesRequest;
                             // Devices keep the Line reference set at load time, and only the
                             // line's device list is rebuilt here. Lines that are the same type,
                             // with no base-type instance left, cannot be revived.
