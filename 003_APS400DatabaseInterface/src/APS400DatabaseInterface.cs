@@ -809,6 +809,7 @@ namespace APS400.DatabaseInterface
 				}
 			}
 
+			command.Parameters.Clear();
 			command.CommandText = "select Karty.Kod from Karty where Karty.ID_Osoba = @IDOsoba";
 			command.Parameters.AddWithValue("@IDOsoba", id);
 
@@ -1379,7 +1380,7 @@ namespace APS400.DatabaseInterface
 
 									if (r.Read())
 									{
-										int id = r.GetInt32(5 + currentInterval);
+										int id = r.GetInt32(5 + preloadInterval);
 
 										if (id > 0 && !(idPersons.Contains(id)))
 										{

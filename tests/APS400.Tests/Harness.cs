@@ -123,6 +123,48 @@ namespace APS400.Tests
             }
         }
 
+        /// <summary>
+        /// A number from the system database (Scalar as int; 0 for NULL).
+        /// </summary>
+        public int Count(string sql, params object[] values)
+        {
+            return Convert.ToInt32(Scalar(sql, values));
+        }
+
+        /// <summary>
+        /// Whether the device stand-in received this line (e.g. "RX addr=01 type=81 data=..."),
+        /// already or within the time.
+        /// </summary>
+        public bool Received(string line, int milliseconds = 30000)
+        {
+            return Devices.WaitForReceived(l => l == line, milliseconds) != null;
+        }
+
+        /// <summary>
+        /// Waits until controller 1 and reader 5 (the shipped configuration's devices) have
+        /// answered their first requests: an event handed over while the line is still starting
+        /// can meet a late reply and be lost.
+        /// </summary>
+        public bool WaitDevices()
+        {
+            return WaitLog("APS 400 Controller (HW Address = 1) - device information") && WaitLog("HW Address = 5, ) - device information");
+        }
+
+        /// <summary>
+        /// A text file the server writes; empty while it is missing or being written.
+        /// </summary>
+        public static string ReadText(string path)
+        {
+            try
+            {
+                return File.ReadAllText(path);
+            }
+            catch (IOException)
+            {
+                return string.Empty;
+            }
+        }
+
         public void Dispose()
         {
             if (Server != null)

@@ -60,6 +60,7 @@ namespace APS400.Tests
             line.AddDevice(second);
             int restarts = 0;
             line.OnRestart += (s, e) => restarts++;
+            line.Open();
 
             Packet a = line.Next();
             Packet b = line.Next();
@@ -80,6 +81,9 @@ namespace APS400.Tests
             Assert.Equal(1, restarts);
             Assert.Equal(2, first.Timeouts);
 
+            line.Failed(null);
+            Assert.Equal(2, restarts);
+            line.Status = CommunicationLineStatus.Closing;
             line.Failed(null);
             Assert.Equal(2, restarts);
             line.Close();

@@ -284,7 +284,11 @@ namespace SqlServerStandIn
             {
                 // sp_executesql: @stmt, @params, then the values, typed as the client sent them
                 Runner run = new Runner(db, w, true);
-                for (int i = 2; i < values.Count; i++) run.Declare(names[i], types[i].ToString(), values[i]);
+                for (int i = 2; i < values.Count; i++)
+                {
+                    if (names.FindIndex(2, x => string.Equals(x, names[i], StringComparison.OrdinalIgnoreCase)) < i) throw new SqlError(134, "The variable name '" + names[i] + "' has already been declared. Variable names must be unique within a query batch or stored procedure.");
+                    run.Declare(names[i], types[i].ToString(), values[i]);
+                }
                 run.Batch((string)values[0]);
                 w.Byte(0x79);
                 w.Int(0);
