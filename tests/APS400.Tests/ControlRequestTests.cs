@@ -22,7 +22,7 @@ namespace APS400.Tests
             {
                 h.Devices.AddController(1);
                 h.Devices.AddMiniPlusReader(5);
-                AddDevicesRows(h);
+                h.AddDevicesRows();
                 byte[] rights = new byte[64];
                 rights[0] = 0x85;
                 rights[1] = 0x02;
@@ -76,7 +76,7 @@ namespace APS400.Tests
             {
                 h.Devices.AddController(1);
                 h.Devices.AddMiniPlusReader(5);
-                AddDevicesRows(h);
+                h.AddDevicesRows();
                 h.Scalar("insert into Osoby (PIN, Opravneni) values ('4321', 1)");
                 h.Scalar("insert into Karty (ID_Osoba, Kod) values (1, '00000000000000B1')");
                 h.Scalar("insert into boObjekty (Nazev, HW_RidiciModul, HW_SitovyModul) values ('Room', 2, 5)");
@@ -106,7 +106,7 @@ namespace APS400.Tests
             {
                 h.Devices.AddController(1);
                 h.Devices.AddMiniPlusReader(5);
-                AddDevicesRows(h);
+                h.AddDevicesRows();
                 h.Scalar("insert into PristSkupiny (HW_RidiciModul, Cislo, Prava) values (1, 3, @p0)", new byte[64]);
                 h.Scalar("insert into PristSkupiny (HW_RidiciModul, Cislo, Prava) values (2, 1, @p0)", ReaderRights());
                 // Persons 1-3 are in both groups, person 4 in the controller's group only.
@@ -168,13 +168,6 @@ namespace APS400.Tests
                 Assert.True(h.Received("RX addr=01 type=89 data=0013"));
                 Assert.Equal(2, h.Count("select count(*) from PozadavkyServeru where Stav = 1"));
             }
-        }
-
-        private static void AddDevicesRows(Harness h)
-        {
-            h.Scalar("insert into RidiciModuly (HWRidiciModul, Nazev, Priznaky) values (1, 'Controller', 0)");
-            h.Scalar("insert into RidiciModuly (HWRidiciModul, Nazev, Priznaky) values (2, 'Readers', 1)");
-            h.Scalar("insert into SitoveModuly (HW_RidiciModul, HWSitovyModul) values (2, 5)");
         }
 
         /// <summary>

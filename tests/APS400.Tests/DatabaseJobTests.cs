@@ -44,7 +44,7 @@ namespace APS400.Tests
             {
                 h.Devices.AddController(1);
                 h.Devices.AddMiniPlusReader(5);
-                AddDevicesRows(h);
+                h.AddDevicesRows();
                 h.Scalar("update Promenne set Hodnota = 1 where Nazev = 'PouzivatExpiraci'");
                 h.Scalar("insert into Osoby (PIN, Expirace) values ('', @p0)", DateTime.Now.AddDays(-1));
                 h.Scalar("insert into Osoby (PIN, Expirace) values ('', @p0)", DateTime.Now.AddDays(1));
@@ -69,7 +69,7 @@ namespace APS400.Tests
             {
                 h.Devices.AddController(1);
                 h.Devices.AddMiniPlusReader(5);
-                AddDevicesRows(h);
+                h.AddDevicesRows();
                 h.Scalar("insert into Dochazka_Cfg (HWRidiciModul, HWSitovyModul) values (1, 3)");
                 h.Scalar("insert into Dochazka_Cfg (HWRidiciModul, HWSitovyModul) values (2, 5)");
                 h.Scalar("insert into Trasy default values");
@@ -220,13 +220,6 @@ namespace APS400.Tests
             }
             Assert.True(File.Exists(lost));
             Assert.Contains(";1;3;1;" + card + ";0", File.ReadAllText(lost));
-        }
-
-        private static void AddDevicesRows(Harness h)
-        {
-            h.Scalar("insert into RidiciModuly (HWRidiciModul, Nazev, Priznaky) values (1, 'Controller', 0)");
-            h.Scalar("insert into RidiciModuly (HWRidiciModul, Nazev, Priznaky) values (2, 'Readers', 1)");
-            h.Scalar("insert into SitoveModuly (HW_RidiciModul, HWSitovyModul) values (2, 5)");
         }
 
         private static string Hex(object bytes)

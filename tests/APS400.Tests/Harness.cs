@@ -87,6 +87,17 @@ namespace APS400.Tests
             Server.Open(false);
         }
 
+        /// <summary>
+        /// The modules of the shipped configuration: controller 1 and the readers of system 2 with
+        /// reader 5.
+        /// </summary>
+        public void AddDevicesRows()
+        {
+            Scalar("insert into RidiciModuly (HWRidiciModul, Nazev, Priznaky) values (1, 'Controller', 0)");
+            Scalar("insert into RidiciModuly (HWRidiciModul, Nazev, Priznaky) values (2, 'Readers', 1)");
+            Scalar("insert into SitoveModuly (HW_RidiciModul, HWSitovyModul) values (2, 5)");
+        }
+
         public bool Logged(string fragment)
         {
             lock (Log)
