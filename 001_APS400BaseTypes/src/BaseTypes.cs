@@ -86,11 +86,10 @@ namespace APS400.BaseTypes
 					else 
 					{
 						_responseTimeout = value;
-						// Caps the restart delay at ResponseTimeout/50 seconds whenever it exceeds
-						// that, so raising the timeout never leaves a longer delay. For example,
-						// the defaults 750 ms and 20 s become 15 s as soon as any timeout of at
-						// least 750 is set.
-						if ((_responseTimeout * 20) < (_lineRestartDelay * 1000))
+						// Raises the restart delay to ResponseTimeout/50 seconds whenever it is
+						// below that, the minimum the LineRestartDelay setter enforces. For
+						// example, 2000 ms with a 20 s delay makes the delay 40 s.
+						if ((_lineRestartDelay * 1000) < (_responseTimeout * 20))
 							_lineRestartDelay = _responseTimeout / 50;
 					}
 					Changed = true;

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Data.Common;
 using System.Xml;
 
 namespace APS400.BaseTypes
@@ -44,14 +45,14 @@ namespace APS400.BaseTypes
                     // Example: server "(local)" gives "Server = (local); Database =
                     // APS400nAdministrator; Trusted_Connection = True;".
                     return string.Format("Server = {0}; Database = {1}; Trusted_Connection = True;",
-                        _serverName, _databaseName);
+                        Quoted(_serverName), DatabaseName);
                 }
                 else
                 {
                     // The password is written into the string as plain text, and SaveCfg stores
-                    // this string in the XML.
+                    // this string in the XML. A value holding ";" or quotes is quoted.
                     return string.Format("Server = {0}; Database = {1}; User Id = {2}; Password = {3}; Trusted_Connection = False",
-                        _serverName, _databaseName, _loginName, _password);
+                        Quoted(_serverName), DatabaseName, Quoted(_loginName), Quoted(_password));
                 }
             }
         }
@@ -149,37 +150,31 @@ namespace APS400.BaseTypes
             // Without the attribute the current values stay, and the load still reports success.
             if (n.Attributes["ConnectionString"] != null)
             {
-                // Empty entries from a trailing ";" are dropped, so "A=1;" gives just one entry.
-                string[] values = n.Attributes["ConnectionString"].Value.Split(";".ToCharArray(),
-                    StringSplitOptions.RemoveEmptyEntries);
-                foreach (string str in values)
+                // The string is split as a connection string, so a quoted value may hold ";" or "=".
+                DbConnectionStringBuilder values = new DbConnectionStringBuilder();
+                values.ConnectionString = n.Attributes["ConnectionString"].Value;
+                foreach (string key in values.Keys)
                 {
-                    // A pair must split into exactly two parts, so a value that contains "=" or is
-                    // empty is skipped.
-                    string[] pair = str.Split("=".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                    if (pair.Length == 2)
+                    string[] pair = new string[] { key, values[key].ToString() };
+                    // Keys are matched ignoring case and are trimmed of spaces; unknown keys
+                    // such as Trusted_Connection are ignored.
+                    if (string.Compare(pair[0], "Server", true) == 0)
                     {
-                        pair[0] = pair[0].Trim(" ".ToCharArray()); pair[1] = pair[1].Trim(" ".ToCharArray());
-                        // Keys are matched ignoring case and are trimmed of spaces; unknown keys
-                        // such as Trusted_Connection are ignored.
-                        if (string.Compare(pair[0], "Server", true) == 0)
-                        {
-                            // Loading writes the fields directly, so no change event fires until
-                            // Changed is set below.
-                            _serverName = pair[1];
-                        }
-                        else if (string.Compare(pair[0], "Database", true) == 0)
-                        {
-                            _databaseName = pair[1];
-                        }
-                        else if (string.Compare(pair[0], "User Id", true) == 0)
-                        {
-                            _loginName = pair[1];
-                        }
-                        else if (string.Compare(pair[0], "Password", true) == 0)
-                        {
-                            _password = pair[1];
-                        }
+                        // Loading writes the fields directly, so no change event fires until
+                        // Changed is set below.
+                        _serverName = pair[1];
+                    }
+                    else if (string.Compare(pair[0], "Database", true) == 0)
+                    {
+                        _databaseName = pair[1];
+                    }
+                    else if (string.Compare(pair[0], "User Id", true) == 0)
+                    {
+                        _loginName = pair[1];
+                    }
+                    else if (string.Compare(pair[0], "Password", true) == 0)
+                    {
+                        _password = pair[1];
                     }
                 }
             }
@@ -206,6 +201,16 @@ namespace APS400.BaseTypes
             Changed = false;
 
             return nodeDevice;
+        }
+
+        /// <summary>
+        /// The value as a connection string takes it: quoted where it holds ";", quotes or outer spaces.
+        /// </summary>
+        private static string Quoted(string value)
+        {
+            System.Text.StringBuilder pair = new System.Text.StringBuilder();
+            DbConnectionStringBuilder.AppendKeyValuePair(pair, "k", value);
+            return pair.ToString(2, pair.Length - 2);
         }
 
         #endregion

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using System.Xml;
 using APS400.BaseTypes;
@@ -29,6 +30,23 @@ namespace APS400.Tests
             }
             Assert.True(Harness.Wait(() => File.ReadAllText(logFile).Contains("APS400LogFile;Stopped")));
             Assert.Contains("APS400Server;Version = 1.0.0.0 - closing", File.ReadAllText(logFile));
+        }
+
+        [Fact]
+        public void DatabaseSettingsHoldingSeparatorsAreSavedAndLoadedWhole()
+        {
+            SystemDatabaseCfg database = new SystemDatabaseCfg();
+            database.ServerName = "127.0.0.1,14330";
+            database.LoginName = "sa";
+            database.Password = "a=b;c";
+            XmlElement node = database.SaveCfg(new XmlDocument());
+            Assert.Equal("a=b;c", new SqlConnectionStringBuilder(node.GetAttribute("ConnectionString")).Password);
+
+            SystemDatabaseCfg back = new SystemDatabaseCfg();
+            back.LoadCfg(node);
+            Assert.Equal("a=b;c", back.Password);
+            Assert.Equal("sa", back.LoginName);
+            Assert.Equal("127.0.0.1,14330", back.ServerName);
         }
 
         [Fact]
