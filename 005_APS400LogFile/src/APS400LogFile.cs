@@ -221,13 +221,13 @@ namespace APS400.LogFile
                     _nextDeleteFileTime = DateTime.Now.AddMinutes(1);
                     try
                     {
-                        string[] s = Directory.GetFiles(_logPath);
+                        string[] s = Directory.GetFiles(_logPath, _fileNamePrefix + "*.log");
                         foreach (string file in s)
                         {
                             TimeSpan ts = DateTime.Now.Subtract(File.GetLastWriteTime(file));
                             // Days counts whole days only, so with DeleteFiles at 7 a file must be
-                            // at least 8 days old. Every file in the folder is checked, not only
-                            // the log files.
+                            // at least 8 days old. Only this writer's log files are checked, not
+                            // the other files in the folder.
                             if (ts.Days > _deleteFiles)
                             {
                                 File.Delete(file);

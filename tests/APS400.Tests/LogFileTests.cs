@@ -18,6 +18,9 @@ namespace APS400.Tests
             string old = Path.Combine(folder, "20000101.log");
             File.WriteAllText(old, "old");
             File.SetLastWriteTime(old, DateTime.Now.AddDays(-9));
+            string other = Path.Combine(folder, "APS400Server.config");
+            File.WriteAllText(other, "not a log file");
+            File.SetLastWriteTime(other, DateTime.Now.AddDays(-9));
             List<string> fed = new List<string>();
             APS400LogFile log = new APS400LogFile(folder);
             log.OnLogItem += (s, e) => { lock (fed) { fed.Add(e.LogItem.Text); } };
@@ -32,6 +35,7 @@ namespace APS400.Tests
             Assert.Contains(";Warning;LogFileTests;line one", text);
             Assert.DoesNotContain("not written", text);
             Assert.False(File.Exists(old));
+            Assert.True(File.Exists(other));
             Assert.Contains(fed, t => t.EndsWith("20000101.log - Deleted"));
         }
     }
