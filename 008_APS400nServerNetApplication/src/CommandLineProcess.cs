@@ -61,7 +61,7 @@ namespace APS400nServer.Net.Application
                 pCmd.StartInfo.Arguments = arguments;
 
                 pCmd.StartInfo.RedirectStandardOutput = false;
-                pCmd.StartInfo.WorkingDirectory = Path.GetDirectoryName("APS400nServer.Net.Service.exe");
+                pCmd.StartInfo.WorkingDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 pCmd.StartInfo.UseShellExecute = false;
                 pCmd.StartInfo.CreateNoWindow = true;
                 pCmd.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;

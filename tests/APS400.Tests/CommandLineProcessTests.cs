@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using APS400nServer.Net.Application;
 using Xunit;
 
@@ -21,6 +23,20 @@ namespace APS400.Tests
             Assert.Equal(3, exitCode);
             Assert.Equal(new[] { "first", "second" }, lines);
             Assert.Equal("firstsecond", process.Output);
+
+            // The program runs in the service's folder, whatever the current directory.
+            string current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetTempPath();
+            try
+            {
+                CommandLineProcess pwd = new CommandLineProcess();
+                pwd.Do("/bin/pwd", string.Empty);
+                Assert.Equal(Path.GetDirectoryName(typeof(CommandLineProcess).Assembly.Location), pwd.Output);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+            }
         }
     }
 }
