@@ -331,6 +331,7 @@ namespace APS400.DeviceInterface
         int bytesToRead = _port.BytesToRead;
         byte[] bytes = new byte[bytesToRead];
         int readed = _port.Read(bytes, 0, bytes.Length);
+        Array.Resize(ref bytes, readed);
 
         // Bytes arriving with no outstanding packet are read and dropped.
         if (_packet != null && readed > 0)

@@ -204,7 +204,15 @@ namespace APS400.DeviceInterface
         }
         else
         {
-          socket.BeginReceive(_buf, 0, _buf.Length, SocketFlags.None, new AsyncCallback(ReadCallBack), socket);
+          // A socket that cannot receive again is reported like a later exception.
+          try
+          {
+            socket.BeginReceive(_buf, 0, _buf.Length, SocketFlags.None, new AsyncCallback(ReadCallBack), socket);
+          }
+          catch
+          {
+            _OnError(this, _packet);
+          }
         }
       }
     }
@@ -263,6 +271,9 @@ namespace APS400.DeviceInterface
         _socket = null;
       }
 
+      // A pending reconnect or restart is dropped, so a reopened line sends again; a reconnect
+      // thread still waiting sees it cleared once _stop is reset.
+      _reconnect = false;
       _stop = false;
       _stopped = false;
 
@@ -404,12 +415,12 @@ namespace APS400.DeviceInterface
 
     private void RestartThrLoop()
     {
-      // Short grace period before tearing the socket down; a stop during it leaves _reconnect set.
+      // Short grace period before tearing the socket down; a Close during it ends the reconnect.
       DateTime maxTime = DateTime.Now.AddMilliseconds(200); // rychlý restart linky
 
       while (DateTime.Now < maxTime)
       {
-        if (_stop == true)
+        if (_stop == true || _reconnect == false)
         {
           return;
         }
@@ -444,7 +455,7 @@ namespace APS400.DeviceInterface
         }
       }
 
-      // Waits the full restart delay before reconnecting; a stop during the wait clears _reconnect
+      // Waits the full restart delay before reconnecting; a Close during the wait clears _reconnect
       // and abandons the reconnect.
       Status = CommunicationLineStatus.WaitingForRestart;
 
@@ -454,7 +465,7 @@ namespace APS400.DeviceInterface
 
       while (DateTime.Now < maxTime)
       {
-        if (_stop == true)
+        if (_stop == true || _reconnect == false)
         {
           _logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Line (ID = {0}) - reconnect aborted", LineID.ToString())));
           _reconnect = false;
@@ -479,7 +490,7 @@ namespace APS400.DeviceInterface
       }
       catch (Exception e)
       {
-        _logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Line (ID = {0}) - cannot reconnect (1), restart ", LineID.ToString(), e.Message)));
+        _logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Line (ID = {0}) - cannot reconnect ({1}), restart", LineID.ToString(), e.Message)));
         _OnRestart(); // problém? restart linky
       }
     }

@@ -45,6 +45,53 @@ namespace APS400.Tests
         }
 
         [Fact]
+        public void ASocketLineClosedWhileItReconnectsSendsAgainWhenReopened()
+        {
+            APS400LogFile log = new APS400LogFile(Harness.NewTempFolder());
+            List<string> logged = new List<string>();
+            log.OnLogItem += (s, e) => { lock (logged) { logged.Add(e.LogItem.Text); } };
+            DeviceStandIn.DeviceLine peer = new DeviceStandIn.DeviceLine(0);
+            peer.AddController(7);
+            int port = Harness.FreePort();
+            try
+            {
+                // Nothing listens at first. With a restart delay of 1 s the line is closed while its
+                // first reconnect waits; with none, once the sixth failed connect asked for a line
+                // restart. Reopened with the device there, the line polls the controller again.
+                foreach (int delay in new int[] { 1, 0 })
+                {
+                    SocketLine line = new SocketLine();
+                    line.LogFile = log;
+                    line.LoadConfigurationNode(Node("<LAN LineID='2' IPAddress='127.0.0.1' IPPort='" + port + "' ProtocolType='0' LineRestartDelay='" + delay + "' />"));
+                    DeviceAPS400Controller controller = new DeviceAPS400Controller(log);
+                    controller.LoadConfigurationNode(Node("<APS400Controller HWAddress='7' LineID='2' />"));
+                    line.AddDevice(controller);
+                    int restarts = 0;
+                    line.OnRestart += (s, e) => restarts++;
+                    try
+                    {
+                        line.Open();
+                        Assert.True(delay == 1 ? Harness.Wait(() => { lock (logged) { return logged.Remove("Line (ID = 2) - reconnect"); } }) : Harness.Wait(() => restarts == 1));
+                        line.Close();
+                        peer.Start(port);
+                        line.Open();
+                        Assert.True(Harness.Wait(() => controller.GetDeviceStatus() == DeviceStatus.Connected, 5000));
+                    }
+                    finally
+                    {
+                        line.Close();
+                        peer.Stop();
+                    }
+                }
+            }
+            finally
+            {
+                peer.Stop();
+                log.Close();
+            }
+        }
+
+        [Fact]
         public void DevicesAreAskedInTurnRepliesTimeoutsAndErrorsGoToTheSender()
         {
             TestLine line = new TestLine();
