@@ -241,9 +241,8 @@ namespace APS400.DeviceInterface
         }
 
         /// <summary>
-        /// With 5 or fewer fields this returns true and leaves result null, so callers must check
-        /// result as well as the return value. Numbers outside 0 to 255 are silently truncated by
-        /// the byte casts.
+        /// With 5 or fewer fields this returns false and leaves result null. Numbers outside 0 to
+        /// 255 are silently truncated by the byte casts.
         /// </summary>
         public static bool TryParse(string s, out Event result)
         {
@@ -301,6 +300,10 @@ namespace APS400.DeviceInterface
                 {
                     invalidValues = true;
                 }
+            }
+            else
+            {
+                invalidValues = true;
             }
             return !invalidValues;
         }

@@ -220,6 +220,12 @@ namespace APS400.Tests
             }
             Assert.True(File.Exists(lost));
             Assert.Contains(";1;3;1;" + card + ";0", File.ReadAllText(lost));
+            // A lost line reads back as its event; one cut off before its last field does not.
+            string line = Array.Find(File.ReadAllLines(lost), l => l.Contains(card));
+            APS400.DeviceInterface.Event read;
+            Assert.True(APS400.DeviceInterface.Event.TryParse(line, out read));
+            Assert.Equal(card, read.CardString);
+            Assert.False(APS400.DeviceInterface.Event.TryParse(line.Substring(0, line.LastIndexOf(';')), out read));
         }
 
         private static string Hex(object bytes)
