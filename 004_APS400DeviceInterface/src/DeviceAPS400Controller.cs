@@ -537,7 +537,10 @@ namespace APS400.DeviceInterface
                         _lastReaderRequest.Attempt++;
                         if (_lastReaderRequest.Attempt < 5)
                         {
-                            _readerRequests.Insert(0, _lastReaderRequest);
+                            lock (_readerRequests)
+                            {
+                                _readerRequests.Insert(0, _lastReaderRequest);
+                            }
                         }
                         _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Warning, this, string.Format("{0} - direct reader request (file upload) timed out", this.ToString())));
                     }
@@ -661,7 +664,7 @@ namespace APS400.DeviceInterface
                         {
                             txData += packet.TxData[i].ToString("X2");
                         }
-                        _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Debug, this, "TTX (" + packet.Attempt.ToString() + "):" + packet.RxType.ToString("X2") + " [" + txData + "]"));
+                        _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Debug, this, "TTX (" + packet.Attempt.ToString() + "):" + packet.TxType.ToString("X2") + " [" + txData + "]"));
                     }
                 }
             }

@@ -213,11 +213,9 @@ namespace APS400.DeviceInterface
                     _rxTime = DateTime.Now;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                // Only the message is rethrown, so the original exception type and stack trace are
-                // lost. An address mismatch therefore surfaces as a plain Exception.
-                throw new Exception(e.Message);
+                throw;
             }
             return ret;
         }

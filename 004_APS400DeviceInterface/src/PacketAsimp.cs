@@ -100,14 +100,13 @@ namespace APS400.DeviceInterface
                         }
                     }
                 }
-                if (packet.Count < 3)
+                if (packet.Count < 4)
                 {
                     return Status;
                 }
 
                 // packet[3] is the second copy of the length. The frame has 4 header bytes, the
-                // data, and 2 checksum bytes. packet[3] is read after a check for only 3 bytes,
-                // and an out-of-range index is caught below as InvalidSum.
+                // data, and 2 checksum bytes.
                 if (packet.Count >= packet[3] + 6)
                 {
 					if (_address != packet[0])
@@ -128,10 +127,10 @@ namespace APS400.DeviceInterface
 
 						Status = PacketStatus.OK;
 						_rxType = packet[1];
-						// The size comes from the collected count, not from the length byte, so
-						// trailing bytes after the checksum would shift the data.
-						_rxData = new byte[packet.Count - 6];
-						for (int i = 4; i < packet.Count - 2; i++)
+						// The size comes from the length byte, so bytes after the checksum are
+						// left out.
+						_rxData = new byte[packet[3]];
+						for (int i = 4; i < packet[3] + 4; i++)
 						{
 							_rxData[i - 4] = packet[i];
 						}
@@ -142,10 +141,10 @@ namespace APS400.DeviceInterface
 					}
                 }
             }
-            catch (Exception)
+            catch (ArgumentOutOfRangeException)
             {
-                // Any parsing exception, including an address mismatch, is reported as InvalidSum
-                // instead of being thrown.
+                // A frame too short for its indexes is reported as InvalidSum; an address
+                // mismatch is thrown to the line, as PacketAnet does.
                 Status = PacketStatus.InvalidSum;
             }
             
