@@ -92,7 +92,6 @@ namespace APS400.Server
                 _databaseControlService.OnReloadLicenses += new EventHandler(_databaseControlService_OnReloadLicenses);
                 
                 _sbiInterface = new APS400SBIInterface(_logFile);
-                _sbiInterface.OnUploadRequest += new EventHandler(_sbiInterface_OnUploadRequest);
 
                 _pwkInterface = new APS400PWK2Interface(_logFile);
                 
@@ -189,12 +188,15 @@ namespace APS400.Server
 
         private void _databaseControlService_OnReloadLicenses(object sender, EventArgs e)
         {
-            foreach (CommunicationLine cl in _lines)
+            lock (_lines)
             {
-                foreach (Device d in cl.Devices)
+                foreach (CommunicationLine cl in _lines)
                 {
-                    d.LogLicenseInfo();
-                    d.ReadLicenses();
+                    foreach (Device d in cl.Devices)
+                    {
+                        d.LogLicenseInfo();
+                        d.ReadLicenses();
+                    }
                 }
             }
         }
@@ -981,20 +983,23 @@ namespace APS400.Server
         private List<CommunicationLine> l_GetLinesRequest(object sender, int systemId)
         {
             List<CommunicationLine> lines = new List<CommunicationLine>();
-            foreach (CommunicationLine cl in _lines)
+            lock (_lines)
             {
-                if (cl != (sender as CommunicationLine))
+                foreach (CommunicationLine cl in _lines)
                 {
-                    foreach (Device d in cl.Devices)
+                    if (cl != (sender as CommunicationLine))
                     {
-                        if (d is DeviceAPSminiPlusReader && (d as DeviceAPSminiPlusReader).SystemID == systemId)
+                        foreach (Device d in cl.Devices)
                         {
-                            if (lines.Contains(cl))
+                            if (d is DeviceAPSminiPlusReader && (d as DeviceAPSminiPlusReader).SystemID == systemId)
                             {
+                                if (lines.Contains(cl))
+                                {
+                                    break;
+                                }
+                                lines.Add(cl);
                                 break;
                             }
-                            lines.Add(cl);
-                            break;
                         }
                     }
                 }
@@ -1014,23 +1019,26 @@ namespace APS400.Server
 
         /// <summary>
         /// Maps the requesting device to its line by LineID and queues that line for a restart.
-        /// Duplicates are ignored, so repeated requests cause one restart. If no line matches, null
-        /// is queued.
+        /// Duplicates are ignored, so repeated requests cause one restart. If no line matches, as
+        /// while the line waits for its restart, nothing is queued.
         /// </summary>
         private void d_OnReconnectRequest(object sender, EventArgs e)
         {
             CommunicationLine line = null;
-            foreach (CommunicationLine cl in _lines)
+            lock (_lines)
             {
-                if ((sender as Device).LineID == cl.LineID)
+                foreach (CommunicationLine cl in _lines)
                 {
-                    line = cl;
-                    break;
+                    if ((sender as Device).LineID == cl.LineID)
+                    {
+                        line = cl;
+                        break;
+                    }
                 }
             }
             lock (_linesToClose)
             {
-                if (!_linesToClose.Contains(line))
+                if (line != null && !_linesToClose.Contains(line))
                 {
                     _linesToClose.Add(line);
                 }
@@ -1120,11 +1128,18 @@ namespace APS400.Server
             }
             _tcpServer.Open();
             _database.Open();
-            foreach (CommunicationLine cl in _lines)
+            // The loop may already restart lines, so the lines are opened from a copy.
+            CommunicationLine[] lines;
+            lock (_lines)
+            {
+                lines = _lines.ToArray();
+            }
+            foreach (CommunicationLine cl in lines)
             {
                 cl.Open();
             }
             _databaseControlService.Open();
+            _sbiInterface.OnUploadRequest += new EventHandler(_sbiInterface_OnUploadRequest);
             _sbiInterface.Open();
             _pwkInterface.Open();
             
@@ -1178,10 +1193,13 @@ namespace APS400.Server
             {
                 _lines.Remove(_lines[0]);
             }
+            // Restarts still pending are dropped, so a later Open does not revive lines of this run.
+            _linesToClose.Clear();
+            _linesToStart.Clear();
             _database.Close();
             _databaseControlService.Close();
             // The handler is removed because _sbiInterface outlives Close and keeps being used
-            // across Open/Close cycles on this instance.
+            // across Open/Close cycles on this instance; Open attaches it again.
             _sbiInterface.OnUploadRequest -= new EventHandler(_sbiInterface_OnUploadRequest);
             _sbiInterface.Close();
             _pwkInterface.Close();
@@ -1233,17 +1251,24 @@ namespace APS400.Server
                             newLine.LoadConfigurationNode(cl.CfgNode);
                             newLine.OnRestart += new EventHandler(l_OnRestart);
                             newLine.GetLinesRequest += l_GetLinesRequest;
-                            // Devices keep the Line reference set at load time, and only the
-                            // line's device list is rebuilt here. Lines that are the same type,
-                            // with no base-type instance left, cannot be revived.
+                            // The line's device list is rebuilt here, and APSmini Plus readers
+                            // are pointed at the new line. Lines that are the same type, with no
+                            // base-type instance left, cannot be revived.
                             foreach (Device d in _devices)
                             {
                                 if (d.LineID == newLine.LineID)
                                 {
                                     newLine.AddDevice(d);
+                                    if (d is DeviceAPSminiPlusReader)
+                                    {
+                                        (d as DeviceAPSminiPlusReader).Line = newLine;
+                                    }
                                 }
                             }
-                            _lines.Add(newLine);
+                            lock (_lines)
+                            {
+                                _lines.Add(newLine);
+                            }
                             newLine.Open();
                         }
                     }
@@ -1261,7 +1286,10 @@ namespace APS400.Server
                         // raise OnRestart and queue the same line again.
                         cl.OnRestart -= new EventHandler(l_OnRestart);
                         cl.Close();
-                        _lines.Remove(cl);
+                        lock (_lines)
+                        {
+                            _lines.Remove(cl);
+                        }
                         // The old line object is kept only as a template: its type and CfgNode are
                         // used later to build a fresh line once StartTime has passed. For example,
                         // a LineRestartDelay of 30 means the new line opens no earlier than 30 s

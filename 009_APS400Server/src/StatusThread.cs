@@ -159,7 +159,10 @@ namespace APS400.Server
         {
             if (this._enabled)
             {
-                this.ThreadStatus = ThreadStatuses.Closing;
+                lock (this)
+                {
+                    this.ThreadStatus = ThreadStatuses.Closing;
+                }
 
                 // Polls every 30 ms for up to 2500 ms for the loop to finish its current pass. It
                 // aborts the thread only if that time runs out.
@@ -207,11 +210,16 @@ namespace APS400.Server
         {
             while (this._workingThread.IsAlive)
             {
-                if (this.ThreadStatus == ThreadStatuses.Closing) break;
+                // The check and the set are one step against Close, so a Closing set between them
+                // is not lost.
+                lock (this)
+                {
+                    if (this.ThreadStatus == ThreadStatuses.Closing) break;
 
-                // This is set on every pass, but the setter logs only on change, so Opened is
-                // logged once per start.
-                this.ThreadStatus = ThreadStatuses.Opened;
+                    // This is set on every pass, but the setter logs only on change, so Opened is
+                    // logged once per start.
+                    this.ThreadStatus = ThreadStatuses.Opened;
+                }
 
                 if (DateTime.Now > this._nextWriteDateTime)
                 {
@@ -225,9 +233,10 @@ namespace APS400.Server
 
                     Dictionary<int, List<int>> systemsModulesDict = new Dictionary<int, List<int>>();
 
+                    SqlConnection cn = null;
                     try
                     {
-                        SqlConnection cn = new SqlConnection(this._connectionString);
+                        cn = new SqlConnection(this._connectionString);
                         SqlCommand cmd = new SqlCommand();
                         cmd.Connection = cn;
 
@@ -362,10 +371,10 @@ namespace APS400.Server
 
                             // The file is overwritten in full each cycle. ASCII encoding turns
                             // characters outside ASCII in room names or the separator into '?'.
-                            StreamWriter trackFile = new StreamWriter(this._systemStatusExportFileName, false, System.Text.Encoding.ASCII, 1024);
-
-                            trackFile.Write(sb);
-                            trackFile.Close();
+                            using (StreamWriter trackFile = new StreamWriter(this._systemStatusExportFileName, false, System.Text.Encoding.ASCII, 1024))
+                            {
+                                trackFile.Write(sb);
+                            }
 
                             this._logFile.Add(new APS400LogItem(EventLevel.Debug, this, "Status write time = " + (DateTime.Now - writeBeginDateTime).TotalMilliseconds + "ms"));
                         }
@@ -444,10 +453,10 @@ namespace APS400.Server
                             this._logFile.Add(new APS400LogItem(EventLevel.Debug, this, "Presence create time = " + (DateTime.Now - writeBeginDateTime).TotalMilliseconds + "ms"));
                             writeBeginDateTime = DateTime.Now;
 
-                            StreamWriter trackFile = new StreamWriter(this._presenceStatusExportFileName, false, System.Text.Encoding.ASCII, 1024);
-
-                            trackFile.Write(sb);
-                            trackFile.Close();
+                            using (StreamWriter trackFile = new StreamWriter(this._presenceStatusExportFileName, false, System.Text.Encoding.ASCII, 1024))
+                            {
+                                trackFile.Write(sb);
+                            }
 
                             this._logFile.Add(new APS400LogItem(EventLevel.Debug, this, "Presence write time = " + (DateTime.Now - writeBeginDateTime).TotalMilliseconds + "ms"));
 
@@ -462,6 +471,11 @@ namespace APS400.Server
                         // Any failure in a cycle, database or file, retries one second later
                         // instead of waiting for the next slot.
                         this._nextWriteDateTime = DateTime.Now.AddSeconds(1);
+                    }
+                    finally
+                    {
+                        // Closing the connection also closes a reader a failure left open.
+                        if (cn != null) cn.Close();
                     }
                 }
 

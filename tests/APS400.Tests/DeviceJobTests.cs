@@ -124,6 +124,8 @@ namespace APS400.Tests
                     }, 30000));
                     h.Devices.Command("card 1 3 1 00000000001234AB");
                     Assert.True(Harness.Wait(() => h.Count("select count(*) from Archiv where KodKarty = '00000000001234AB'") == 1));
+                    CommunicationLine restarted = h.Server.Lines.Find(l => l.LineID == 1 && l != first);
+                    Assert.Same(restarted, ((DeviceAPSminiPlusReader)restarted.Devices.Find(d => d is DeviceAPSminiPlusReader)).Line);
 
                     // Reader 5's status after the restart: its lock released (0xC1), reader 6 online (0xC0).
                     using (MonitorClient client = new MonitorClient(h.TcpPort))

@@ -32,6 +32,14 @@ namespace APS400.Tests
                 Assert.True(h.Received("RX addr=01 type=12 data=02000000000000"));
                 Assert.Equal(1, h.Count("select Stav from PozadavkyNaSpusteni"));
                 Assert.NotNull(h.Scalar("select DatumACasVykonani from PozadavkyNaSpusteni"));
+
+                // Closed and opened again, the server still uploads on a request.
+                h.Server.Close();
+                h.Devices.ClearReceived();
+                h.Server.Open(false);
+                h.Scalar("insert into PozadavkyNaSpusteni (Cesta, Stav) values ('upload', 0)");
+                Assert.True(Harness.Wait(() => h.Count("select count(*) from PozadavkyNaSpusteni where Stav = 1") == 2));
+                Assert.True(h.Received("RX addr=01 type=12 data=02000000000000"));
             }
         }
 
