@@ -265,13 +265,12 @@ namespace APS400.DatabaseInterface
 
 							foreach (Type t in types)
 							{
-								// Every type in the plug-in assembly is instantiated before the
-								// name check, so each must have a public parameterless constructor
-								// or loading stops with an exception.
-								object obj = Activator.CreateInstance(t);
-
+								// Only the type named ClassName is instantiated, so it alone
+								// needs a public parameterless constructor.
 								if (t.Name == className)
 								{
+									object obj = Activator.CreateInstance(t);
+
 									if (obj is IEventServices.IEventServices)
 									{
 										_eventServices.Add((IEventServices.IEventServices)obj);
@@ -1310,6 +1309,7 @@ namespace APS400.DatabaseInterface
 						// is near or nothing was uploaded yet.
 						if (_bookingLastInterval == currentInterval)
 						{
+							connection.Close();
 							return;
 						}
 
@@ -1319,6 +1319,7 @@ namespace APS400.DatabaseInterface
 						}
 						else
 						{
+							connection.Close();
 							return;
 						}
 					}
@@ -1449,6 +1450,7 @@ namespace APS400.DatabaseInterface
 				{
 					if(bookingUpload)
 					{
+						connection.Close();
 						return;
 					}
 				}
@@ -1943,7 +1945,7 @@ namespace APS400.DatabaseInterface
 					{
 						c = new Counter();
 						c.SystemID = systemId;
-						c.Name = String.Format("Unknown controller!", systemId.ToString());
+						c.Name = String.Format("Unknown controller {0}!", systemId.ToString());
 
 						counters.Add(c);
 					}
@@ -2458,6 +2460,10 @@ namespace APS400.DatabaseInterface
 								{
 									_cmdSPInsertArchiv.Parameters["@KodKarty"].Value = string.Empty;
 								}
+							}
+							else
+							{
+								_cmdSPInsertArchiv.Parameters["@KodKarty"].Value = eventToDelete.CardString;
 							}
 
 							_cmdSPInsertArchiv.Parameters["@KodUdalosti"].Value = eventToDelete.EventID;
@@ -3124,6 +3130,8 @@ namespace APS400.DatabaseInterface
 									command.Parameters.AddWithValue("@Poradi", DBNull.Value);
 									command.Parameters.AddWithValue("@CasPotvrzeni", DBNull.Value);	
 
+									command.ExecuteNonQuery();
+
 									_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}) status changed to \"Finished\" (no checkpoints assigned).", (int)tour[0])));
 								}
 								else
@@ -3193,6 +3201,8 @@ namespace APS400.DatabaseInterface
 										command.Parameters.AddWithValue("@Priznaky", 0);
 										command.Parameters.AddWithValue("@Poradi", DBNull.Value);
 										command.Parameters.AddWithValue("@CasPotvrzeni", DBNull.Value);	
+
+										command.ExecuteNonQuery();
 
 										_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}) status changed to \"Finished\" (no guards assigned).", (int)tour[0])));
 									}
@@ -3441,6 +3451,8 @@ namespace APS400.DatabaseInterface
 									command.Parameters.AddWithValue("@Poradi", DBNull.Value);
 									command.Parameters.AddWithValue("@CasPotvrzeni", DBNull.Value);									
 
+									command.ExecuteNonQuery();
+
 									_logFile.Add(new APS400LogItem(EventLevel.Information, this, string.Format("Tour (Id = {0}) status changed to \"Finished\".", (int)tour[0])));
 								}
 
@@ -3490,7 +3502,7 @@ namespace APS400.DatabaseInterface
 									int maxPoradi = -1;
 									KeyValuePair<int, int> kvp = new KeyValuePair<int, int>(0, 0);
 
-									command.CommandText = "select IdAkce, Poradi from gtAkce where Id_Obchuzka = @Id_Obchuzka and (Stav = 5) and MaxCas is not null";
+									command.CommandText = "select IdAkce, Poradi from gtAkce where Id_Obchuzka = @Id_Obchuzka and (Stav = 3) and MaxCas is not null";
 									r = command.ExecuteReader();
 
 									while (r.Read())

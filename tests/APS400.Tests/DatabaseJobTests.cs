@@ -95,26 +95,40 @@ namespace APS400.Tests
                 h.Scalar("insert into Karty (ID_Osoba, Kod) values (1, '00000000000000C1')");
                 h.Scalar("insert into gtKontrolniBod (Nazev, HW_RidiciModul, HW_SitovyModul) values ('Gate', 1, 3)");
                 h.Scalar("insert into gtKontrolniBod (Nazev, HW_RidiciModul, HW_SitovyModul) values ('Yard', 1, 4)");
+                h.Scalar("insert into gtKontrolniBod (Nazev, HW_RidiciModul, HW_SitovyModul) values ('Hall', 1, 5)");
                 h.Scalar("insert into gtTrasa (Nazev, MinCas, MaxCas) values ('Round', 0, 600)");
                 h.Scalar("insert into gtTrasaKontrolniBod (Id_Trasa, Id_KontrolniBod, Poradi) values (1, 1, 0)");
                 h.Scalar("insert into gtTrasaKontrolniBod (Id_Trasa, Id_KontrolniBod, Poradi) values (1, 2, 1)");
-                // From Gate to Yard with no time to spare: Yard is missed right after Gate.
+                h.Scalar("insert into gtTrasaKontrolniBod (Id_Trasa, Id_KontrolniBod, Poradi) values (1, 3, 2)");
+                // From Gate to Yard with no time to spare: Yard is missed right after Gate, and
+                // Hall's window then runs from Yard.
                 h.Scalar("insert into gtCasPresunu (Id_KontrolniBodOd, Id_KontrolniBodDo, MinCas, MaxCas) values (1, 2, 0, 0)");
+                h.Scalar("insert into gtCasPresunu (Id_KontrolniBodOd, Id_KontrolniBodDo, MinCas, MaxCas) values (2, 3, 60, 600)");
+                h.Scalar("insert into gtTrasa (Nazev) values ('Empty')");
                 // Tour 1 is due to start, tour 2 was never started, tour 3 runs with one guard.
                 h.Scalar("insert into gtObchuzka (Id_Trasa, Stav, Upozorneni, Zacatek) values (1, 0, @p0, @p1)", now.AddHours(-1), now.AddHours(1));
                 h.Scalar("insert into gtObchuzka (Id_Trasa, Stav, Upozorneni, Zacatek) values (1, 0, @p0, @p1)", now.AddHours(-2), now.AddHours(-1));
                 h.Scalar("insert into gtObchuzka (Id_Trasa, Stav, Upozorneni, Zacatek) values (1, 3, @p0, @p1)", now.AddHours(-2), now.AddHours(-1));
                 h.Scalar("insert into gtObchuzkaUzivatel (Id_Obchuzka, Id_Osoba) values (3, 1)");
+                // Running tours that finish at once: 4 on a route without checkpoints, 5 with no
+                // guards, 6 with no action left pending or missed.
+                h.Scalar("insert into gtObchuzka (Id_Trasa, Stav, Upozorneni, Zacatek) values (2, 3, @p0, @p1)", now.AddHours(-2), now.AddHours(-1));
+                h.Scalar("insert into gtObchuzka (Id_Trasa, Stav, Upozorneni, Zacatek) values (1, 3, @p0, @p1)", now.AddHours(-2), now.AddHours(-1));
+                h.Scalar("insert into gtObchuzka (Id_Trasa, Stav, Upozorneni, Zacatek) values (1, 3, @p0, @p1)", now.AddHours(-2), now.AddHours(-1));
+                h.Scalar("insert into gtAkce (Id_Obchuzka, Id_KontrolniBod, Stav, Typ) values (6, 1, 2, 3)");
                 h.Start();
                 Assert.True(h.WaitDevices());
 
-                Assert.True(Harness.Wait(() => h.Count("select count(*) from gtAkce where Id_Obchuzka = 3 and Typ = 3 and Stav = 1") == 2));
+                Assert.True(Harness.Wait(() => h.Count("select count(*) from gtAkce where Id_Obchuzka = 3 and Typ = 3 and Stav = 1") == 3));
+                Assert.True(Harness.Wait(() => h.Count("select count(*) from gtAkce where Id_Obchuzka > 3 and Typ = 4 and Stav = 2") == 3));
+                Assert.Equal(3, h.Count("select count(*) from gtObchuzka where IdObchuzka > 3 and Stav = 4"));
                 h.Devices.Command("card 1 3 1 00000000000000C1");
 
                 Assert.True(Harness.Wait(() => h.Count("select Stav from gtObchuzka where IdObchuzka = 3") == 5));
                 Assert.Equal(1, h.Count("select count(*) from gtAkce where Id_Obchuzka = 3 and Typ = 3 and Id_KontrolniBod = 1 and Stav = 2 and Id_Osoba = 1"));
                 Assert.Equal(1, h.Count("select count(*) from gtAkce where Id_Obchuzka = 3 and Typ = 3 and Id_KontrolniBod = 2 and Stav = 3"));
                 Assert.Equal(1, h.Count("select count(*) from gtAkce where Id_Obchuzka = 3 and Typ = 6 and Id_KontrolniBod = 2"));
+                Assert.True(Harness.Wait(() => h.Count("select count(*) from gtAkce where Id_Obchuzka = 3 and Id_KontrolniBod = 3 and MinCas is not null") == 1));
                 Assert.Equal(1, h.Count("select Stav from gtObchuzka where IdObchuzka = 1"));
                 Assert.Equal(1, h.Count("select count(*) from gtAkce where Id_Obchuzka = 1 and Typ = 1 and Stav = 2"));
                 Assert.Equal(2, h.Count("select Stav from gtObchuzka where IdObchuzka = 2"));
