@@ -164,6 +164,11 @@ namespace APS400.SBIInterface
                     _sbiConnection.Close();
                     _sbiConnection = null;
                 }
+                if (_apsConnection != null)
+                {
+                    _apsConnection.Close();
+                    _apsConnection = null;
+                }
                 
 
                 // Both flags are reset so that a later Open starts a fresh loop instead of one
@@ -227,10 +232,9 @@ namespace APS400.SBIInterface
                     {
                         if (_events.Count > 0)
                         {
-                            // The event is removed before it is sent; if the insert throws, the
-                            // catch block logs it and that event is not put back.
+                            // The event is removed only after the insert succeeded; if the insert
+                            // throws, it stays at the head and is sent again on the next pass.
                             e = _events[0];
-                            _events.RemoveAt(0);
                         }
                     }
                     if (e != null)
@@ -282,6 +286,11 @@ namespace APS400.SBIInterface
                         _insertEventSP.Parameters["@ExternalDateTF"].Value = e.EventDateTime;
 
                         _insertEventSP.ExecuteNonQuery();
+
+                        lock (_events)
+                        {
+                            _events.RemoveAt(0);
+                        }
                     }
                     
                     //checking oustanding requests
@@ -328,8 +337,16 @@ namespace APS400.SBIInterface
                 catch (System.Exception ex)
                 {
                     _logFile.Add(new APS400LogItem(EventLevel.Error, this, ex.Message));
-                    // Dropping both connection fields forces a full rebuild on the next pass; the
-                    // sleep below gives at least 100 ms between attempts.
+                    // Closing and dropping both connections forces a full rebuild on the next
+                    // pass; the sleep below gives at least 100 ms between attempts.
+                    if (_sbiConnection != null)
+                    {
+                        _sbiConnection.Close();
+                    }
+                    if (_apsConnection != null)
+                    {
+                        _apsConnection.Close();
+                    }
                     _sbiConnection = null;
                     _apsConnection = null;
                 }

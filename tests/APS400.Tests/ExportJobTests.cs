@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using Xunit;
 
@@ -32,6 +33,15 @@ namespace APS400.Tests
                 Assert.True(h.Received("RX addr=01 type=12 data=02000000000000"));
                 Assert.Equal(1, h.Count("select Stav from PozadavkyNaSpusteni"));
                 Assert.NotNull(h.Scalar("select DatumACasVykonani from PozadavkyNaSpusteni"));
+
+                // An event met while the databases are down is sent once they are back.
+                h.Sql.Stop();
+                h.Devices.Command("card 1 3 1 00000000001234AB");
+                Assert.True(h.WaitLog(";Error;APS400SBIInterface;"));
+                h.Sql.Start(h.SqlPort);
+                // The test's own pooled connections died with the stand-in.
+                SqlConnection.ClearAllPools();
+                Assert.True(Harness.Wait(() => Convert.ToInt32(Harness.Scalar(sbi, "select count(*) from SBIEvents")) == 2));
 
                 // Closed and opened again, the server still uploads on a request.
                 h.Server.Close();
