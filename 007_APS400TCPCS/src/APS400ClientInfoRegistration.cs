@@ -92,11 +92,11 @@ namespace APS400.TCPCS
                             if (EventsFilterDeviceID != 255)
                             {
                                 registered = EventsFilterDeviceID == command[15];
-                                if (registered == true)
-                                {
-                                    if (EventsFilterEventID != 255)
-                                        registered = EventsFilterEventID == command[17];
-                                }
+                            }
+                            if (registered == true)
+                            {
+                                if (EventsFilterEventID != 255)
+                                    registered = EventsFilterEventID == command[17];
                             }
                         }
                     }

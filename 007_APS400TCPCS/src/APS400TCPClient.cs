@@ -64,6 +64,8 @@ namespace APS400.TCPCS
             }
             catch
             {
+                // The worker is already running; with no device commands queued it exits at once.
+                _stop = true;
                 throw;
             }
         }
@@ -132,44 +134,62 @@ namespace APS400.TCPCS
         }
         public bool TimersRegistered(byte systemId)
         {
-            foreach (APS400ClientInfoRegistration r in _registrations)
-                if (r.Registration == APS400ClientInfoRegistration.RegistrationType.TimerStatus && r.SystemID == systemId)
-                    return true;
+            lock (_registrations)
+            {
+                foreach (APS400ClientInfoRegistration r in _registrations)
+                    if (r.Registration == APS400ClientInfoRegistration.RegistrationType.TimerStatus && r.SystemID == systemId)
+                        return true;
+            }
             return false;
         }
         public bool RegistersRegistered(byte systemId)
         {
-            foreach (APS400ClientInfoRegistration r in _registrations)
-                if (r.Registration == APS400ClientInfoRegistration.RegistrationType.RegisterStatus && r.SystemID == systemId)
-                    return true;
+            lock (_registrations)
+            {
+                foreach (APS400ClientInfoRegistration r in _registrations)
+                    if (r.Registration == APS400ClientInfoRegistration.RegistrationType.RegisterStatus && r.SystemID == systemId)
+                        return true;
+            }
             return false;
         }
         public bool GroupCountersLoRegistered(byte systemId)
         {
-            foreach (APS400ClientInfoRegistration r in _registrations)
-                if (r.Registration == APS400ClientInfoRegistration.RegistrationType.GroupCountersLo && r.SystemID == systemId)
-                    return true;
+            lock (_registrations)
+            {
+                foreach (APS400ClientInfoRegistration r in _registrations)
+                    if (r.Registration == APS400ClientInfoRegistration.RegistrationType.GroupCountersLo && r.SystemID == systemId)
+                        return true;
+            }
             return false;
         }
         public bool GroupCountersHiRegistered(byte systemId)
         {
-            foreach (APS400ClientInfoRegistration r in _registrations)
-                if (r.Registration == APS400ClientInfoRegistration.RegistrationType.GroupCountersHi && r.SystemID == systemId)
-                    return true;
+            lock (_registrations)
+            {
+                foreach (APS400ClientInfoRegistration r in _registrations)
+                    if (r.Registration == APS400ClientInfoRegistration.RegistrationType.GroupCountersHi && r.SystemID == systemId)
+                        return true;
+            }
             return false;
         }
         public bool UserCountersLoRegistered(byte systemId)
         {
-            foreach (APS400ClientInfoRegistration r in _registrations)
-                if (r.Registration == APS400ClientInfoRegistration.RegistrationType.UserCountersLo && r.SystemID == systemId)
-                    return true;
+            lock (_registrations)
+            {
+                foreach (APS400ClientInfoRegistration r in _registrations)
+                    if (r.Registration == APS400ClientInfoRegistration.RegistrationType.UserCountersLo && r.SystemID == systemId)
+                        return true;
+            }
             return false;
         }
         public bool UserCountersHiRegistered(byte systemId)
         {
-            foreach (APS400ClientInfoRegistration r in _registrations)
-                if (r.Registration == APS400ClientInfoRegistration.RegistrationType.UserCountersHi && r.SystemID == systemId)
-                    return true;
+            lock (_registrations)
+            {
+                foreach (APS400ClientInfoRegistration r in _registrations)
+                    if (r.Registration == APS400ClientInfoRegistration.RegistrationType.UserCountersHi && r.SystemID == systemId)
+                        return true;
+            }
             return false;
         }
         /// <summary>
@@ -419,10 +439,10 @@ namespace APS400.TCPCS
                                                     break;
                                                 }
                                                 // Other control codes use byte 1 as the registration
-                                                // type and byte 2 as the system. With only two bytes
-                                                // the index throws, and the catch below clears all
-                                                // buffered data.
-                                                AddRegistration(new APS400ClientInfoRegistration(tcpCommand[2], (APS400ClientInfoRegistration.RegistrationType)tcpCommand[1]));
+                                                // type and byte 2 as the system. A line with only two
+                                                // bytes is ignored.
+                                                if (tcpCommand.Length > 2)
+                                                    AddRegistration(new APS400ClientInfoRegistration(tcpCommand[2], (APS400ClientInfoRegistration.RegistrationType)tcpCommand[1]));
                                                 break;
                                             }
                                             else // data to device

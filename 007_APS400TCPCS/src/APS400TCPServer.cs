@@ -254,12 +254,16 @@ namespace APS400.TCPCS
                     Access a = _accessTable.GetEntry(((IPEndPoint)(socket.RemoteEndPoint)).Address);
                     if (a.Enabled == true)
                     {
-                        _clients.Add(new APS400TCPClient(this, _logFile, socket, a));
+                        lock (_clients)
+                        {
+                            _clients.Add(new APS400TCPClient(this, _logFile, socket, a));
+                        }
                     }
                     else
                     {
                         _logFile.Add(new APS400LogItem(EventLevel.Warning, this, string.Format("Client {0} - rejected", socket.RemoteEndPoint.ToString())));
                         socket.Disconnect(true);
+                        socket.Close();
                     }
                     // This counts rejected callers as well as admitted ones, and is reset to zero
                     // on each Open.
@@ -291,10 +295,13 @@ namespace APS400.TCPCS
                 }
             }
             // _clients is set to null afterwards, so methods that walk it must not run after
-            // Close; AddStatusData is the only one that checks for null.
-            for(int i=0; i<_clients.Count; i++)
+            // Close; AddStatusData and Close itself are the only ones that check for null.
+            if (_clients != null)
             {
-                _clients[i].Close();
+                for(int i=0; i<_clients.Count; i++)
+                {
+                    _clients[i].Close();
+                }
             }
             _clients = null;
             if(_listeners != null)
@@ -346,9 +353,12 @@ namespace APS400.TCPCS
         public void AddEvent(Event e)
         {
             // Each client gets its own result from e.ToCommandForTCPClient(), one call per client.
-            foreach(APS400TCPClient c in _clients)
+            lock (_clients)
             {
-                c.AddCommandToClient(e.ToCommandForTCPClient());
+                foreach(APS400TCPClient c in _clients)
+                {
+                    c.AddCommandToClient(e.ToCommandForTCPClient());
+                }
             }
         }
         /// <summary>
@@ -358,9 +368,12 @@ namespace APS400.TCPCS
         {
             if (_clients != null)
             {
-                foreach (APS400TCPClient c in _clients)
+                lock (_clients)
                 {
-                    c.AddCommandToClient(cmd);
+                    foreach (APS400TCPClient c in _clients)
+                    {
+                        c.AddCommandToClient(cmd);
+                    }
                 }
             }
         }
@@ -370,66 +383,84 @@ namespace APS400.TCPCS
         /// </summary>
         public bool TimersRegistered(byte systemId)
         {
-            foreach (APS400TCPClient c in _clients)
+            lock (_clients)
             {
-                if (c.TimersRegistered(systemId))
+                foreach (APS400TCPClient c in _clients)
                 {
-                    return true;
+                    if (c.TimersRegistered(systemId))
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
         }
         public bool RegistersRegistered(byte systemId)
         {
-            foreach (APS400TCPClient c in _clients)
+            lock (_clients)
             {
-                if (c.RegistersRegistered(systemId))
+                foreach (APS400TCPClient c in _clients)
                 {
-                    return true;
+                    if (c.RegistersRegistered(systemId))
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
         }
         public bool GroupCountersLoRegistered(byte systemId)
         {
-            foreach (APS400TCPClient c in _clients)
+            lock (_clients)
             {
-                if (c.GroupCountersLoRegistered(systemId))
+                foreach (APS400TCPClient c in _clients)
                 {
-                    return true;
+                    if (c.GroupCountersLoRegistered(systemId))
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
         }
         public bool GroupCountersHiRegistered(byte systemId)
         {
-            foreach (APS400TCPClient c in _clients)
+            lock (_clients)
             {
-                if (c.GroupCountersHiRegistered(systemId))
+                foreach (APS400TCPClient c in _clients)
                 {
-                    return true;
+                    if (c.GroupCountersHiRegistered(systemId))
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
         }
         public bool UserCountersLoRegistered(byte systemId)
         {
-            foreach (APS400TCPClient c in _clients)
+            lock (_clients)
             {
-                if (c.UserCountersLoRegistered(systemId))
+                foreach (APS400TCPClient c in _clients)
                 {
-                    return true;
+                    if (c.UserCountersLoRegistered(systemId))
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
         }
         public bool UserCountersHiRegistered(byte systemId)
         {
-            foreach (APS400TCPClient c in _clients)
+            lock (_clients)
             {
-                if (c.UserCountersHiRegistered(systemId))
+                foreach (APS400TCPClient c in _clients)
                 {
-                    return true;
+                    if (c.UserCountersHiRegistered(systemId))
+                    {
+                        return true;
+                    }
                 }
             }
             return false;

@@ -80,6 +80,14 @@ namespace APS400.Tests
                     Assert.Equal("00040002" + "000000000000BBBB" + "0000", client.Next(l => l.StartsWith("0101")).Substring(28));
                     Assert.False(client.Lines.Exists(l => l.Contains("000000000000AAAA")));
 
+                    // Filtered events: system 1, any reader, event 2; reader 3's event 1 is not sent.
+                    client.Send("000201FF02");
+                    Assert.True(h.WaitLog("registration added \"FilteredEvents (SystemID = 0x01, ModuleID = 0xFF, EventID = 0x02)\""));
+                    h.Devices.Command("card 1 3 1 000000000000CCCC");
+                    h.Devices.Command("card 1 3 2 000000000000DDDD");
+                    Assert.Equal("00030002" + "000000000000DDDD" + "0000", client.Next(l => l.StartsWith("0101")).Substring(28));
+                    Assert.False(client.Lines.Exists(l => l.Contains("000000000000CCCC")));
+
                     // Commands: to a controller by its address, to an APSmini Plus reader as 00 BB.
                     client.Send("0146030201");
                     Assert.True(h.Received("RX addr=01 type=46 data=030201"));
