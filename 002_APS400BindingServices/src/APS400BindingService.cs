@@ -82,7 +82,10 @@ public class APS400BindingService
 				{
 				// A rule that fails to parse is logged and dropped; the other rules still load.
 				APS400BindingRule xRule = new APS400BindingRule( xSubNode );
+				lock( _bindingRules )
+				{
 				_bindingRules.Add( xRule );
+				}
 				}
 				catch(Exception e)
 				{
