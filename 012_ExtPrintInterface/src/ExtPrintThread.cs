@@ -128,8 +128,18 @@ namespace ExtPrintInterface
                         // decides priority.
                         foreach (IPrintService printService in _printServices)
                         {
-                            PrintCommands printCommands = printService.PrintRequest((int)request.SiteId, (int)request.ModuleId,
-                                request.CardString, (int)request.KeyCode, request.DateTime);
+                            // A plug-in that throws is logged and counts as not answering, so the
+                            // next plug-in is still asked.
+                            PrintCommands printCommands = null;
+                            try
+                            {
+                                printCommands = printService.PrintRequest((int)request.SiteId, (int)request.ModuleId,
+                                    request.CardString, (int)request.KeyCode, request.DateTime);
+                            }
+                            catch (Exception ex)
+                            {
+                                _logFile.Add(new APS400LogItem(EventLevel.Error, this, ex.Message));
+                            }
 
                             if (printCommands != null && printCommands.Commands.Count > 0)
                             {
@@ -141,7 +151,7 @@ namespace ExtPrintInterface
                 }
                 catch (Exception ex)
                 {
-                    // If any plug-in throws, the request is dropped without calling PrintResult,
+                    // If anything else throws, the request is dropped without calling PrintResult,
                     // so the requesting device never gets an answer for it.
                     request = null;
                     _logFile.Add(new APS400LogItem(EventLevel.Error, this, ex.Message));
