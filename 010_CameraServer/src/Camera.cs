@@ -216,6 +216,7 @@ namespace CameraServer
             {
                 if (value != ContinuousShooting)
                 {
+                    _changed = true;
                     if (value) _flags &= (~0x02);
                     else _flags |= 0x02;
                 }
@@ -333,11 +334,17 @@ namespace CameraServer
                 // and logs it.
                 WebResponse response = request.GetResponse();
                 Stream stream = response.GetResponseStream();
-                stream.ReadTimeout = _requestTimeout;
-                stream.WriteTimeout = _requestTimeout;
-                image = new Bitmap(stream);
-                response.Close();
-                stream.Close();
+                try
+                {
+                    stream.ReadTimeout = _requestTimeout;
+                    stream.WriteTimeout = _requestTimeout;
+                    image = new Bitmap(stream);
+                }
+                finally
+                {
+                    response.Close();
+                    stream.Close();
+                }
             }
             catch
             {

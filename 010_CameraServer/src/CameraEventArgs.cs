@@ -133,6 +133,7 @@ namespace CameraServer
                 // used, so it is not closed here.
                 MemoryStream ms = new MemoryStream(_bitmapData.Length);
                 ms.Write(_bitmapData, 0, _bitmapData.Length);
+                ms.Position = 0;
                 _bitmap = new Bitmap(ms);
             }
         }

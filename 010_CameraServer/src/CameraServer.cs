@@ -143,6 +143,7 @@ namespace CameraServer
             }
             catch (Exception ex)
             {
+                conn.Close();
                 _logFile.Add(new APS400LogItem(EventLevel.Error, this, ex.Message));
             }
         }
@@ -173,6 +174,7 @@ namespace CameraServer
             }
             catch (Exception ex)
             {
+                conn.Close();
                 _logFile.Add(new APS400LogItem(EventLevel.Error, this, ex.Message));
             }
         }

@@ -218,6 +218,7 @@ namespace CameraServer
                         {
                             ir = req;
                             _requests.Remove(req);
+                            i--;
                             if (ir != null)
                             {
                                 try
@@ -279,7 +280,6 @@ namespace CameraServer
                                         {
                                             _logFile.Add(new APS400LogItem(EventLevel.Error, this, "Request timed out - " + _camera.ToString() + ": " + ir.ToString()));
                                             _requests.Remove(ir);
-                                            i--;
                                         }
                                         else {
                                             // The fetch happens while the request lock is held, so
