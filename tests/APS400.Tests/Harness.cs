@@ -40,7 +40,7 @@ namespace APS400.Tests
         {
             Config.Load(Path.Combine(Root, "008_APS400nServerNetApplication", "APS400Server.config"));
             Dictionary<string, string> schemas = new Dictionary<string, string>();
-            schemas["APS400nAdministrator"] = Path.Combine(Root, "003_APS400DatabaseInterface", "sql", "APS400nAdministrator.sql");
+            schemas["APS400nAdministrator"] = Path.Combine(Root, "APS400.DatabaseInterface", "sql", "APS400nAdministrator.sql");
             schemas["SBI"] = Path.Combine(Root, "stubs", "SqlServer", "schemas", "SBI.sql");
             schemas["PWK2"] = Path.Combine(Root, "stubs", "SqlServer", "schemas", "PWK2.sql");
             Sql = new SqlServerStandIn.SqlServer(NewTempFolder(), schemas);
