@@ -38,7 +38,7 @@ namespace APS400.Tests
         /// </summary>
         public Harness(int protocolType = 2)
         {
-            Config.Load(Path.Combine(Root, "008_APS400nServerNetApplication", "APS400Server.config"));
+            Config.Load(Path.Combine(Root, "APS400nServer.Net.Application", "APS400Server.config"));
             Dictionary<string, string> schemas = new Dictionary<string, string>();
             schemas["APS400nAdministrator"] = Path.Combine(Root, "APS400.DatabaseInterface", "sql", "APS400nAdministrator.sql");
             schemas["SBI"] = Path.Combine(Root, "stubs", "SqlServer", "schemas", "SBI.sql");
