@@ -130,15 +130,15 @@ namespace APS400.BaseTypes
 
         public virtual XmlElement SaveCfg(XmlDocument doc)
         {
-            XmlElement nodeDevice = doc.CreateElement(_nodeName);
-            nodeDevice.SetAttribute("ClassLibraryFileName", _classLibraryFileName);
-            nodeDevice.SetAttribute("ClassName", _className);
-            nodeDevice.SetAttribute("ServiceModeEnabled", _serviceModeEnabled.ToString());
+            XmlElement root = doc.CreateElement(_nodeName);
+            root.SetAttribute("ClassLibraryFileName", _classLibraryFileName);
+            root.SetAttribute("ClassName", _className);
+            root.SetAttribute("ServiceModeEnabled", _serviceModeEnabled.ToString());
             // The stored value may be outside 1 to 3, for example the default 10.
-            nodeDevice.SetAttribute("ServiceModeResponse", _serviceModeResponse.ToString());
+            root.SetAttribute("ServiceModeResponse", _serviceModeResponse.ToString());
             Changed = false;
 
-            return nodeDevice;
+            return root;
         }
 
         #endregion

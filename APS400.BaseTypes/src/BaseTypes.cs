@@ -18,16 +18,16 @@ namespace APS400.BaseTypes
 			byte[] cardBytes = new byte[8];
 			int parseCounter = 0;
 			int byteCounter = 7;
-			string hlp = "";
+			string hexDigits = "";
 			for (int i = cardCodeString.Length - 1; i >= 0; i--)
 			{
 				parseCounter++;
-				hlp = cardCodeString[i] + hlp;
+				hexDigits = cardCodeString[i] + hexDigits;
 				parseCounter = parseCounter % 2;
 				if (parseCounter == 0 || i == 0)
 				{
-					cardBytes[7 - byteCounter] = Byte.Parse(hlp, NumberStyles.HexNumber);
-					hlp = "";
+					cardBytes[7 - byteCounter] = Byte.Parse(hexDigits, NumberStyles.HexNumber);
+					hexDigits = "";
 					byteCounter--;
 				}
 			}
@@ -497,12 +497,12 @@ namespace APS400.BaseTypes
 					// Entries may be separated by ',' or ';'. Codes outside the accepted list, or
 					// values that do not parse as a byte, are dropped silently.
 					string[] parts = n.Attributes["Polling"].Value.Split(",;".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-					byte u;
-					foreach (string s in parts)
+					byte code;
+					foreach (string part in parts)
 					{
-						u = 0;
-						if (Byte.TryParse(s, out u))
-							switch (u)
+						code = 0;
+						if (Byte.TryParse(part, out code))
+							switch (code)
 							{
 								case 1:
 								case 113:
@@ -516,7 +516,7 @@ namespace APS400.BaseTypes
 									// Codes are appended to the existing list without removing
 									// duplicates, so loading into the same instance twice repeats
 									// entries.
-									Polling.Add(u);
+									Polling.Add(code);
 									break;
 							}
 					}
@@ -537,14 +537,14 @@ namespace APS400.BaseTypes
 			// An empty list writes no attribute, which loads back as an empty list.
 			if (Polling.Count > 0)
 			{
-				String s = String.Empty;
+				String pollingCodes = String.Empty;
 				for (Int32 i = 0; i < Polling.Count; i++)
 				{
-					s += Polling[i].ToString();
+					pollingCodes += Polling[i].ToString();
 					if (i < Polling.Count - 1)
-						s += ",";
+						pollingCodes += ",";
 				}
-				root.SetAttribute("Polling", s);
+				root.SetAttribute("Polling", pollingCodes);
 			}
 			root.SetAttribute("Bypass", _bypass.ToString());
 			root.SetAttribute("BallanceCommLoad", _ballanceCommLoad.ToString());

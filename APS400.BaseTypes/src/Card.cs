@@ -17,7 +17,7 @@ namespace APS400.BaseTypes
         private byte _byte1;
         private byte _byte2;
         /// <summary>
-        /// For example 0x82 combines the 0x80 and 0x02 marks described above.
+        /// For example 0x82 combines the 0x80 and 0x02 marks described at Flags.
         /// </summary>
         private byte _flags;
 

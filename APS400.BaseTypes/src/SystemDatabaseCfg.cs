@@ -194,13 +194,13 @@ namespace APS400.BaseTypes
         /// </remarks>
         public virtual XmlElement SaveCfg(XmlDocument doc)
         {
-            XmlElement nodeDevice = doc.CreateElement(_nodeName);
+            XmlElement root = doc.CreateElement(_nodeName);
             // The settings are stored only as the built connection string, which LoadCfg parses
             // back.
-            nodeDevice.SetAttribute("ConnectionString", ConnectionString);
+            root.SetAttribute("ConnectionString", ConnectionString);
             Changed = false;
 
-            return nodeDevice;
+            return root;
         }
 
         /// <summary>
