@@ -175,12 +175,12 @@ namespace APS400.LogFile
                         if (Directory.Exists(_logPath) == false)
                             Directory.CreateDirectory(_logPath);
 
-                        DateTime d = DateTime.Now;
+                        DateTime now = DateTime.Now;
                         // The file name is the prefix, then the year, month and day as yyyyMMdd,
                         // then ".log". The date comes from the time of writing, not from the
                         // entry, so an entry queued just before midnight can land in the next
                         // day's file.
-                        sw = new StreamWriter(_logPath + "\\" + string.Format("{3}{0}{1}{2}.log", d.Year.ToString("0000"), d.Month.ToString("00"), d.Day.ToString("00"), _fileNamePrefix), true);
+                        sw = new StreamWriter(_logPath + "\\" + string.Format("{3}{0}{1}{2}.log", now.Year.ToString("0000"), now.Month.ToString("00"), now.Day.ToString("00"), _fileNamePrefix), true);
 
                         sw.WriteLine(itm.ToString());
                         _logItems.Remove(itm);
@@ -221,8 +221,8 @@ namespace APS400.LogFile
                     _nextDeleteFileTime = DateTime.Now.AddMinutes(1);
                     try
                     {
-                        string[] s = Directory.GetFiles(_logPath, _fileNamePrefix + "*.log");
-                        foreach (string file in s)
+                        string[] files = Directory.GetFiles(_logPath, _fileNamePrefix + "*.log");
+                        foreach (string file in files)
                         {
                             TimeSpan ts = DateTime.Now.Subtract(File.GetLastWriteTime(file));
                             // Days counts whole days only, so with DeleteFiles at 7 a file must be
