@@ -33,7 +33,7 @@ namespace APS400.TCPCS
         private List<byte[]> _commandsToDevices = new List<byte[]>();
         private List<byte[]> _commandsToClients = new List<byte[]>();
         private List<APS400ClientInfoRegistration> _registrations = new List<APS400ClientInfoRegistration>();
-        private ulong counter = 0;
+        private ulong _commandsReceived = 0;
         private bool _stopping;
 
         private bool _logClientCommunication;
@@ -43,7 +43,7 @@ namespace APS400.TCPCS
         {
             try
             {
-                counter = 0;
+                _commandsReceived = 0;
                 _server = server;
                 _logFile = logFile;
 
@@ -212,7 +212,7 @@ namespace APS400.TCPCS
                 }
                 if (toHandle != null)
                 {
-                    counter++;
+                    _commandsReceived++;
                     // User event codes 60 to 67 are logged as events 1 to 8 (code - 59), and codes
                     // 161 to 216 as events 9 to 64 (code - 152). Example: 60 logs event 1, 161
                     // logs event 9.
@@ -246,11 +246,11 @@ namespace APS400.TCPCS
                             }
                             if (okToLog)
                             {
-                                string c = string.Empty;
+                                string hex = string.Empty;
                                 for (int i = 0; i < toHandle.Length; i++)
-                                    c += toHandle[i].ToString("X2");
-                                string s = string.Format("Client {0} - data received: {1}", _socket.RemoteEndPoint.ToString(), c);
-                                _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, s));
+                                    hex += toHandle[i].ToString("X2");
+                                string message = string.Format("Client {0} - data received: {1}", _socket.RemoteEndPoint.ToString(), hex);
+                                _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, message));
                             }
                         }
                     }
@@ -269,21 +269,21 @@ namespace APS400.TCPCS
                 {
                     // Each byte becomes two uppercase hex characters, and the extra pair holds CR
                     // LF. Example: {0x01, 0xAB} becomes "01AB\r\n", 6 bytes.
-                    byte[] s = new byte[(toHandle.Length+1) * 2];
+                    byte[] line = new byte[(toHandle.Length+1) * 2];
                     for (int i = 0; i < toHandle.Length; i++)
                     {
-                        s[i * 2] = (byte)toHandle[i].ToString("X2")[0];
-                        s[i * 2 + 1] = (byte)toHandle[i].ToString("X2")[1];
+                        line[i * 2] = (byte)toHandle[i].ToString("X2")[0];
+                        line[i * 2 + 1] = (byte)toHandle[i].ToString("X2")[1];
                     }
-                    s[s.Length - 2] = 0x0d;
-                    s[s.Length - 1] = 0x0a;
+                    line[line.Length - 2] = 0x0d;
+                    line[line.Length - 1] = 0x0a;
 
                     // Once stopping, client messages are still dequeued but not sent.
                     if (!_stop)
                     {
                         try
                         {
-                            _socket.Send(s);
+                            _socket.Send(line);
 
                             // log..
                             if (_logClientCommunication)
@@ -298,11 +298,11 @@ namespace APS400.TCPCS
                                     }
                                     if (okToLog)
                                     {
-                                        string c = string.Empty;
+                                        string hex = string.Empty;
                                         for (int i = 0; i < toHandle.Length; i++)
-                                            c += toHandle[i].ToString("X2");
-                                        string ss = string.Format("Client {0} - data sent: {1}", _socket.RemoteEndPoint.ToString(), c);
-                                        _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, ss));
+                                            hex += toHandle[i].ToString("X2");
+                                        string message = string.Format("Client {0} - data sent: {1}", _socket.RemoteEndPoint.ToString(), hex);
+                                        _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, message));
                                     }
                                 }
                             }
@@ -350,8 +350,8 @@ namespace APS400.TCPCS
                 }
             }
             if (_commandsToDevices.Count > 0)
-                _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Warning, this, string.Format("Client {0} - closed, commands received = {2}, remaining commands = {1}", _socketDescription, _commandsToDevices.Count.ToString(), counter.ToString())));
-            else _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, string.Format("Client {0} - closed, commands received = {1}", _socketDescription, counter.ToString())));
+                _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Warning, this, string.Format("Client {0} - closed, commands received = {2}, remaining commands = {1}", _socketDescription, _commandsToDevices.Count.ToString(), _commandsReceived.ToString())));
+            else _logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, string.Format("Client {0} - closed, commands received = {1}", _socketDescription, _commandsReceived.ToString())));
         }
         /// <summary>
         /// Appends received bytes to _rxBytes and extracts every complete CR LF line. A line is hex
@@ -362,13 +362,13 @@ namespace APS400.TCPCS
             if (!_stopping)
             {
                 bool registerReceiveNext = true;
-                Socket s = null;
+                Socket socket = null;
                 try
                 {
-                    s = (Socket)asyncResult.AsyncState;
-                    if (s.Connected)
+                    socket = (Socket)asyncResult.AsyncState;
+                    if (socket.Connected)
                     {
-                        int bytesRead = s.EndReceive(asyncResult);
+                        int bytesRead = socket.EndReceive(asyncResult);
                         if (bytesRead > 0)
                         {
                             byte[] newBytes = new byte[_rxBytes.Length + bytesRead];
@@ -378,19 +378,19 @@ namespace APS400.TCPCS
                             for (i = _rxBytes.Length; i < _rxBytes.Length + bytesRead; i++)
                                 newBytes[i] = _buf[i - _rxBytes.Length];
                             _rxBytes = newBytes;
-                            bool exit = false;
+                            bool lineFound = false;
                             bool parsingError = false;
                             // After each extracted line the inner loop breaks and scanning
                             // restarts from the start. This repeats until no terminator remains.
                             do
                             {
                                 parsingError = false;
-                                exit = false;
+                                lineFound = false;
                                 for (int c = 0; c < _rxBytes.Length - 1; c++)
                                 {
                                     if (_rxBytes[c] == 0x0d && _rxBytes[c + 1] == 0x0a) // command discovered
                                     {
-                                        exit = true;
+                                        lineFound = true;
                                         byte[] command = new byte[c];
                                         for (int n = 0; n < command.Length; n++)
                                             command[n] = _rxBytes[n];
@@ -464,7 +464,7 @@ namespace APS400.TCPCS
                                         break;
                                     }
                                 }
-                            } while (exit == true);
+                            } while (lineFound == true);
                             // Once more than one receive buffer has piled up without a terminator,
                             // the data is discarded.
                             if (_rxBytes.Length > _buf.Length) // no command terminator within a full receive buffer
@@ -498,10 +498,10 @@ namespace APS400.TCPCS
                     // The next receive is started unless the peer has disconnected.
                     if (registerReceiveNext)
                     {
-                        if (s != null)
+                        if (socket != null)
                         {
-                            if (s.Connected)
-                                s.BeginReceive(_buf, 0, _buf.Length, SocketFlags.None, new AsyncCallback(ReadCallBack), s);
+                            if (socket.Connected)
+                                socket.BeginReceive(_buf, 0, _buf.Length, SocketFlags.None, new AsyncCallback(ReadCallBack), socket);
                         }
                     }
                 }

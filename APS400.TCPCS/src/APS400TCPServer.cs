@@ -193,7 +193,7 @@ namespace APS400.TCPCS
             while (_thread.IsAlive)
             {
                 //Process clients to close
-                APS400TCPClient cc = null;
+                APS400TCPClient clientToClose = null;
                 // Only one queued client is taken per pass and the lock is released before
                 // _clients is locked, so the two locks are never held together here. With a 2 ms
                 // sleep per pass, ten queued clients take at least about 20 ms to close.
@@ -201,20 +201,20 @@ namespace APS400.TCPCS
                 {
                     if (_clientsToClose.Count > 0)
                     {
-                        cc = _clientsToClose[0];
+                        clientToClose = _clientsToClose[0];
                         _clientsToClose.RemoveAt(0);
                     }
                 }
-                if (cc != null)
+                if (clientToClose != null)
                 {
                     lock (_clients)
                     {
                         // A client queued twice, or already removed, is skipped, so Close is
                         // called on it only once from here.
-                        if (_clients.Contains(cc))
+                        if (_clients.Contains(clientToClose))
                         {
-                            _clients.Remove(cc);
-                            cc.Close();
+                            _clients.Remove(clientToClose);
+                            clientToClose.Close();
                         }
                     }
                 }
