@@ -468,13 +468,13 @@ namespace APS400.DatabaseInterface
 						now.Month.ToString("00"),
 						now.Day.ToString("00"));
 					
-					StreamWriter _sw = new StreamWriter(fileName, true, System.Text.UnicodeEncoding.Unicode, 8192);
+					StreamWriter writer = new StreamWriter(fileName, true, System.Text.UnicodeEncoding.Unicode, 8192);
 
 					while (_events.Count > 0)
 					{
 						if (_events[0] != null)
 						{
-							_sw.WriteLine(_events[0].ToString());
+							writer.WriteLine(_events[0].ToString());
 						}
 						else
 						{
@@ -484,7 +484,7 @@ namespace APS400.DatabaseInterface
 						_events.RemoveAt(0);
 					}
 
-					_sw.Close();
+					writer.Close();
 				}
 			}
 			catch (Exception e)
@@ -568,7 +568,7 @@ namespace APS400.DatabaseInterface
 		/// Computes Easter Sunday with the Gregorian formula, then returns the following day, which
 		/// is the date sent as a holiday. Example: 2024 gives 31 March, returned as 1 April.
 		/// </summary>
-		public static DateTime Easter(int year)
+		public static DateTime EasterMonday(int year)
 		{
 			int g = year % 19;
 			int c = year / 100;
@@ -989,7 +989,7 @@ namespace APS400.DatabaseInterface
 
 			command.Parameters.Clear();
 
-			bool smartCardsUpload = false;
+			bool cardBytesUpload = false;
 
 			if (version > 30)
 			{
@@ -998,13 +998,13 @@ namespace APS400.DatabaseInterface
 				r = command.ExecuteReader();
 				if (r.Read())
 				{
-					smartCardsUpload = (r.GetInt32(0) == 1);
+					cardBytesUpload = (r.GetInt32(0) == 1);
 				}
 
 				r.Close();
 			}
 
-			if (smartCardsUpload)
+			if (cardBytesUpload)
 			{
 				command.CommandText = " " +
 					"declare @PouzivatExpiraci int " +
@@ -1096,8 +1096,8 @@ namespace APS400.DatabaseInterface
 					c.CardsCount++;
 
 					string pin = r.GetString(3);
-					int pin2 = 0;
-					Int32.TryParse(pin, out pin2);
+					int pinValue = 0;
+					Int32.TryParse(pin, out pinValue);
 
 					byte[] cardCode = ParseCode(card);
 
@@ -1105,16 +1105,16 @@ namespace APS400.DatabaseInterface
 					{
 						// PIN goes as two bytes, low byte first; a non-numeric PIN becomes 0 and
 						// values above 65535 are truncated.
-						byte[] cmd = { systemID, 0x7E, cardCode[0], cardCode[1], cardCode[2], cardCode[3], cardCode[4], cardCode[5], cardCode[6], cardCode[7], group, (byte)(pin2 & 0xFF), (byte)((pin2 >> 8) & 0xFF) };
+						byte[] cmd = { systemID, 0x7E, cardCode[0], cardCode[1], cardCode[2], cardCode[3], cardCode[4], cardCode[5], cardCode[6], cardCode[7], group, (byte)(pinValue & 0xFF), (byte)((pinValue >> 8) & 0xFF) };
 						buffer.Add(cmd);
 
-						if (smartCardsUpload)
+						if (cardBytesUpload)
 						{
-							int rByte1 = r.GetInt32(4);
-							int rByte2 = r.GetInt32(5);
+							int cardByte1 = r.GetInt32(4);
+							int cardByte2 = r.GetInt32(5);
 
 
-							buffer.Add(new byte[] { systemID, 0x86, cardCode[0], cardCode[1], cardCode[2], cardCode[3], cardCode[4], cardCode[5], cardCode[6], cardCode[7], 0xFF, (byte)rByte1, 0xFF, (byte)rByte2, 0x00, 0x00 });
+							buffer.Add(new byte[] { systemID, 0x86, cardCode[0], cardCode[1], cardCode[2], cardCode[3], cardCode[4], cardCode[5], cardCode[6], cardCode[7], 0xFF, (byte)cardByte1, 0xFF, (byte)cardByte2, 0x00, 0x00 });
 						}
 					}
 					else if (c.Flags == 1)
@@ -1147,8 +1147,8 @@ namespace APS400.DatabaseInterface
 									}
 
 									cmd[13] = (byte)accessData;
-									cmd[14] = (byte)(pin2 & 0xFF);
-									cmd[15] = (byte)((pin2 >> 8) & 0xFF);
+									cmd[14] = (byte)(pinValue & 0xFF);
+									cmd[15] = (byte)((pinValue >> 8) & 0xFF);
 
 									if (OnCommand != null)
 									{
@@ -1586,10 +1586,10 @@ namespace APS400.DatabaseInterface
 
 				DateTime date = DateTime.Now;
 
-				DateTime easter = Easter(date.Year);
+				DateTime easterMonday = EasterMonday(date.Year);
 
-				byte day = (byte)easter.Day;
-				byte month = (byte)easter.Month;
+				byte day = (byte)easterMonday.Day;
+				byte month = (byte)easterMonday.Month;
 
 				foreach (Counter c in counters)
 				{
@@ -1727,7 +1727,7 @@ namespace APS400.DatabaseInterface
 										byte[] cmd = new byte[70];
 										cmd[0] = 0x00;
 										cmd[1] = 0xBB;
-										cmd[2] = (byte)c.SystemID;
+										cmd[2] = c.SystemID;
 										cmd[3] = (byte)hwAddress;
 										cmd[4] = 0x07;
 										cmd[5] = number;
@@ -1794,7 +1794,7 @@ namespace APS400.DatabaseInterface
 										byte[] cmd = new byte[70];
 										cmd[0] = 0x00;
 										cmd[1] = 0xBB;
-										cmd[2] = (byte)c.SystemID;
+										cmd[2] = c.SystemID;
 										cmd[3] = (byte)hwAddress;
 										cmd[4] = 0x07;
 										cmd[5] = n;
@@ -1816,13 +1816,13 @@ namespace APS400.DatabaseInterface
 				}
 
 
-				int cardBytesUploadMethod = 0;
+				int smartCardsUpload = 0;
 
 				command.CommandText = "select Hodnota from Promenne where Nazev = 'SmartCardsUpload'";
 				r = command.ExecuteReader();
 				if (r.Read())
 				{
-					cardBytesUploadMethod = r.GetInt32(0);
+					smartCardsUpload = r.GetInt32(0);
 				}
 
 				r.Close();
@@ -1846,7 +1846,7 @@ namespace APS400.DatabaseInterface
 
 				// Smart method: the controller receives 0x7F before and 0x80 after the card list;
 				// otherwise cards go with a running index and 0x12/0x13 close the list.
-				if ((cardBytesUploadMethod & 0x01) == 0x01 || cardBytesUpload)
+				if ((smartCardsUpload & 0x01) == 0x01 || cardBytesUpload)
 				{
 					foreach (Counter c in counters)
 					{
@@ -1954,8 +1954,8 @@ namespace APS400.DatabaseInterface
 					byte group = (byte)(r.GetInt32(1) - 1);					
 
 					string pin = r.GetString(3);
-					int pin2 = 0;
-					Int32.TryParse(pin, out pin2);
+					int pinValue = 0;
+					Int32.TryParse(pin, out pinValue);
 
 					byte[] cardCode = ParseCode(card);
 
@@ -1965,9 +1965,9 @@ namespace APS400.DatabaseInterface
 						{
 							byte[] cmd;
 
-							if ((cardBytesUploadMethod & 0x01) == 0x01 || cardBytesUpload)
+							if ((smartCardsUpload & 0x01) == 0x01 || cardBytesUpload)
 							{
-								cmd = new byte[] { c.SystemID, 0x7E, cardCode[0], cardCode[1], cardCode[2], cardCode[3], cardCode[4], cardCode[5], cardCode[6], cardCode[7], group, (byte)(pin2 & 0xFF), (byte)((pin2 >> 8) & 0xFF) };
+								cmd = new byte[] { c.SystemID, 0x7E, cardCode[0], cardCode[1], cardCode[2], cardCode[3], cardCode[4], cardCode[5], cardCode[6], cardCode[7], group, (byte)(pinValue & 0xFF), (byte)((pinValue >> 8) & 0xFF) };
 							}
 							else
 							{
@@ -1987,8 +1987,8 @@ namespace APS400.DatabaseInterface
 								cmd[11] = cardCode[7];
 
 								cmd[12] = group;
-								cmd[14] = (byte)(pin2 & 0xFF);
-								cmd[15] = (byte)((pin2 >> 8) & 0xFF);
+								cmd[14] = (byte)(pinValue & 0xFF);
+								cmd[15] = (byte)((pinValue >> 8) & 0xFF);
 							}
 
 							
@@ -1998,11 +1998,11 @@ namespace APS400.DatabaseInterface
 
 								if (cardBytesUpload)
 								{
-									int rByte1 = r.GetInt32(4);
-									int rByte2 = r.GetInt32(5);
+									int cardByte1 = r.GetInt32(4);
+									int cardByte2 = r.GetInt32(5);
 
 
-									OnCommand(this, new byte[] { systemId, 0x86, cardCode[0], cardCode[1], cardCode[2], cardCode[3], cardCode[4], cardCode[5], cardCode[6], cardCode[7], 0xFF, (byte)rByte1, 0xFF, (byte)rByte2, 0x00, 0x00 });
+									OnCommand(this, new byte[] { systemId, 0x86, cardCode[0], cardCode[1], cardCode[2], cardCode[3], cardCode[4], cardCode[5], cardCode[6], cardCode[7], 0xFF, (byte)cardByte1, 0xFF, (byte)cardByte2, 0x00, 0x00 });
 								}
 							}
 						}
@@ -2015,16 +2015,16 @@ namespace APS400.DatabaseInterface
 							{
 								if (bookingUpload == false || c.SharedItemId[hwAddress - 1] != 0)
 								{
-									UInt64 intCardCode = 0;
+									UInt64 cardCodeValue = 0;
 									bool uploadedCard = false;
 
-									if (UInt64.TryParse(card, NumberStyles.HexNumber, null, out intCardCode))
+									if (UInt64.TryParse(card, NumberStyles.HexNumber, null, out cardCodeValue))
 									{
 										// Cards already in the booking list for this reader are
 										// skipped here and sent once below with full access.
 										foreach (KeyValuePair<UInt64, UInt16> kvp in c.SharedItemUploadCards[hwAddress - 1])
 										{
-											if (kvp.Key == intCardCode)
+											if (kvp.Key == cardCodeValue)
 											{
 												uploadedCard = true;
 												break;
@@ -2059,8 +2059,8 @@ namespace APS400.DatabaseInterface
 												}
 												
 												cmd[15] = (byte)accessData;
-												cmd[16] = (byte)(pin2 & 0xFF);
-												cmd[17] = (byte)((pin2 >> 8) & 0xFF);
+												cmd[16] = (byte)(pinValue & 0xFF);
+												cmd[17] = (byte)((pinValue >> 8) & 0xFF);
 
 												if (OnCommand != null)
 												{
@@ -2135,7 +2135,7 @@ namespace APS400.DatabaseInterface
 					}
 				}
 
-				if ((cardBytesUploadMethod & 0x01) == 0x01 || cardBytesUpload)
+				if ((smartCardsUpload & 0x01) == 0x01 || cardBytesUpload)
 				{
 					foreach (Counter c in counters)
 					{
@@ -2160,7 +2160,7 @@ namespace APS400.DatabaseInterface
 				{
 					if (c.Flags == 0)
 					{
-						if ((cardBytesUploadMethod & 0x01) == 0x01 || cardBytesUpload)
+						if ((smartCardsUpload & 0x01) == 0x01 || cardBytesUpload)
 						{
 							if (bookingUpload == false)
 							{
@@ -2294,7 +2294,7 @@ namespace APS400.DatabaseInterface
 		private void Loop()
 		{
 			Event eventToDelete = null;
-			Event alarmDeviceEvent = null;
+			Event checkpointScanEvent = null;
 			bool handleException = false;
 
 			int eventsCount = 0;
@@ -2304,7 +2304,7 @@ namespace APS400.DatabaseInterface
 			while (_thread.IsAlive)
 			{
 				eventToDelete = null;
-				alarmDeviceEvent = null;
+				checkpointScanEvent = null;
 
 				handleException = false;
 
@@ -2379,10 +2379,10 @@ namespace APS400.DatabaseInterface
 						// alarm; when illegal-access evaluation is on and the event has a Device,
 						// such events are not archived, and only the server-generated copy (Device
 						// null) is written.
-						bool realBodyEvent = eventToDelete.DeviceID > 0 && eventToDelete.DeviceID < 65 && eventToDelete.EventID == 250;
-						bool addEventToDatabase = !realBodyEvent || _evaluateIllegalAccess == false || eventToDelete.Device == null;
+						bool illegalAccessAlarm = eventToDelete.DeviceID > 0 && eventToDelete.DeviceID < 65 && eventToDelete.EventID == 250;
+						bool addEventToDatabase = !illegalAccessAlarm || _evaluateIllegalAccess == false || eventToDelete.Device == null;
 
-						Event evilAccessEvent = null;
+						Event illegalAccessAlarmEvent = null;
 
 						if (_evaluateIllegalAccess)
 						{
@@ -2417,14 +2417,14 @@ namespace APS400.DatabaseInterface
 										_illegalAccessCounter[id].Add(eventToDelete.EventDateTime);
 									}
 
-									DateTime now = DateTime.Now.AddSeconds(-_illegalAccessAttemptDuration);
+									DateTime windowStart = DateTime.Now.AddSeconds(-_illegalAccessAttemptDuration);
 
 									// Timestamps older than the window are dropped; the index
 									// steps back after RemoveAt so the element shifted into slot i
 									// is not skipped.
 									for (int i = 0; i < _illegalAccessCounter[id].Count; i++)
 									{
-										if (_illegalAccessCounter[id][i] < now)
+										if (_illegalAccessCounter[id][i] < windowStart)
 										{
 											_illegalAccessCounter[id].RemoveAt(i);
 											i--;
@@ -2439,7 +2439,7 @@ namespace APS400.DatabaseInterface
 										// The generated alarm has no Device, so on its own pass it
 										// is archived with its CardString and it does not feed the
 										// illegal-access counter again.
-										evilAccessEvent = new Event(null, eventToDelete.SystemID, eventToDelete.DeviceID, 250, eventToDelete.CardCode, eventToDelete.EventDateTime, 0);
+										illegalAccessAlarmEvent = new Event(null, eventToDelete.SystemID, eventToDelete.DeviceID, 250, eventToDelete.CardCode, eventToDelete.EventDateTime, 0);
 									}
 								}
 							}
@@ -2495,11 +2495,11 @@ namespace APS400.DatabaseInterface
 						{
 							_events.RemoveAt(0);
 
-							if (evilAccessEvent != null)
+							if (illegalAccessAlarmEvent != null)
 							{
 								// The generated alarm is inserted at the head so it is processed
 								// before later queued events.
-								_events.Insert(0, evilAccessEvent);
+								_events.Insert(0, illegalAccessAlarmEvent);
 							}
 						}
 
@@ -2538,7 +2538,7 @@ namespace APS400.DatabaseInterface
 								// checkpoint scans for the guard tour step later in this pass.
 								if (eventToDelete.EventID == 1 || eventToDelete.EventID == 2)
 								{
-									alarmDeviceEvent = eventToDelete;
+									checkpointScanEvent = eventToDelete;
 								}
 							}
 						}
@@ -2883,11 +2883,11 @@ namespace APS400.DatabaseInterface
 						command.CommandText = "gtServerDateTime";
 						command.CommandType = CommandType.StoredProcedure;
 
-						object oo = command.ExecuteScalar();
+						object serverDateTime = command.ExecuteScalar();
 
-						if (oo != null)
+						if (serverDateTime != null)
 						{
-							now = (DateTime)oo;
+							now = (DateTime)serverDateTime;
 						}
 
 						List<KeyValuePair<int, DateTime>> startTourChangeState = new List<KeyValuePair<int, DateTime>>();
@@ -3080,7 +3080,7 @@ namespace APS400.DatabaseInterface
 							// from its route; later passes take the active-tour branch.
 							if (checkpoints.Count == 0)
 							{
-								List<List<object>> checkPoints = new List<List<object>>();
+								List<List<object>> routeCheckpoints = new List<List<object>>();
 
 								command.Parameters.Clear();
 								command.CommandType = CommandType.StoredProcedure;
@@ -3097,12 +3097,12 @@ namespace APS400.DatabaseInterface
 									data.Add(r.GetInt32(0));
 									data.Add(r.GetString(4));
 
-									checkPoints.Add(data);
+									routeCheckpoints.Add(data);
 								}
 
 								r.Close();
 
-								if (checkPoints.Count == 0)
+								if (routeCheckpoints.Count == 0)
 								{
 									// A route with no checkpoints finishes the tour at once (state
 									// 4).
@@ -3237,13 +3237,13 @@ namespace APS400.DatabaseInterface
 
 											List<int> checkpointsIds = new List<int>();
 
-											for (int i = 0; i < checkPoints.Count; i++)
+											for (int i = 0; i < routeCheckpoints.Count; i++)
 											{
-												if (!(checkpointsIds.Contains((int)checkPoints[i][0])))
+												if (!(checkpointsIds.Contains((int)routeCheckpoints[i][0])))
 												{
-													checkpointsIds.Add((int)checkPoints[i][0]);
-													command.Parameters["@Id_KontrolniBod"].Value = (int)checkPoints[i][0];
-													command.Parameters["@Poznamka"].Value = (string)checkPoints[i][1];
+													checkpointsIds.Add((int)routeCheckpoints[i][0]);
+													command.Parameters["@Id_KontrolniBod"].Value = (int)routeCheckpoints[i][0];
+													command.Parameters["@Poznamka"].Value = (string)routeCheckpoints[i][1];
 													command.Parameters["@Poradi"].Value = i;
 
 													// Flag 0x02 creates one action per assigned guard;
@@ -3268,9 +3268,9 @@ namespace APS400.DatabaseInterface
 										else if ((int)tour[1] == 1)
 										{
 											//Reverse
-											for (int i = (checkPoints.Count - 1); i > -1; i--)
+											for (int i = (routeCheckpoints.Count - 1); i > -1; i--)
 											{
-												if (i == (checkPoints.Count - 1))
+												if (i == (routeCheckpoints.Count - 1))
 												{
 													command.Parameters["@MinCas"].Value = now.AddSeconds(startDelayMinCas);
 													// Only the first action gets a time window; the rest
@@ -3285,11 +3285,11 @@ namespace APS400.DatabaseInterface
 													command.Parameters["@MaxCas"].Value = DBNull.Value;
 												}
 
-												command.Parameters["@Id_KontrolniBod"].Value = (int)checkPoints[i][0];
-												command.Parameters["@Poznamka"].Value = (string)checkPoints[i][1];
+												command.Parameters["@Id_KontrolniBod"].Value = (int)routeCheckpoints[i][0];
+												command.Parameters["@Poznamka"].Value = (string)routeCheckpoints[i][1];
 												// In reverse order Poradi still counts up from 0, so
 												// the last route checkpoint gets Poradi 0.
-												command.Parameters["@Poradi"].Value = (checkPoints.Count - i - 1);
+												command.Parameters["@Poradi"].Value = (routeCheckpoints.Count - i - 1);
 
 												if (((int)tour[4] & 0x02) == 0x02)
 												{
@@ -3310,7 +3310,7 @@ namespace APS400.DatabaseInterface
 										else
 										{
 											// Direct
-											for (int i = 0; i < checkPoints.Count; i++)
+											for (int i = 0; i < routeCheckpoints.Count; i++)
 											{
 												if (i == 0)
 												{
@@ -3323,8 +3323,8 @@ namespace APS400.DatabaseInterface
 													command.Parameters["@MaxCas"].Value = DBNull.Value;
 												}
 
-												command.Parameters["@Id_KontrolniBod"].Value = (int)checkPoints[i][0];
-												command.Parameters["@Poznamka"].Value = (string)checkPoints[i][1];
+												command.Parameters["@Id_KontrolniBod"].Value = (int)routeCheckpoints[i][0];
+												command.Parameters["@Poznamka"].Value = (string)routeCheckpoints[i][1];
 												command.Parameters["@Poradi"].Value = i;
 
 												if (((int)tour[4] & 0x02) == 0x02)
@@ -3527,7 +3527,7 @@ namespace APS400.DatabaseInterface
 
 						//NEXT CHECKPOINT
 						//CIRCLE CHECKPOINTS
-						if (alarmDeviceEvent != null)
+						if (checkpointScanEvent != null)
 						{
 							int checkpointId = 0;
 
@@ -3535,8 +3535,8 @@ namespace APS400.DatabaseInterface
 							command.CommandType = CommandType.Text;
 							command.CommandText = "select IdKontrolniBod from gtKontrolniBod where HW_RidiciModul = @HW_RidiciModul and HW_SitovyModul = @HW_SitovyModul";
 
-							command.Parameters.AddWithValue("@HW_RidiciModul", alarmDeviceEvent.SystemID);
-							command.Parameters.AddWithValue("@HW_SitovyModul", alarmDeviceEvent.DeviceID);
+							command.Parameters.AddWithValue("@HW_RidiciModul", checkpointScanEvent.SystemID);
+							command.Parameters.AddWithValue("@HW_SitovyModul", checkpointScanEvent.DeviceID);
 
 							o = command.ExecuteScalar();
 
@@ -3582,7 +3582,7 @@ namespace APS400.DatabaseInterface
 									command.CommandType = CommandType.Text;
 									command.CommandText = "select IsNull(ID_Osoba, 0) from Karty where Kod = @Kod and (Priznaky & 0x01) = 0x00";
 
-									command.Parameters.AddWithValue("@Kod", alarmDeviceEvent.CardString);
+									command.Parameters.AddWithValue("@Kod", checkpointScanEvent.CardString);
 
 									o = command.ExecuteScalar();
 
