@@ -101,7 +101,7 @@ namespace APS400.DeviceInterface
             }
             if (device is DeviceAPSminiPlusReader)
             {
-                (device as DeviceAPSminiPlusReader).GetLinesRequets += GetLines;
+                (device as DeviceAPSminiPlusReader).GetLinesRequests += GetLines;
             }
         }
 
@@ -128,7 +128,7 @@ namespace APS400.DeviceInterface
                 device.Disconnected();
                 if (device is DeviceAPSminiPlusReader)
                 {
-                    (device as DeviceAPSminiPlusReader).GetLinesRequets -= GetLines;
+                    (device as DeviceAPSminiPlusReader).GetLinesRequests -= GetLines;
                 }
             }
         }

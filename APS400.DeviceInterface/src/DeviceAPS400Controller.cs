@@ -284,7 +284,7 @@ namespace APS400.DeviceInterface
                 if (cfg.Attributes["AuthType"] != null)
                 {
                     // Only "Online", compared case-insensitively, selects online authorization.
-                    // Any other value selects auto-grant, and a missing attribute leaves the
+                    // Any other value selects standalone, and a missing attribute leaves the
                     // current setting.
                     if (string.Compare(cfg.Attributes["AuthType"].Value, "Online", true) == 0)
                     {
@@ -357,10 +357,10 @@ namespace APS400.DeviceInterface
 
                 if (cfg.Attributes["Bypass"] != null)
                 {
-                    bool tmppp = false;
-                    if (bool.TryParse(cfg.Attributes["Bypass"].Value, out tmppp))
+                    bool bypass = false;
+                    if (bool.TryParse(cfg.Attributes["Bypass"].Value, out bypass))
                     {
-                        _bypass = tmppp;
+                        _bypass = bypass;
                     }
                 }
 
@@ -570,7 +570,7 @@ namespace APS400.DeviceInterface
                     // waiting. The packet is built directly and bypasses the queues.
                     if (_lastAuthRequest != null)
                     {
-                        Packet tmpPacket = new Packet(this, this.HWAddress, 0x7d, new byte[] { (byte)this._lastAuthRequest.ReaderAddress, 0x03 });
+                        Packet tmpPacket = new Packet(this, this.HWAddress, 0x7d, new byte[] { this._lastAuthRequest.ReaderAddress, 0x03 });
 
                         // This early return skips the _lastTxTime update done at the end of the
                         // method.
@@ -887,12 +887,12 @@ namespace APS400.DeviceInterface
                         this._noEventsCounter = 0;
                         this._commDelay = 0;
                         // An event reply must be exactly 18 bytes. Bytes 0.. hold the timestamp, 4
-                        // the reader, 6 the controller, 8..15 the card number (little-endian) and
-                        // 16 the event ID.
+                        // the reader, 6 the event ID, 8..15 the card number (little-endian) and
+                        // 16 the key code.
                         if (packet.RxData.Length == 18)
                         {
                             byte readerId = packet.RxData[4];
-                            byte controllerId = packet.RxData[6];
+                            byte eventId = packet.RxData[6];
                             byte[] cardNumber = new byte[8];
                             // The card bytes are reversed so the most significant byte comes
                             // first. Example: RxData[15] becomes cardNumber[0].
@@ -900,12 +900,12 @@ namespace APS400.DeviceInterface
                             {
                                 cardNumber[i] = packet.RxData[15 - i];
                             }
-                            byte eventId = packet.RxData[16];
-                            Event _event = new Event(this, _hwAddress, readerId, controllerId, cardNumber, APS400.DeviceInterface.Event.DateTimeFromMCAEventBytes(packet.RxData, 0), eventId);
-                            this.Event(_event);
+                            byte keyCode = packet.RxData[16];
+                            Event e = new Event(this, _hwAddress, readerId, eventId, cardNumber, APS400.DeviceInterface.Event.DateTimeFromMCAEventBytes(packet.RxData, 0), keyCode);
+                            this.Event(e);
 
                             // User Data Upload finished event
-                            if (_event.EventID == 0x03 && _event.DeviceID == 0xfd)
+                            if (e.EventID == 0x03 && e.DeviceID == 0xfd)
                             {
                                 this._logFile.Add(new LogFile.APS400LogItem(LogFile.EventLevel.Information, this, string.Format("User data upload finished: APS 400 Controller (HW Address {0})", this.HWAddress.ToString())));
                             }
@@ -1448,12 +1448,12 @@ namespace APS400.DeviceInterface
                                 }
                             }
 
-                            string otp = string.Empty;
+                            string recordStr = string.Empty;
                             foreach (byte b in data)
                             {
-                                otp = otp + b.ToString("X2");
+                                recordStr = recordStr + b.ToString("X2");
                             }
-                            System.Diagnostics.Debug.WriteLine("Data: " + otp);
+                            System.Diagnostics.Debug.WriteLine("Data: " + recordStr);
                         }
 
                         StatusData(result);
@@ -1669,7 +1669,7 @@ namespace APS400.DeviceInterface
             {
                 _lastAuthRequest = null;
                 _authRequestProcesing = false;
-                Packet packet = new Packet(this, this.HWAddress, 0x7d, new byte[] { (byte)r.ReaderAddress, (byte)r.Result });
+                Packet packet = new Packet(this, this.HWAddress, 0x7d, new byte[] { r.ReaderAddress, (byte)r.Result });
                 // The inner lock is the same object as the outer one. Monitor locks are
                 // re-entrant, so this does not block.
                 lock (_quickCommands)
@@ -1694,7 +1694,7 @@ namespace APS400.DeviceInterface
                     data[1] = (byte)(data.Length - 3);
                     data[2] = 0x02;
                     r.Commands.Commands[i].CopyTo(data, 3);
-                    Packet packet = new Packet(this, this.HWAddress, 0xf9, data);
+                    Packet packet = new Packet(this, this.HWAddress, _readerRequestTxType, data);
                     lock (_readerRequests)
                     {
                         _readerRequests.Add(packet);
@@ -1778,9 +1778,9 @@ namespace APS400.DeviceInterface
         {
             // BitConverter uses the host byte order, which is little-endian on typical .NET
             // platforms, so the UID bytes are sent low byte first.
-            byte[] r = BitConverter.GetBytes(uid);
+            byte[] uidBytes = BitConverter.GetBytes(uid);
 
-            this.SetCommand(new byte[] { this._hwAddress, 0x87, r[0], r[1], r[2], r[3], r[4], r[5], r[6], r[7] }, 0);
+            this.SetCommand(new byte[] { this._hwAddress, 0x87, uidBytes[0], uidBytes[1], uidBytes[2], uidBytes[3], uidBytes[4], uidBytes[5], uidBytes[6], uidBytes[7] }, 0);
         }
         
         public void ReadCardBytes(byte[] uid)

@@ -228,7 +228,7 @@ namespace APS400.DeviceInterface
         }
 
         public delegate List<CommunicationLine> GetLinesEventHandler(object sender, int systemId);
-        public event GetLinesEventHandler GetLinesRequets;
+        public event GetLinesEventHandler GetLinesRequests;
 
         #endregion
 
@@ -540,10 +540,10 @@ namespace APS400.DeviceInterface
             {
                 // The subtype code is type*256 + subtype byte. For example, type 46 with subtype 3
                 // gives 11779, which is WGD46_XT_IP.
-                int i = _hwType * 256 + _hwSubType;
-                if (Enum.IsDefined(typeof(HardwareSubTypes), (HardwareSubTypes)i))
+                int subTypeCode = _hwType * 256 + _hwSubType;
+                if (Enum.IsDefined(typeof(HardwareSubTypes), (HardwareSubTypes)subTypeCode))
                 {
-                    return (HardwareSubTypes)i;
+                    return (HardwareSubTypes)subTypeCode;
                 }
                 else
                 {
@@ -1102,7 +1102,7 @@ namespace APS400.DeviceInterface
         {
             Packet resultPacket = null;
 
-            // fix time change
+            // handle a system clock set back
             if (_lastTxTime > DateTime.Now)
             {
                 // If the system clock is set back, _lastTxTime would lie in the future and no
@@ -1500,7 +1500,7 @@ namespace APS400.DeviceInterface
 
                             this.Event(e);
 
-                            if (e.EventID == 0xF1)
+                            if (e.EventID == (byte)EventTypes.RemoteAccessRightsDownloaded)
                             {
                                 _logFile.Add(new APS400LogItem(
                                     EventLevel.Information,
@@ -1715,15 +1715,15 @@ namespace APS400.DeviceInterface
                     case ResponseTypes.NAK:
                         // device always returns ACK, except for an invalid 
                         // command
-                        string s = string.Empty;
+                        string txHex = string.Empty;
                         // The logged data is the request that was NAKed, not the reply.
                         for (int i = 0; i < packet.TxData.Length; i++)
                         {
-                            s += packet.TxData[i].ToString("X2");
+                            txHex += packet.TxData[i].ToString("X2");
                         }
                         _logFile.Add(new APS400LogItem(EventLevel.Information, this,
                             string.Format("{0} - NAK received (request = {1}, data = {2})",
-                            ToString(), ((RequestTypes)packet.TxType).ToString(), s)));
+                            ToString(), ((RequestTypes)packet.TxType).ToString(), txHex)));
                         break;
 
                     default:
@@ -1935,15 +1935,15 @@ namespace APS400.DeviceInterface
                 byte[] txCommand = packet.GetTxCommandAsBytes();
                 // The raw request is rebuilt in the 00 BB header plus SystemID format. SetCommand
                 // accepts it only if the command bytes start with this reader's address.
-                byte[] dumyBuffer = new byte[txCommand.Length + 3];
-                dumyBuffer[0] = 0x00;
-                dumyBuffer[1] = 0xBB;
-                dumyBuffer[2] = SystemID;
+                byte[] retryCommand = new byte[txCommand.Length + 3];
+                retryCommand[0] = 0x00;
+                retryCommand[1] = 0xBB;
+                retryCommand[2] = SystemID;
                 for (int i = 0; i < txCommand.Length; i++)
                 {
-                    dumyBuffer[i + 3] = txCommand[i];
+                    retryCommand[i + 3] = txCommand[i];
                 }
-                SetCommand(dumyBuffer, packet.Attempt + 1);
+                SetCommand(retryCommand, packet.Attempt + 1);
             }
             else
             {
@@ -2205,9 +2205,9 @@ namespace APS400.DeviceInterface
                 datas[1] = SystemID;
 
                 List<CommunicationLine> externalLines = new List<CommunicationLine>();
-                if (GetLinesRequets != null)
+                if (GetLinesRequests != null)
                 {
-                    externalLines = GetLinesRequets(this, SystemID);
+                    externalLines = GetLinesRequests(this, SystemID);
                 }
 
                 foreach (var tempLine in externalLines)

@@ -116,10 +116,10 @@ namespace APS400.DeviceInterface
             _device = device;
         }
 
-        public Event(Device device, byte sytemID, byte deviceID, byte eventID, byte[] cardCode, DateTime eventDateTime, byte keyCode)
+        public Event(Device device, byte systemID, byte deviceID, byte eventID, byte[] cardCode, DateTime eventDateTime, byte keyCode)
         {
             _device = device;
-            SystemID = sytemID;
+            SystemID = systemID;
             DeviceID = deviceID;
             EventID = eventID;
             if (cardCode != null)
@@ -322,11 +322,10 @@ namespace APS400.DeviceInterface
             ret[3] = 0x00;
             ret[4] = 0x00;
             ret[5] = 0x00;
-            double d = _eventDateTime.ToOADate();
-            byte[] t = BitConverter.GetBytes(d);
-            for (int i = 0; i < t.Length; i++)
+            byte[] dateBytes = BitConverter.GetBytes(_eventDateTime.ToOADate());
+            for (int i = 0; i < dateBytes.Length; i++)
             {
-                ret[i + 6] = t[i];
+                ret[i + 6] = dateBytes[i];
             }
             ret[14] = 0x00;
             ret[15] = _deviceID;
@@ -345,26 +344,26 @@ namespace APS400.DeviceInterface
         /// Reads a big-endian count of seconds from 4 bytes at startIndex. The base is year 1970
         /// (0001 plus 1969 years) shifted back 8 hours.
         /// </summary>
-        public static DateTime DateTimeFromMCAEventBytes(byte[] b, Byte startIndex)
+        public static DateTime DateTimeFromMCAEventBytes(byte[] data, Byte startIndex)
         {
             DateTime start = new DateTime().AddYears(1969).AddHours(-8);
-            uint seconds = (((uint)b[startIndex] << 24) +
-                ((uint)b[startIndex + 1] << 16) +
-                ((uint)b[startIndex + 2] << 8) +
-                b[startIndex + 3]);
+            uint seconds = (((uint)data[startIndex] << 24) +
+                ((uint)data[startIndex + 1] << 16) +
+                ((uint)data[startIndex + 2] << 8) +
+                data[startIndex + 3]);
             return start.AddSeconds(seconds);
         }
 
         /// <summary>
         /// Same 4-byte big-endian seconds count, counted from the start of 1970 with no offset.
         /// </summary>
-        public static DateTime DateTimeFromAPSminiPlusEventBytes(byte[] b, Byte startIndex)
+        public static DateTime DateTimeFromAPSminiPlusEventBytes(byte[] data, Byte startIndex)
         {
             DateTime start = new DateTime().AddYears(1969);
-            uint seconds = (((uint)b[startIndex] << 24) +
-                ((uint)b[startIndex + 1] << 16) +
-                ((uint)b[startIndex + 2] << 8) +
-                b[startIndex + 3]);
+            uint seconds = (((uint)data[startIndex] << 24) +
+                ((uint)data[startIndex + 1] << 16) +
+                ((uint)data[startIndex + 2] << 8) +
+                data[startIndex + 3]);
             return start.AddSeconds(seconds);
         }
     }

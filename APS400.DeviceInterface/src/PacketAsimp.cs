@@ -70,7 +70,7 @@ namespace APS400.DeviceInterface
                     return Status;
                 }
                 bool escape = false;
-                bool preample = false;
+                bool preamble = false;
                 List<byte> packet = new List<byte>();
                 for (int i = 0; i < _rxBuf.Length; i++)
                 {
@@ -78,9 +78,9 @@ namespace APS400.DeviceInterface
                     // the buffer must hold a single frame.
                     if (_rxBuf[i] == 0xAA)
                     {
-                        preample = true;
+                        preamble = true;
                     }
-                    else if (preample)
+                    else if (preamble)
                     {
                         if (_rxBuf[i] == 0x99)
                         {

@@ -71,8 +71,8 @@ namespace APS400.DeviceInterface
         _port.Handshake = Handshake.None;
         _port.ReceivedBytesThreshold = 1;
         _port.DiscardNull = false;
-        // Only PureLine and BufferLine set parity here; MarkParity keeps the port default until
-        // the sender switches it per packet.
+        // Only Advanced8Bits and Standard8Bits set parity here; Standard9Bits keeps the port
+        // default until the sender switches it per packet.
         _port.ParityReplace = 0;
 
         switch (_packetType)
@@ -330,11 +330,11 @@ namespace APS400.DeviceInterface
       {
         int bytesToRead = _port.BytesToRead;
         byte[] bytes = new byte[bytesToRead];
-        int readed = _port.Read(bytes, 0, bytes.Length);
-        Array.Resize(ref bytes, readed);
+        int bytesRead = _port.Read(bytes, 0, bytes.Length);
+        Array.Resize(ref bytes, bytesRead);
 
         // Bytes arriving with no outstanding packet are read and dropped.
-        if (_packet != null && readed > 0)
+        if (_packet != null && bytesRead > 0)
         {
           if (_packet.AddRxBytes(bytes) == true)
           {
