@@ -51,7 +51,7 @@ namespace APS400.SBIInterface
                         {
                             if (node.Attributes["ConnectionString"] != null)
                             {
-                                _apsConnectionString = ((XmlAttribute)(node.Attributes["ConnectionString"])).Value;
+                                _apsConnectionString = node.Attributes["ConnectionString"].Value;
                             }
                             else
                             {
@@ -62,7 +62,7 @@ namespace APS400.SBIInterface
                         {
                             if (node.Attributes["ConnectionString"] != null)
                             {
-                                _sbiConnectionString = ((XmlAttribute)(node.Attributes["ConnectionString"])).Value;
+                                _sbiConnectionString = node.Attributes["ConnectionString"].Value;
                             }
                             else
                             {
@@ -75,14 +75,14 @@ namespace APS400.SBIInterface
                             {
                                 // bool.Parse accepts only "True" or "False" in any letter case;
                                 // any other text throws and disables the interface.
-                                _enabled = bool.Parse(((XmlAttribute)(node.Attributes["Enabled"])).Value);
+                                _enabled = bool.Parse(node.Attributes["Enabled"].Value);
                             }
                         }
                         if (node.Name.ToUpper() == "SBIStoredProcedures".ToUpper())
                         {
                             if (node.Attributes["InsertEvent"] != null)
                             {
-                                _insertEventSPName = ((XmlAttribute)(node.Attributes["InsertEvent"])).Value;
+                                _insertEventSPName = node.Attributes["InsertEvent"].Value;
                             }
                             else
                             {
@@ -145,8 +145,8 @@ namespace APS400.SBIInterface
                 _stop = true;
                 // The loop sees the stop flag only after its 100 ms sleep, so this waits up to 200
                 // ms for it to finish by itself before aborting the thread.
-                DateTime dts = DateTime.Now.AddMilliseconds(200);
-                while (!_stopped && DateTime.Now < dts)
+                DateTime stopDeadline = DateTime.Now.AddMilliseconds(200);
+                while (!_stopped && DateTime.Now < stopDeadline)
                 {
                     Thread.Sleep(10);
                 }
