@@ -120,9 +120,9 @@ namespace APS400.Server
         }
 
         /// <summary>
-        /// A system can span several devices. It counts as Offline if any of them is Offline, as
-        /// Error if any is in Error while none is Offline, and as Offline if no device matches at
-        /// all.
+        /// A system can span several devices. It counts as Disconnected if any of them is
+        /// Disconnected, as Problems if any has Problems while none is Disconnected, and as
+        /// Disconnected if no device matches at all.
         /// </summary>
         private DeviceStatus _statusThread_DeviceStatusRequest(object sender, int systemId)
         {
@@ -479,7 +479,7 @@ namespace APS400.Server
                     if (command.Length == 3)
                     {
                         // Query 1 always answers "0"; query 2 answers 0 only if every device is
-                        // Online; query 3 lists every system. Any other length also answers "0".
+                        // Connected; query 3 lists every system. Any other length also answers "0".
                         switch (command[2])
                         {
                             case 1:
@@ -508,7 +508,7 @@ namespace APS400.Server
                             case 3:
                             {
                                 // Each entry holds the system ID and a flag that is true only
-                                // while all of that system's devices are Online, so a single
+                                // while all of that system's devices are Connected, so a single
                                 // offline device marks the whole system as offline.
                                 List<List<object>> systemsStatus = new List<List<object>>();
                                 
@@ -524,17 +524,17 @@ namespace APS400.Server
                                         systemID = device.HWAddress;
                                     }
                                     List<object> systemStatus = null;
-                                    bool systemInSatusList = false;
+                                    bool systemInStatusList = false;
                                     foreach (List<object> ss in systemsStatus)
                                     {
                                         if ((int)ss[0] == systemID)
                                         {
                                             systemStatus = ss;
-                                            systemInSatusList = true;
+                                            systemInStatusList = true;
                                             break;
                                         }
                                     }
-                                    if (!systemInSatusList)
+                                    if (!systemInStatusList)
                                     {
                                         systemStatus = new List<object>();
                                         systemStatus.Add(systemID);
@@ -651,11 +651,11 @@ namespace APS400.Server
                 return;
             }
 
-            foreach (XmlNode deviceNode in docNode.ChildNodes)
+            foreach (XmlNode sectionNode in docNode.ChildNodes)
             {
-                if (deviceNode.Name == "Lines")
+                if (sectionNode.Name == "Lines")
                 {
-                    foreach (XmlNode cfgNode in deviceNode.ChildNodes)
+                    foreach (XmlNode cfgNode in sectionNode.ChildNodes)
                     {
                         try
                         {
@@ -691,9 +691,9 @@ namespace APS400.Server
                         }
                     }                    
                 }
-                if (deviceNode.Name == "Devices")
+                if (sectionNode.Name == "Devices")
                 {
-                    foreach (XmlNode cfgNode in deviceNode.ChildNodes)
+                    foreach (XmlNode cfgNode in sectionNode.ChildNodes)
                     {
                         try
                         {
@@ -805,31 +805,31 @@ namespace APS400.Server
 
                 try
                 {
-                    if (deviceNode.Name.ToUpper() == ("Database").ToUpper())
+                    if (sectionNode.Name.ToUpper() == ("Database").ToUpper())
                     {
-                        _database.LoadConfiguration(deviceNode);                    
+                        _database.LoadConfiguration(sectionNode);                    
                         _logFile.Add(new APS400LogItem(EventLevel.Information, this, _database.GetDescription() + " - added"));
-                        _databaseControlService.LoadConfigurationNode(deviceNode);
+                        _databaseControlService.LoadConfigurationNode(sectionNode);
                     }
-                    if (deviceNode.Name.ToUpper() == ("SBIInterface").ToUpper())
+                    if (sectionNode.Name.ToUpper() == ("SBIInterface").ToUpper())
                     {
-                        _sbiInterface.LoadConfigurationNode(deviceNode);
+                        _sbiInterface.LoadConfigurationNode(sectionNode);
                     }
-                    if (deviceNode.Name.ToUpper() == ("PWK2Interface").ToUpper())
+                    if (sectionNode.Name.ToUpper() == ("PWK2Interface").ToUpper())
                     {
-                        _pwkInterface.LoadConfigurationNode(deviceNode);
+                        _pwkInterface.LoadConfigurationNode(sectionNode);
                     }
-                    if (deviceNode.Name.ToUpper() == ("OnlineAuthorizationPlugin").ToUpper())
+                    if (sectionNode.Name.ToUpper() == ("OnlineAuthorizationPlugin").ToUpper())
                     {
-                        _extAuthThread.LoadConfigurationNode(deviceNode);
+                        _extAuthThread.LoadConfigurationNode(sectionNode);
                     }
-                    if (deviceNode.Name.ToUpper() == ("OnlinePrintingPlugin").ToUpper())
+                    if (sectionNode.Name.ToUpper() == ("OnlinePrintingPlugin").ToUpper())
                     {
-                        _extPrintThread.LoadConfigurationNode(deviceNode);
+                        _extPrintThread.LoadConfigurationNode(sectionNode);
                     }
-                    if (deviceNode.Name.ToUpper() == ("TxtStatusExport").ToUpper())
+                    if (sectionNode.Name.ToUpper() == ("TxtStatusExport").ToUpper())
                     {
-                        _statusThread.LoadConfiguration(deviceNode);
+                        _statusThread.LoadConfiguration(sectionNode);
                         // These settings are copied into the database interface only when a
                         // TxtStatusExport section exists; otherwise the database keeps its own
                         // defaults.
@@ -847,11 +847,11 @@ namespace APS400.Server
 
                 try
                 {
-                    if (deviceNode.Name.ToUpper() == ("TCPServer").ToUpper())
+                    if (sectionNode.Name.ToUpper() == ("TCPServer").ToUpper())
                     {
-                        _tcpServer.LoadConfiguration(deviceNode);
+                        _tcpServer.LoadConfiguration(sectionNode);
                         _logFile.Add(new APS400LogItem(EventLevel.Information, this, _tcpServer.GetDescription() + " - added"));
-                        foreach (XmlNode ipPortNode in deviceNode.ChildNodes)
+                        foreach (XmlNode ipPortNode in sectionNode.ChildNodes)
                         {
                             if (string.Compare(ipPortNode.Name, "IPPort", true) == 0)
                             {
@@ -882,9 +882,9 @@ namespace APS400.Server
 
                 try
                 {
-                    if (string.Compare(deviceNode.Name, "BindingService", true) == 0)
+                    if (string.Compare(sectionNode.Name, "BindingService", true) == 0)
                     {
-                        _bindingService.LoadConfigurationNode(deviceNode);
+                        _bindingService.LoadConfigurationNode(sectionNode);
                     }
                 }
                 catch (Exception exc)
@@ -894,13 +894,13 @@ namespace APS400.Server
             }
             // Lines without devices are dropped. The index is stepped back after RemoveAt so the
             // element that shifts into this slot is still checked.
-            for (int linesCount = 0; linesCount < _lines.Count; linesCount++)
+            for (int lineIndex = 0; lineIndex < _lines.Count; lineIndex++)
             {
-                if (_lines[linesCount].DevicesCount == 0)
+                if (_lines[lineIndex].DevicesCount == 0)
                 {
-                    _logFile.Add(new APS400LogItem(EventLevel.Warning, this, string.Format("No device bound to communication line (ID = {0}) - line removed", _lines[linesCount].LineID.ToString())));
-                    _lines.RemoveAt(linesCount);
-                    linesCount--;
+                    _logFile.Add(new APS400LogItem(EventLevel.Warning, this, string.Format("No device bound to communication line (ID = {0}) - line removed", _lines[lineIndex].LineID.ToString())));
+                    _lines.RemoveAt(lineIndex);
+                    lineIndex--;
                 }
             }
             // OnRestart is wired only after empty lines have been removed, so only lines that are
@@ -916,7 +916,7 @@ namespace APS400.Server
                 d.OnStatusData += new StatusEventHandler(d_OnStatusData);
                 d.OnReconnectRequest += new EventHandler(d_OnReconnectRequest);
                 d.OnAuthRequest += new AuthRequest.AuthRequestEventHandler(d_OnAuthRequest);
-                d.OnPrintRequest += new PrintRequest.PrintRequestEventHandler(d_OnPrintRerquest);
+                d.OnPrintRequest += new PrintRequest.PrintRequestEventHandler(d_OnPrintRequest);
                 d.OnConfigurationRead += new StatusEventHandler(d_OnConfigurationRead);
                 if (d is DeviceAPS400Controller)
                 {
@@ -1007,7 +1007,7 @@ namespace APS400.Server
             return lines;
         }
 
-        private void d_OnPrintRerquest(object sender, PrintRequest r)
+        private void d_OnPrintRequest(object sender, PrintRequest r)
         {
             _extPrintThread.InsertRequest(r);
         }
@@ -1120,8 +1120,8 @@ namespace APS400.Server
             {
                 // This is a busy wait in 10 ms steps rather than a single Sleep; the effect is the
                 // same 5 s pause.
-                DateTime delayStart = DateTime.Now.AddSeconds(5);
-                while (DateTime.Now < delayStart)
+                DateTime delayEnd = DateTime.Now.AddSeconds(5);
+                while (DateTime.Now < delayEnd)
                 {
                     Thread.Sleep(10);
                 }

@@ -292,18 +292,18 @@ namespace APS400.Server
                             {
                                 DeviceStatus status = this.DeviceStatusRequest(this, systemID);
 
-                                byte[] b = this.SystemStatusRequest(this, systemID);
+                                byte[] systemStatus = this.SystemStatusRequest(this, systemID);
                                 // With no data from the handler, 146 zero bytes are used. That is
                                 // the smallest buffer that covers the highest index read below, 67
                                 // + 78 = 145, so every flag falls back to its zero-bit value.
-                                if (b == null) b = new byte[146];
+                                if (systemStatus == null) systemStatus = new byte[146];
 
                                 // Keys are system ID (two digits), module (two digits) and flag
                                 // code (two digits). A system ID above 99 gives a three-digit
                                 // prefix and shifts the key layout. Codes 0000 and 0001 are
                                 // system-wide lines.
                                 sb.AppendLine(string.Format("{0}0000{1}{2}", systemID.ToString("00"), this._fieldSeparator, (status == DeviceStatus.Connected ? "0" : "1")));   //Conexiune PWK
-                                sb.AppendLine(string.Format("{0}0001{1}{2}", systemID.ToString("00"), this._fieldSeparator, ((b[3] & 0x01) == 0x01 ? "1" : "0")));  //Alimentare
+                                sb.AppendLine(string.Format("{0}0001{1}{2}", systemID.ToString("00"), this._fieldSeparator, ((systemStatus[3] & 0x01) == 0x01 ? "1" : "0")));  //Alimentare
 
                                 // Modules 1 to 64 are read from bytes 9 + i (10 to 73) and 73 + i
                                 // (74 to 137). Every slot is written, so the file has a fixed
@@ -315,14 +315,14 @@ namespace APS400.Server
                                     {
                                         // Outputs 0 only when both top bits (0xC0) are set. Any
                                         // other value gives 1.
-                                        sb.AppendLine(string.Format("{0}{1}00{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((b[9 + i] & 0xc0) == 0xc0 ? "0" : "1")));
-                                        sb.AppendLine(string.Format("{0}{1}01{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((b[9 + i] & 0x08) == 0x08 ? "1" : "0")));
+                                        sb.AppendLine(string.Format("{0}{1}00{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((systemStatus[9 + i] & 0xc0) == 0xc0 ? "0" : "1")));
+                                        sb.AppendLine(string.Format("{0}{1}01{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((systemStatus[9 + i] & 0x08) == 0x08 ? "1" : "0")));
                                         // The handler is called once per configured module on
                                         // every cycle. Modules that are not configured never
                                         // trigger it.
                                         sb.AppendLine(string.Format("{0}{1}02{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, (this.IllegalAccessAttemptRequest(this, systemID, i) ? "1" : "0")));
-                                        sb.AppendLine(string.Format("{0}{1}03{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((b[73 + i] & 0x02) == 0x02 ? "1" : "0")));
-                                        sb.AppendLine(string.Format("{0}{1}04{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((b[73 + i] & 0x01) == 0x01 ? "1" : "0")));
+                                        sb.AppendLine(string.Format("{0}{1}03{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((systemStatus[73 + i] & 0x02) == 0x02 ? "1" : "0")));
+                                        sb.AppendLine(string.Format("{0}{1}04{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((systemStatus[73 + i] & 0x01) == 0x01 ? "1" : "0")));
                                     }
                                     else
                                     {
@@ -345,13 +345,13 @@ namespace APS400.Server
                                         // Several of these flags are inverted: a set bit gives 0,
                                         // for example 0x02 under code 05, 0x20 under 06 and 0x04
                                         // under 09.
-                                        sb.AppendLine(string.Format("{0}{1}00{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((b[67 + i] & 0xc0) == 0xc0 ? "0" : "1")));
-                                        sb.AppendLine(string.Format("{0}{1}01{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((b[67 + i] & 0x10) == 0 ? "0" : "1")));
-                                        sb.AppendLine(string.Format("{0}{1}05{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((b[67 + i] & 0x02) == 0x02 ? "0" : "1")));
-                                        sb.AppendLine(string.Format("{0}{1}06{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((b[67 + i] & 0x20) == 0x20 ? "0" : "1")));
-                                        sb.AppendLine(string.Format("{0}{1}07{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((b[67 + i] & 0x01) == 0 ? "0" : "1")));
-                                        sb.AppendLine(string.Format("{0}{1}08{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((b[67 + i] & 0x08) == 0 ? "0" : "1")));
-                                        sb.AppendLine(string.Format("{0}{1}09{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((b[67 + i] & 0x04) == 0x04 ? "0" : "1")));
+                                        sb.AppendLine(string.Format("{0}{1}00{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((systemStatus[67 + i] & 0xc0) == 0xc0 ? "0" : "1")));
+                                        sb.AppendLine(string.Format("{0}{1}01{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((systemStatus[67 + i] & 0x10) == 0 ? "0" : "1")));
+                                        sb.AppendLine(string.Format("{0}{1}05{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((systemStatus[67 + i] & 0x02) == 0x02 ? "0" : "1")));
+                                        sb.AppendLine(string.Format("{0}{1}06{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((systemStatus[67 + i] & 0x20) == 0x20 ? "0" : "1")));
+                                        sb.AppendLine(string.Format("{0}{1}07{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((systemStatus[67 + i] & 0x01) == 0 ? "0" : "1")));
+                                        sb.AppendLine(string.Format("{0}{1}08{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((systemStatus[67 + i] & 0x08) == 0 ? "0" : "1")));
+                                        sb.AppendLine(string.Format("{0}{1}09{2}{3}", systemID.ToString("00"), i.ToString("00"), this._fieldSeparator, ((systemStatus[67 + i] & 0x04) == 0x04 ? "0" : "1")));
                                     }
                                     else
                                     {
