@@ -319,16 +319,14 @@ namespace CameraServer
 
                 // Reload bypasses the HTTP cache, so every call fetches a new frame from the
                 // camera instead of a stored copy.
-                HttpRequestCachePolicy cachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.Reload);
-                request.CachePolicy = cachePolicy;
+                request.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.Reload);
 
                 // Credentials are sent only when a user name or password is set. Both empty means
                 // the request is sent without credentials.
                 if ((this.UserName != string.Empty) ||
                     (this.Password != string.Empty))
                 {
-                    NetworkCredential credentials = new NetworkCredential(this.UserName, this.Password);
-                    request.Credentials = credentials;
+                    request.Credentials = new NetworkCredential(this.UserName, this.Password);
                 }
                 // Any network or decoding exception propagates to the caller. CameraThread catches
                 // and logs it.

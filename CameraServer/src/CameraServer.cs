@@ -21,11 +21,11 @@ namespace CameraServer
         {
             get
             {
-                return _cameras;
+                return _cameraThreads;
             }
         }
         private string _connectionString = string.Empty;
-        private List<CameraThread> _cameras = null;
+        private List<CameraThread> _cameraThreads = null;
         private List<CameraRule> _rules = null;
         private APS400LogFile _logFile = null;
         /// <summary>
@@ -45,7 +45,7 @@ namespace CameraServer
         {
             // The lists are recreated on every Open. Close sets them to null, so InsertEvent and
             // Close need Open to have run first.
-            _cameras = new List<CameraThread>();
+            _cameraThreads = new List<CameraThread>();
             _rules = new List<CameraRule>();
             SqlConnection conn = new SqlConnection(_connectionString);
             try
@@ -118,7 +118,7 @@ namespace CameraServer
                                 _rules.Add(rule);
                                 _logFile.Add(new APS400LogItem(EventLevel.Information, this, "Rule added - " + rule.ToString()));
                             }
-                            _cameras.Add(ct);
+                            _cameraThreads.Add(ct);
                         }
                         else
                         {
@@ -134,7 +134,7 @@ namespace CameraServer
                 // exception before this point skips starting all of them, and whatever was already
                 // added stays in the lists.
                 conn.Close();
-                foreach (CameraThread ct in _cameras)
+                foreach (CameraThread ct in _cameraThreads)
                 {
                     // Subscribe before Open so that no image produced by the worker is missed.
                     ct.CameraEvent += new CameraEventHandler(ct_CameraEvent);
@@ -183,14 +183,14 @@ namespace CameraServer
         /// </summary>
         public void Close()
         {
-            foreach (CameraThread ct in _cameras)
+            foreach (CameraThread ct in _cameraThreads)
             {
                 // A fresh delegate still unsubscribes, because delegates compare equal by target
                 // and method.
                 ct.CameraEvent -= new CameraEventHandler(ct_CameraEvent);
                 ct.Close();
             }
-            _cameras = null;
+            _cameraThreads = null;
             _rules = null;
         }
         /// <summary>
@@ -207,11 +207,11 @@ namespace CameraServer
                     rule.ModuleId == ev.DeviceID &&
                     rule.EventCode == ev.EventID)
                 {
-                    foreach (CameraThread ct in _cameras)
+                    foreach (CameraThread ct in _cameraThreads)
                     {
                         if (ct.Camera.Id == rule.IdCamera)
                         {
-                            ct.InserEvent(ev, rule);
+                            ct.InsertEvent(ev, rule);
                         }
                     }
                 }

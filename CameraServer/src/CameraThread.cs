@@ -157,7 +157,7 @@ namespace CameraServer
         {
             while (_workingThread.IsAlive)
             {
-                #region continu shooting
+                #region continuous shooting
                 if (_cached)
                 {
                     try
@@ -208,7 +208,7 @@ namespace CameraServer
                 // average of 300 ms, a request due at 12:00:05.000 is served from 12:00:05.600.
                 if (_cached) now = now.AddMilliseconds(-2.0 * _avg);
                 // The lock is held for the whole pass, including the handler and its database
-                // save, so InserEvent callers wait until the pass ends.
+                // save, so InsertEvent callers wait until the pass ends.
                 lock (_requests)
                 {
                     for (int i = 0; i < _requests.Count; i++)
@@ -323,7 +323,7 @@ namespace CameraServer
         /// Insert event to camera to control events for rules
         /// </summary>
         /// <param name="ev"></param>
-        public void InserEvent(APS400.DeviceInterface.Event ev, CameraRule rule)
+        public void InsertEvent(APS400.DeviceInterface.Event ev, CameraRule rule)
         {
             lock (_requests)
             {
