@@ -51,12 +51,12 @@ namespace ExtPrintInterface
                     dll = Assembly.LoadFile(filePath);
                     if (dll != null)
                     {
-                        Type[] Tipos = dll.GetTypes();
-                        foreach (Type T in Tipos)
+                        Type[] types = dll.GetTypes();
+                        foreach (Type type in types)
                         {
-                            if (T.Name == kvp.Value)
+                            if (type.Name == kvp.Value)
                             {
-                                object ob = Activator.CreateInstance(T);
+                                object ob = Activator.CreateInstance(type);
                                 if (ob is IPrintService)
                                 {
                                     _printServices.Add(ob as IPrintService);
@@ -178,10 +178,10 @@ namespace ExtPrintInterface
             try
             {
                 _stop = true;
-                DateTime dtx = DateTime.Now.AddMilliseconds(5000);
+                DateTime waitTo = DateTime.Now.AddMilliseconds(5000);
                 // Waits at most 5000 ms for Loop to set _stopped; after that the thread is aborted
                 // even if it is still inside a plug-in call.
-                while (!_stopped && DateTime.Now < dtx)
+                while (!_stopped && DateTime.Now < waitTo)
                 {
                     Thread.Sleep(10);
                 }
