@@ -32,7 +32,7 @@ namespace IPrintServices
         }
         public void DrawBackground()
         {
-            _commands.Add(new byte[] { 0x00 });
+            _commands.Add(new byte[] { (byte)PrintCommandTypes.DrawBackground });
         }
         /// <summary>
         /// Same code as the plain background command, followed by the file name as UTF-8 with no
@@ -42,7 +42,7 @@ namespace IPrintServices
         {
             byte[] file = Encoding.UTF8.GetBytes(backgroundFile);
             byte[] fileArray = new byte[file.Length + 1];
-            fileArray[0] = 0x00;
+            fileArray[0] = (byte)PrintCommandTypes.DrawBackground;
             file.CopyTo(fileArray, 1);
             _commands.Add(fileArray);
         }
@@ -54,7 +54,7 @@ namespace IPrintServices
         {
             byte[] byteText = Encoding.UTF8.GetBytes(text);
             byte[] textArray = new byte[byteText.Length + 3];
-            textArray[0] = 0x04;
+            textArray[0] = (byte)PrintCommandTypes.PrintTextXY;
             textArray[1] = x;
             textArray[2] = y;
             byteText.CopyTo(textArray, 3);
@@ -62,7 +62,7 @@ namespace IPrintServices
         }
         public void Beep(BeepTypes beepType)
         {
-            _commands.Add(new byte[] { 0x08, (byte)beepType });
+            _commands.Add(new byte[] { (byte)PrintCommandTypes.Beep, (byte)beepType });
         }
         /// <summary>
         /// Delay goes low byte first, so 300 gives 0x05, 0x2C, 0x01; zero is raised to one.
@@ -70,7 +70,7 @@ namespace IPrintServices
         public void DefaultScreen(ushort delay)
         {
             if (delay < 1) delay = 1;
-            _commands.Add(new byte[] { 0x05, (byte)(delay & 0xFF), (byte)((delay >> 0x08) & 0xFF) });
+            _commands.Add(new byte[] { (byte)PrintCommandTypes.DefaultScreenAfter, (byte)(delay & 0xFF), (byte)((delay >> 0x08) & 0xFF) });
         }
     }
     public enum BeepTypes : int
