@@ -122,8 +122,8 @@ namespace APS400.DatabaseControlServices
             {
                 _logFile.Add(new APS400LogItem(EventLevel.Information, this, "Database Control Service - closing"));
                 _stop = true;
-                DateTime dts = DateTime.Now.AddMilliseconds(200);
-                while (!_stopped && DateTime.Now < dts)
+                DateTime waitTo = DateTime.Now.AddMilliseconds(200);
+                while (!_stopped && DateTime.Now < waitTo)
                 {
                     Thread.Sleep(10);
                 }
