@@ -112,8 +112,8 @@ namespace APS400.PWK2Interface
             {
                 _logFile.Add(new APS400LogItem(EventLevel.Information, this, "PWK2 Interface - closing"));
                 _stop = true;
-                DateTime dts = DateTime.Now.AddMilliseconds(200);
-                while (!_stopped && DateTime.Now < dts)
+                DateTime waitTo = DateTime.Now.AddMilliseconds(200);
+                while (!_stopped && DateTime.Now < waitTo)
                 {
                     Thread.Sleep(10);
                 }
