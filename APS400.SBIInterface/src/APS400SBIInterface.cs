@@ -145,8 +145,8 @@ namespace APS400.SBIInterface
                 _stop = true;
                 // The loop sees the stop flag only after its 100 ms sleep, so this waits up to 200
                 // ms for it to finish by itself before aborting the thread.
-                DateTime stopDeadline = DateTime.Now.AddMilliseconds(200);
-                while (!_stopped && DateTime.Now < stopDeadline)
+                DateTime waitTo = DateTime.Now.AddMilliseconds(200);
+                while (!_stopped && DateTime.Now < waitTo)
                 {
                     Thread.Sleep(10);
                 }
